@@ -1,0 +1,13 @@
+namespace MireVel.Models.Bd2Api
+{
+    public class Tenant
+    {
+        public static class KnowCodes
+        {
+            /// <summary>
+            /// Evaluates to "LORDATRO".
+            /// </summary>
+            public static readonly string Lordatro = nameof(Lordatro).ToUpper();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MireVel.Models.Bd2Api
+{
+    public class TrucksData
+    {
+        public Truck[] Trucks { get; set; } = System.Array.Empty<Truck>();
+    }
+}

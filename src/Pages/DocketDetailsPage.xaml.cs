@@ -1,0 +1,34 @@
+using MireVel.ViewModels;
+
+namespace MireVel.Pages;
+
+public partial class DocketDetailsPage : ContentPage
+{
+    /// <summary>
+    /// Private, so every page comes from Show, which hands the page to the view model before
+    /// binding it.
+    /// </summary>
+    private DocketDetailsPage() => InitializeComponent();
+
+    public static DocketDetailsPage Show(DocketVm vm)
+    {
+        var page = new DocketDetailsPage();
+        vm.OnDetailsBinding(page);
+        page.BindingContext = vm;
+        return page;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        MemoryHelper.OnAppearing(this);
+        ((DocketVm)BindingContext).OnDetailsAppearing();
+    }
+
+    protected override void OnDisappearing()
+    {
+        ((DocketVm)BindingContext).OnDetailsDisappearing();
+        base.OnDisappearing();
+    }
+
+}

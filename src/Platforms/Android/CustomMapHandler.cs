@@ -1,0 +1,162 @@
+using Android.Gms.Maps;
+using Android.Runtime;
+using MireVel.Views;
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Maps.Handlers;
+using Microsoft.Maui.Maps;
+using Microsoft.Maui.Platform;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+using AMap = Android.Gms.Maps.GoogleMap;
+using AMapMarker = Android.Gms.Maps.Model.Marker;
+using AMapMarkerOptions = Android.Gms.Maps.Model.MarkerOptions;
+using AMapStyleOptions = Android.Gms.Maps.Model.MapStyleOptions;
+using ABitmapDrawableDescriptorFactory = Android.Gms.Maps.Model.BitmapDescriptorFactory;
+using IMap = Microsoft.Maui.Maps.IMap;
+
+namespace MireVel.Platforms.Android;
+
+public class CustomMapCallbackHandler : Java.Lang.Object, IOnMapReadyCallback
+{
+    private readonly IMapHandler _mapHandler;
+
+    public CustomMapCallbackHandler(IMapHandler mapHandler)
+    {
+        _mapHandler = mapHandler;
+    }
+
+    /// <summary>
+    /// Styles the map and then forces the Pins mapping to run again. Pins mapped before the map was
+    /// ready were skipped because Map was null.
+    /// </summary>
+    public void OnMapReady(AMap? googleMap)
+    {
+        UpdateTheme();
+        _mapHandler.UpdateValue("Pins");
+    }
+
+    public void UpdateTheme()
+    {
+        if (Microsoft.Maui.Controls.Application.Current?.RequestedTheme == AppTheme.Dark)
+        {
+            using (var streamReader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("MireVel.Platforms.Android.dark-map-style.json")!))
+            {
+                _mapHandler.Map.SetMapStyle(new AMapStyleOptions(streamReader.ReadToEnd()));
+            }
+        }
+        else
+        {
+            // An empty style array resets the map to the default light style.
+            _mapHandler.Map.SetMapStyle(new AMapStyleOptions("[]"));
+        }
+    }
+}
+
+public class CustomMapHandler : MapHandler
+{
+    public static readonly IPropertyMapper<IMap, IMapHandler> CustomMapper = new PropertyMapper<IMap, IMapHandler>(Mapper)
+    {
+        [nameof(IMap.Pins)] = MapPins
+    };
+
+    private readonly CustomMapCallbackHandler _mapCallbackHandler;
+
+    public List<AMapMarker> Markers { get; } = new List<AMapMarker>();
+
+    public CustomMapHandler()
+        : base(CustomMapper, CommandMapper)
+    {
+        _mapCallbackHandler = new CustomMapCallbackHandler(this);
+        // This subscription is never removed, so the static Application keeps this handler alive.
+        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += OnThemeChanged;
+    }
+
+    protected override void ConnectHandler(MapView platformView)
+    {
+        base.ConnectHandler(platformView);
+        platformView.GetMapAsync(_mapCallbackHandler);
+    }
+
+    private void OnThemeChanged(object? sender, AppThemeChangedEventArgs e)
+    {
+        _mapCallbackHandler.UpdateTheme();
+    }
+
+    /// <summary>
+    /// Removes every marker drawn so far and redraws all pins.
+    /// </summary>
+    static void MapPins(IMapHandler handler, IMap map)
+    {
+        if (handler is CustomMapHandler customMapHandler)
+        {
+            // The list is not cleared after the markers are removed, so removed markers pile up in
+            // it.
+            foreach (var marker in customMapHandler.Markers)
+            {
+                marker.Remove();
+            }
+
+            customMapHandler.AddPins(map.Pins);
+        }
+    }
+
+    void AddPins(IEnumerable<IMapPin> mapPins)
+    {
+        if (Map is null || MauiContext is null)
+        {
+            return;
+        }
+
+        foreach (var pin in mapPins)
+        {
+            if (pin.ToHandler(MauiContext) is IMapPinHandler handler)
+            {
+                var markerOption = handler.PlatformView;
+
+                if (pin is CustomPin customPin)
+                {
+                    var bindingContext = customPin.Image;
+
+                    // The image may load asynchronously, so custom pins can be added after plain
+                    // pins and in a different order.
+                    bindingContext.Source.LoadImage(MauiContext, result =>
+                    {
+                        var resizedDrawable = (result?.Value as global::Android.Graphics.Drawables.BitmapDrawable);
+
+                        // If the image fails to load, the pin is still added with its default
+                        // icon.
+                        if (resizedDrawable is not null)
+                        {
+                            var resizedBitmap = global::Android.Graphics.Bitmap.CreateScaledBitmap(
+                                resizedDrawable.Bitmap,
+                                (int)(bindingContext.Scale * resizedDrawable.IntrinsicWidth),
+                                (int)(bindingContext.Scale * resizedDrawable.IntrinsicHeight),
+                                true);
+
+                            markerOption.SetIcon(ABitmapDrawableDescriptorFactory.FromBitmap(resizedBitmap));
+                        }
+
+                        AddMarker(Map, pin, Markers, markerOption);
+                    });
+                }
+                else
+                {
+                    AddMarker(Map, pin, Markers, markerOption);
+                }
+            }
+        }
+    }
+
+    static void AddMarker(AMap map, IMapPin pin, List<AMapMarker> markers, AMapMarkerOptions markerOption)
+    {
+        var aMarker = map.AddMarker(markerOption)!;
+        // The pin records the native marker id so later events can map back to it.
+        pin.MarkerId = aMarker.Id;
+        markers.Add(aMarker);
+    }
+}

@@ -1,0 +1,4 @@
+namespace MireVel {
+    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant {
+    }
+}
