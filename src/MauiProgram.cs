@@ -1,14 +1,24 @@
 using System.Reflection;
-using MireVel.Controls;
-using MireVel.Controls.Experimental;
-using MireVel.Handlers;
-using CommunityToolkit.Maui;
-using ZXing.Net.Maui.Controls;
+using MireVel.Platforms.Android;
+using MireVel.Views;
 
 namespace MireVel;
 
 public static class MauiProgram
 {
+	public static MauiApp CreateMauiApp()
+	{
+		ApplyBorderPerformanceWorkaround();
+
+		var builder = MauiApp.CreateBuilder();
+		builder
+			.UseMauiApp<App>()
+			.ConfigureFonts(fonts => fonts.AddEmbeddedResourceFont(typeof(MauiProgram).Assembly, "fa-solid-900.ttf", "FontAwesome6Solid"))
+			.ConfigureMauiHandlers(handlers => handlers.AddHandler<CustomMapView, CustomMapHandler>());
+
+		return builder.Build();
+	}
+
 	/// <summary>
 	/// Replaces the private change callbacks of Border's StrokeShape and Stroke properties with
 	/// no-ops through reflection, so the framework's own handling of changes to those properties no
