@@ -1,11 +1,7 @@
-using MireVel.Logging;
 using MireVel.Models;
 using MireVel.Services;
 using MireVel.ViewModels;
 using MireVel.Views;
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Extensions;
-using MireVel.Commands;
 using Microsoft.Maui.Media;
 using ZXing.Net.Maui;
 using MireVel.Models.Bd2Api;
@@ -14,11 +10,6 @@ namespace MireVel.Pages;
 
 public partial class RunDetailsPage : ContentPage
 {
-    public RunDetailsPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds in code what a XAML file would otherwise declare. Templates go into Resources first,
     /// so the template selector bound below can look them up by key.

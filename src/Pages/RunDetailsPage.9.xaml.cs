@@ -356,6 +356,32 @@ public class StatusRowStyleConverter : IValueConverter
     }
 }
 
+// The trip's view model, holding the docket call sheet rows the weight buttons act on
+public class RunDetailsViewModel
+{
+    public ObservableCollection<RunCallSheetListViewItem> DocketCallSheetDisplayListItems { get; } = [];
+}
+
+// A docket row of the call sheet
+public class RunCallSheetListViewItem
+{
+    public decimal Id { get; set; }
+}
+
+// The call sheet of one despatch docket and its weights
+public class RunDetailsCallSheetViewModel
+{
+    public decimal DespatchDocketId { get; set; }
+    public decimal? CurrentWeight { get; set; }
+    public decimal? NewWeight { get; set; }
+}
+
+public static class _Button
+{
+    // The grid row the button sits in
+    public static int GetParentRow(this Button button) => Grid.GetRow(button);
+}
+
 // Main trip page
 public partial class RunDetailsPage : ContentPage
 {
@@ -372,42 +398,8 @@ public partial class RunDetailsPage : ContentPage
     private readonly DataTemplate _innerCartageDocketsTemplate =
         new DataTemplate(() => new RunInnerCartageDocketsViewS());
 
-    public RunDetailsPage()
-    {
-        const string logLocation = $"RunDetailsPage()";
-
-        try
-        {
-            // Initialize trip details
-            tripDetails = new RunDetailsViewModel();
-
-            // Load trip run info
-            Task<StatusObject> loadDataResult = tripDetails.LoadData();
-            // Blocks the constructing thread until LoadData finishes, so the view model is filled
-            // before the bindings are built. If LoadData faults, .Result throws an
-            // AggregateException, which the catch below handles.
-            StatusObject loadDataReturn = loadDataResult.Result;
-            if (loadDataReturn.HasError())
-                throw new Exception($"{logLocation}: {loadDataReturn.DisplayString().outputValue}");
-
-            // Assign all page controls and data bindings from the view model
-            this.InitializeComponent();
-
-            // childForm is created by InitializeComponent, so this assignment has to come after
-            // it.
-            childForm.ParentBindingContext = tripDetails;
-        }
-        catch (Exception e)
-        {
-            _ = AppShell.Alert($"Exception occured: RunDetailsPage.xaml.cs: {e.Message}");
-            AppShell.LogTraceEvent(
-                $"{logLocation} exception {e.Message} unloading and hard refresh.", TraceEventType.Error);
-        }
-        finally
-        {
-            _ = AppShell.LogTraceEvent($"{logLocation}", TraceEventType.Verbose);
-        }
-    }
+    // Trip details the weight rows read
+    RunDetailsViewModel tripDetails = new();
 
     // Reserved for loading custom item templates if needed
     private void _loadCustomItemTemplate()

@@ -1,7 +1,4 @@
-using MireVel.Controls;
-using MireVel.Functions;
 using MireVel.Models.Bd2Api;
-using MireVel.Models.Bd2Api.Documentation;
 using MireVel.ViewModels;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
