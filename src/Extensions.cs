@@ -35,6 +35,33 @@ namespace MireVel
         }
     }
 
+    public static class _IEnumerable
+    {
+        public static void ForEach<TItem>(this IEnumerable<TItem> items, Action<TItem> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
+
+        public static int IndexOf<TItem>(IEnumerable<TItem> items, TItem item)
+        {
+            var i = 0;
+            foreach (var a in items)
+            {
+                if (Equals(a, item))
+                {
+                    return i;
+                }
+
+                i++;
+            }
+
+            return -1;
+        }
+    }
+
     public static class _string
     {
         public static bool DyIsEmptyOrEquals(this string s, string t)

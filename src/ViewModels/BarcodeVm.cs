@@ -30,7 +30,7 @@ public class BarcodeVm : VmBase {
       // A debounced command is made on each appearance, so a rapid double tap does not pop the
       // modal twice.
       CloseCommand = new DebouncedCommand(
-            executeAsync: () => PopModalAsync()
+            execute: () => PopModalAsync()
          );
    }
 

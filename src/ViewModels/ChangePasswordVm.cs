@@ -31,16 +31,19 @@ public class ChangePasswordVm : VmBase {
       get => _continueSetPasswordCommand;
       private set => SetProperty( ref _continueSetPasswordCommand, value );
    }
+   ICommand _continueSetPasswordCommand;
 
    public ICommand CommitSetPasswordCommand {
       get => _commitSetPasswordCommand;
       private set => SetProperty( ref _commitSetPasswordCommand, value );
    }
+   ICommand _commitSetPasswordCommand;
 
    public ICommand CancelSetPasswordCommand {
       get => _cancelSetPasswordCommand;
       private set => SetProperty( ref _cancelSetPasswordCommand, value );
    }
+   ICommand _cancelSetPasswordCommand;
 
    public bool IsResettingPassword { get; }
 
@@ -49,7 +52,7 @@ public class ChangePasswordVm : VmBase {
 
    // Supporting the xml.
    public string Username
-      => Bd2Api.Login.GetUsername( SecureSettingsVm.Instance.UsernameAndClusterAlias );
+      => Login.GetUsername( SecureSettingsVm.Instance.UsernameAndClusterAlias );
 
    public bool ShowOneTimePassword => IsResettingPassword;
 
@@ -66,13 +69,13 @@ public class ChangePasswordVm : VmBase {
 
    public void OnAppearing() {
       ContinueSetPasswordCommand = new DebouncedCommand(
-            executeAsync: () => DoContinueSetPasswordAsync()
+            execute: () => DoContinueSetPasswordAsync()
          );
       CommitSetPasswordCommand = new DebouncedCommand(
-            executeAsync: () => DoCommitSetPasswordAsync()
+            execute: () => DoCommitSetPasswordAsync()
          );
       CancelSetPasswordCommand = new DebouncedCommand(
-            executeAsync: () => DoCancelSetPasswordAsync()
+            execute: () => DoCancelSetPasswordAsync()
          );
    }
 
@@ -392,8 +395,8 @@ public class ChangePasswordVm : VmBase {
       // Already checked in DoCommitSetPassword: string.IsNullOrWhiteSpace( NewPassword )
       SetPasswordCommitError = null;
       SetPasswordResult result = await GlobalVm.Instance.SetPasswordAsync(
-            authKey: _AuthorizedPasswordChangeKey,
-            password: NewPassword
+            password: _AuthorizedPasswordChangeKey,
+            newPassword: NewPassword
          );
       if( result.Code == SetPasswordResult.Codes.OK ) {
          // Clear other popup now, since it includes some of the same info and

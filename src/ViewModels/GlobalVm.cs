@@ -1,8 +1,6 @@
 using System.Net;
 using System.Timers;
 using System.Windows.Input;
-using MireVel.Converters;
-using MireVel.Debouncing;
 using MireVel.Models;
 using MireVel.Models.Bd2Api;
 using MireVel.Models.ServiceResults;
@@ -633,7 +631,7 @@ public class GlobalVm : VmBase
         var busyRegions = _busyRegions.ToArray();
         if (busyRegions.Length != 0)
         {
-            Log.Info($"{nameof(GlobalVm)}.{nameof(OnResume)}() found {busyRegions.Length} open {nameof(BusyRegion)}(s): {string.Join(",", busyRegions)}");
+            Log.Info($"{nameof(GlobalVm)}.{nameof(OnResume)}() found {busyRegions.Length} open BusyRegion(s): {string.Join(",", busyRegions)}");
         }
 
         if (!App.IsLogInPageShowing && IsSessionExpired())
@@ -655,7 +653,7 @@ public class GlobalVm : VmBase
         var busyRegions = _busyRegions.ToArray();
         if (busyRegions.Length != 0)
         {
-            Log.Error($"{nameof(GlobalVm)}.{nameof(TryBeginResumeSession)}() clearing {busyRegions.Length} open {nameof(BusyRegion)}(s): {string.Join(",", busyRegions)}");
+            Log.Error($"{nameof(GlobalVm)}.{nameof(TryBeginResumeSession)}() clearing {busyRegions.Length} open BusyRegion(s): {string.Join(",", busyRegions)}");
             Log.SetDiagnosticsAutoMailPending(false);
             _busyRegions.Clear();
         }

@@ -372,7 +372,7 @@ namespace MireVel.ViewModels
         {
             // An empty property name is treated the same as a change to the collection, because it
             // also means everything may have changed.
-            if (GlobalVm.Instance.IsLoggedIn && e.PropertyName.DyIsEmptyOrEquals(nameof(IVmStore<IVm>.VmCollection)))
+            if (GlobalVm.Instance.IsLoggedIn && e.PropertyName.DyIsEmptyOrEquals(nameof(InspectionVmStore.VmCollection)))
                 App.BeginInvokeOnMainThread(async () =>
                 {
                     // Unsaved records are never in the store yet, and a removal caused by this

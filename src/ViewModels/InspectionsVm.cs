@@ -7,9 +7,6 @@ using MireVel.Extensions;
 using MireVel.Models.Bd2Api;
 using MireVel.Pages;
 
-using _IEnumerable = MireVel.Extensions.IEnumerableExtensions;
-using _string = MireVel.Extensions.StringExtensions;
-
 namespace MireVel.ViewModels;
 
 public class InspectionsVm : VmBase {

@@ -285,7 +285,7 @@ public class LogInVm : VmBase
             };
             Log.Info($"Attempting to log in. Tenant='{logIn.TenantCode}' Unca='{logIn.UsernameAndClusterAlias}' Client='{logIn.Client}'");
             var result = await GlobalVm.Instance.LogInAsync(logIn);
-            if (result != LogInResultCodes.SUCCESS)
+            if (result != LogInResultCodes.OK)
             {
                 Log.Info($"Failed to log in. Result={result}");
                 switch (result)
@@ -417,7 +417,7 @@ public class LogInVm : VmBase
                 UsernameAndClusterAlias = unca
             };
             var result = await GlobalVm.Instance.BeginResetPasswordAsync(beg);
-            if (result != BeginResetPasswordResultCodes.SUCCESS)
+            if (result != BeginResetPasswordResultCodes.OK)
             {
                 Log.Info($"Failed to begin password reset. Result={result}");
                 switch (result)

@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
+using Location = Microsoft.Maui.Devices.Sensors.Location;
+
 namespace MireVel.ViewModels;
 
 /// <summary>
@@ -44,7 +46,7 @@ public class MapMarkerVm
         Position = (marker.Lat.HasValue && marker.Lon.HasValue) ? new Location(marker.Lat!.Value, marker.Lon!.Value) : null;
         Address = marker.Address;
         Label = marker.Name;
-        Image = new Image() { Source = (marker.Icon == OtherMarkerIcons.RED) ? "red_pin.png" : "orange_pin.png" };
+        Image = new Image() { Source = (marker.Icon == OtherMarker.Icons.RED_PIN) ? "red_pin.png" : "orange_pin.png" };
     }
 
     /// <summary>

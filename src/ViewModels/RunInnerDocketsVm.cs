@@ -46,7 +46,7 @@ namespace MireVel.ViewModels
 		public DocketVm[] DocketVms
 		{
 			get => _docketVms;
-			private set => SetProperty(ref _docketVms, value, onChanged:
+			private set => SetProperty(ref _docketVms, value, onUpdated:
 				() =>
 				{
 					// Update dependent properties when DocketVms is set

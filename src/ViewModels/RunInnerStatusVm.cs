@@ -1,6 +1,5 @@
 using MireVel.Models.Bd2Api;
 using MireVel.Pages;
-using MireVel.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
-using MireVel.Controls;
 using MireVel.DataTemplateSelectors;
 using MireVel.Models.Bd2Api;
 using MireVel.Models.ServiceResults;

@@ -1,5 +1,4 @@
 using System.Transactions;
-using MireVel.ViewModels.GlobalVm;
 using Newtonsoft.Json;
 
 namespace MireVel.Models.Bd2Api;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using MireVel.Models.Bd2Api.Bd2Runs;
 using MireVel.ViewModels;
 
 namespace MireVel.Models.Bd2Api

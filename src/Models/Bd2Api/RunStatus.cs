@@ -62,6 +62,13 @@ namespace MireVel.Models.Bd2Api
             Completed = 1000
         }
 
+        /// <summary>
+        /// The states the fake current-work repository sets, as the codes above.
+        /// </summary>
+        public static readonly RunStatus Assigned = new RunStatus { Code = KnownCodes.NotStarted };
+        public static readonly RunStatus EnRoute = new RunStatus { Code = KnownCodes.OnRouteToPickup };
+        public static readonly RunStatus Arrived = new RunStatus { Code = KnownCodes.PickingUp };
+
         public string Code { get; set; }
         public string JobTypeCode { get; set; }
         public System.Guid LobId { get; set; }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using MireVel.Models.Bd2Api.Bd2Runs;
-
 namespace MireVel.Models.Bd2Api
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using System.Linq;
 
-using MireVel.Models.Bd2Api.Bd2Runs;
-
 namespace MireVel.Models.Bd2Api
 {
     /// <summary>

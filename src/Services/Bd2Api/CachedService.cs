@@ -151,7 +151,7 @@ namespace MireVel.Services.Bd2Api
             var result = await _remoteService.CommitResetPasswordAsync(value);
 
             // Update the cached-data
-            if (result.Code == CommitResetPasswordResultCodes.OK)
+            if (result.Code == CommitResetPasswordResult.Codes.OK)
                 lock (_SyncRoot)
                 {
                     // The user is logged-in at this point, but we don't want to use the new password

@@ -256,10 +256,10 @@ public class CachedServiceData
                     {
                         throw new("CachedServiceData cannot set SecureStorageVm.TenantCode");
                     }
-                    SecureSettingsVm.Instance.TenantCode = Tenant.KnowCodes.Dynes;
+                    SecureSettingsVm.Instance.TenantCode = Tenant.KnowCodes.Lordatro;
                 }
                 var ssVmTcuo = SecureSettingsVm.Instance.TenantCode?.ToUpper();
-                if (ssVmTcuo != Tenant.KnowCodes.Dynes.ToUpper())
+                if (ssVmTcuo != Tenant.KnowCodes.Lordatro.ToUpper())
                 {
                     throw new("CachedServiceData.TenantCode is missing and SecureStorageVm.TenantCode is non-Dynes");
                 }

@@ -241,7 +241,7 @@ namespace MireVel.Services.Bd2Api
                         // the caller as the message.
                         if (message == KnownBadRequestResponses.Expired)
                         {
-                            return new ContinueResetPasswordResult(ContinueResetPasswordResult.Codes.FAILED_EXPIRED, null);
+                            return new ContinueResetPasswordResult(ContinueResetPasswordResult.Codes.FAILED_EXPIRED);
                         }
                         else
                         {
@@ -252,7 +252,7 @@ namespace MireVel.Services.Bd2Api
                     else if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         //401 -> Unauthorized
-                        return new ContinueResetPasswordResult(ContinueResetPasswordResult.Codes.FAILED, null);
+                        return new ContinueResetPasswordResult(ContinueResetPasswordResult.Codes.FAILED);
                     }
                     throw new JsonApiServiceException(response.StatusCode);
                 }
@@ -402,7 +402,7 @@ namespace MireVel.Services.Bd2Api
                     else if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         //401
-                        return new ValidateUserCredentialResult(ValidateUserCredentialResult.Codes.UNAUTHORIZED, null);
+                        return new ValidateUserCredentialResult(ValidateUserCredentialResult.Codes.UNAUTHORIZED);
                     }
                     else if (response.StatusCode == HttpStatusCode.BadRequest)
                     {
