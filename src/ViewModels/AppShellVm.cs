@@ -1,0 +1,37 @@
+using System.Linq;
+using System.Windows.Input;
+
+namespace MireVel.ViewModels;
+
+/// <summary>
+/// The shell's binding context: the flyout items the current truck's lines of business allow, and
+/// the menu items' commands. The shell's style is bound to GlobalVm directly.
+/// </summary>
+public class AppShellVm : VmBase
+{
+    public static AppShellVm Instance { get; } = new();
+
+    public bool IsCleaningsFlyoutItemVisible => LobStore.Items.Any(a => a.CanClean);
+
+    public bool IsInspectionsFlyoutItemVisible => LobStore.Items.Any(a => a.CanInspect);
+
+    /// <summary>
+    /// The link's format string takes the tenant code in lower case, as the service's base URL does.
+    /// </summary>
+    public ICommand OpenBlueConnectCommand { get; } = new DebouncedCommand(() =>
+        Launcher.OpenAsync(string.Format(AppSettings.Instance.BlueConnectUrlFormatStr, SecureSettingsVm.Instance.TenantCode?.ToLower())));
+
+    public ICommand LogOutCommand => GlobalVm.Instance.LogOutCommand;
+
+    private AppShellVm()
+    {
+        LobStore.Instance.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName.DyIsEmptyOrEquals(nameof(LobStore.ItemCollection)))
+            {
+                InvokePropertyChanged(nameof(IsCleaningsFlyoutItemVisible));
+                InvokePropertyChanged(nameof(IsInspectionsFlyoutItemVisible));
+            }
+        };
+    }
+}
