@@ -13,6 +13,7 @@ using System.Text.RegularExpressions;
 
 var builder = WebApplication.CreateBuilder(args);
 if (builder.Configuration["urls"] == null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 var cfg = builder.Configuration;
 var app = builder.Build();
 app.Use(async (c, next) => { await next(); Console.WriteLine($"{c.Request.Method} {c.Request.Path} -> {c.Response.StatusCode}"); });
