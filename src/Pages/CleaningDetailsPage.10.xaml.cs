@@ -1,8 +1,5 @@
-using MireVel.Logic;
 using MireVel.Models.Bd2Api;
-using MireVel.Pages.Components;
 using MireVel.ViewModels;
-using CommunityToolkit.Maui.Extensions;
 
 using Color = Microsoft.Maui.Graphics.Color;
 
@@ -11,7 +8,7 @@ namespace MireVel.Pages;
 public partial class CleaningDetailsPage : ContentPage
 {
     /// <summary>
-    /// Changing Event swaps the page's BindingContext, so every binding built in CreateLayout
+    /// Changing Event swaps the page's BindingContext, so every binding on the page
     /// re-resolves against the new CleaningVm; setting null leaves the controls unbound.
     /// </summary>
     public static readonly BindableProperty EventProperty =
@@ -23,15 +20,6 @@ public partial class CleaningDetailsPage : ContentPage
     {
         get { return (CleaningVm)GetValue(EventProperty); }
         set { SetValue(EventProperty, value); }
-    }
-
-    /// <summary>
-    /// The bindings are created before any Event exists and stay empty until Event sets the
-    /// BindingContext.
-    /// </summary>
-    public CleaningDetailsPage()
-    {
-        Content = CreateLayout();
     }
 
     /// <summary>

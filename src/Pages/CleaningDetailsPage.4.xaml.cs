@@ -5,13 +5,6 @@ namespace MireVel.Pages;
 
 public partial class CleaningDetailsPage : ContentPage
 {
-    public CleaningDetailsPage(CleaningVm vm)
-    {
-        InitializeComponent();
-        // Every binding on this page resolves against this view model.
-        BindingContext = vm;
-    }
-
     private object CreateCleaningForm()
     {
         var grid = new Grid

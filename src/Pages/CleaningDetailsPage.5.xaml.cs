@@ -5,16 +5,16 @@ using Microsoft.Maui.Controls;
 namespace MireVel.Pages;
 
 /// <summary>
-/// Built entirely in code; every binding is by path name only, so nothing resolves until a
+/// A plain-control form built in code; every binding is by path name only, so nothing resolves until a
 /// BindingContext is set.
 /// </summary>
-public class CleaningDetailsPage : ContentPage
+public partial class CleaningDetailsPage : ContentPage
 {
     /// <summary>
-    /// With this constructor alone the page has no BindingContext, so all fields stay empty and
-    /// every button does nothing until one is assigned.
+    /// Without a BindingContext all fields stay empty and every button does nothing until one is
+    /// assigned.
     /// </summary>
-    public CleaningDetailsPage()
+    private View CreateEditContent()
     {
         var topCancelButton = new Button { Text = "Cancel" };
         // Both cancel buttons share one command; this top one shows only while the page is
@@ -95,7 +95,7 @@ public class CleaningDetailsPage : ContentPage
         // Save runs BeginSaveCommand rather than a direct save command.
         saveButton.SetBinding(Button.CommandProperty, nameof(CleaningVm.BeginSaveCommand));
 
-        Content = new ScrollView
+        return new ScrollView
         {
             Content = new VerticalStackLayout
             {
@@ -122,14 +122,5 @@ public class CleaningDetailsPage : ContentPage
                 }
             }
         };
-    }
-
-    /// <summary>
-    /// Setting BindingContext after the controls exist makes every binding resolve at once against
-    /// the given view model.
-    /// </summary>
-    public CleaningDetailsPage(CleaningVm source) : this()
-    {
-        BindingContext = source;
     }
 }

@@ -1,33 +1,27 @@
 using MireVel.ViewModels;
 using CommunityToolkit.Maui.Converters;
-using CommunityToolkit.Maui.Core;
 
 namespace MireVel.Pages;
 
 public partial class CleaningDetailsPage : ContentPage
 {
     /// <summary>
-    /// Binds to the provider's ViewModel rather than the provider itself, so every binding path
-    /// below resolves against CleaningVm.
+    /// The back button hides when the page is modal, since Cancel then closes it.
     /// </summary>
-    public CleaningDetailsPage(CleaningPageViewModelProvider model)
-    {
-        InitializeComponent();
-        BindingContext = model.ViewModel;
-    }
-
-    /// <summary>
-    /// Builds the page in code; back button hides when the page is modal, since Cancel then closes
-    /// it.
-    /// </summary>
-    private void InitializeComponent()
+    private void SetBackButtonBehavior()
     {
         var backButton = new BackButtonBehavior();
         backButton.SetBinding(BackButtonBehavior.CommandProperty, nameof(CleaningVm.CancelCommand));
         backButton.SetBinding(BackButtonBehavior.IsVisibleProperty,
             new Binding(nameof(CleaningVm.IsPageModal), converter: new InvertedBoolConverter()));
         Shell.SetBackButtonBehavior(this, backButton);
+    }
 
+    /// <summary>
+    /// The medium edit template: plain pickers, each under its own label.
+    /// </summary>
+    private object LoadEditTemplateM()
+    {
         var performed = new DatePicker();
         performed.SetBinding(DatePicker.DateProperty, nameof(CleaningVm.Performed));
 
@@ -89,40 +83,37 @@ public partial class CleaningDetailsPage : ContentPage
         var saveButton = new Button { Text = "Save" };
         saveButton.SetBinding(Button.CommandProperty, nameof(CleaningVm.BeginSaveCommand));
 
-        Content = new ScrollView
+        return new VerticalStackLayout
         {
-            Content = new VerticalStackLayout
+            Padding = 10,
+            Spacing = 5,
+            Children =
             {
-                Padding = 10,
-                Spacing = 5,
-                Children =
+                new Label { Text = "Performed" },
+                performed,
+                new Label { Text = "Line of business" },
+                lob,
+                new Label { Text = "Type" },
+                type,
+                new Label { Text = "Trailer 1" },
+                trailer1Lob,
+                new Label { Text = "Trailer 2" },
+                trailer2Lob,
+                chemicalSection,
+                temperatureSection,
+                titrationSection,
+                new Label { Text = "Bay" },
+                bay,
+                new Label { Text = "Location" },
+                location,
+                new Label { Text = "Trailer 1 issue" },
+                trailer1Issue,
+                new Label { Text = "Trailer 2 issue" },
+                trailer2Issue,
+                new HorizontalStackLayout
                 {
-                    new Label { Text = "Performed" },
-                    performed,
-                    new Label { Text = "Line of business" },
-                    lob,
-                    new Label { Text = "Type" },
-                    type,
-                    new Label { Text = "Trailer 1" },
-                    trailer1Lob,
-                    new Label { Text = "Trailer 2" },
-                    trailer2Lob,
-                    chemicalSection,
-                    temperatureSection,
-                    titrationSection,
-                    new Label { Text = "Bay" },
-                    bay,
-                    new Label { Text = "Location" },
-                    location,
-                    new Label { Text = "Trailer 1 issue" },
-                    trailer1Issue,
-                    new Label { Text = "Trailer 2 issue" },
-                    trailer2Issue,
-                    new HorizontalStackLayout
-                    {
-                        Spacing = 5,
-                        Children = { deleteButton, cancelButton, saveButton }
-                    }
+                    Spacing = 5,
+                    Children = { deleteButton, cancelButton, saveButton }
                 }
             }
         };

@@ -8,14 +8,6 @@ namespace MireVel.Pages;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class CleaningDetailsPage : ContentPage
 {
-    public CleaningDetailsPage()
-    {
-        InitializeComponent();
-        // This replaces whatever Content the XAML set, so it must run after InitializeComponent or
-        // the XAML would overwrite it.
-        Content = BuildContent();
-    }
-
     /// <summary>
     /// The bindings set no Source, so they resolve against the page's BindingContext, which is not
     /// set here. Until it is, every field shows empty.

@@ -5,11 +5,6 @@ namespace MireVel.Pages;
 
 public partial class CleaningDetailsPage : ContentPage
 {
-    public CleaningDetailsPage()
-    {
-        BindingContext = new CleaningVm();
-    }
-
     private object LoadCleaningDetailsTemplate()
     {
         var fieldsGrid = new Grid

@@ -9,6 +9,12 @@ public partial class CleaningDetailsPage : ContentPage
     private CleaningDetailsPage()
     {
         InitializeComponent();
+        // The XAML declares the four templates empty; their bodies are built in code.
+        Resources["editTemplateS"] = new DataTemplate(CreateCleaningForm);
+        Resources["editTemplateM"] = new DataTemplate(LoadEditTemplateM);
+        Resources["viewTemplateS"] = CreateCleaningDetailsTemplate();
+        Resources["viewTemplateM"] = new DataTemplate(LoadCleaningDetailsTemplate);
+        SetBackButtonBehavior();
     }
 
     /// <summary>
