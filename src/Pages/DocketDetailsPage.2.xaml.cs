@@ -1,5 +1,3 @@
-using MireVel.Common;
-using MireVel.Controls;
 using MireVel.ViewModels;
 using MireVel.Views;
 using Microsoft.Maui.Controls.StyleSheets;

@@ -8,7 +8,13 @@ public partial class DocketDetailsPage : ContentPage
     /// Private, so every page comes from Show, which hands the page to the view model before
     /// binding it.
     /// </summary>
-    private DocketDetailsPage() => InitializeComponent();
+    private DocketDetailsPage()
+    {
+        InitializeComponent();
+        // The XAML declares both templates empty; their bodies are built in code.
+        Resources["editTemplateS"] = new DataTemplate(CreateDocketTemplate);
+        Resources["editTemplateM"] = new DataTemplate(new DocketFormTemplate().LoadDataTemplate);
+    }
 
     public static DocketDetailsPage Show(DocketVm vm)
     {
