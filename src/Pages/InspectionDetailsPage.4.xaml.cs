@@ -5,20 +5,15 @@ namespace MireVel.Pages;
 
 public partial class InspectionDetailsPage : ContentPage
 {
-	/// <summary>
-	/// Edit page for one inspection: a date-time picker, five pickers and the Delete, Cancel and
-	/// Save buttons, all bound to an InspectionVm context.
-	/// </summary>
-	public InspectionDetailsPage()
-	{
-		InitializeComponent();
-    }
-
     /// <summary>
     /// Each access builds a new template; every item it creates gets its own grid.
     /// </summary>
     private DataTemplate InspectionTemplate => new DataTemplate(CreateInspectionView);
 
+	/// <summary>
+	/// Edit form for one inspection: a date-time picker, five pickers and the Delete, Cancel and
+	/// Save buttons, all bound to an InspectionVm context.
+	/// </summary>
     private View CreateInspectionView()
     {
         // Four equal columns; every input spans two, so each row holds two fields side by side.
@@ -99,16 +94,5 @@ public partial class InspectionDetailsPage : ContentPage
         picker.SetValue(LabeledPickerView.LabelProperty, label);
         picker.SetBinding(LabeledPickerView.SelectedItemProperty, selectedPath);
         return picker;
-    }
-
-    /// <summary>
-    /// Looks in page resources first, then application resources; a key missing from both throws
-    /// KeyNotFoundException.
-    /// </summary>
-    private Style FindStyle(string key)
-    {
-        if (Resources.TryGetValue(key, out var style))
-            return (Style)style;
-        return (Style)Application.Current!.Resources[key];
     }
 }

@@ -1,5 +1,4 @@
 using MireVel.Models.Bd2Api;
-using MireVel.Models.Root;
 using MireVel.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
@@ -9,14 +8,6 @@ namespace MireVel.Pages
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class InspectionDetailsPage : ContentPage
     {
-		public InspectionDetailsPage()
-		{
-			InitializeComponent();
-			// Replaces whatever InitializeComponent set as Content, so any layout declared in XAML
-			// is discarded; every control the page shows must be built in CreateContent.
-			Content = CreateContent();
-		}
-
 		/// <summary>
 		/// All bindings use property names only, so they resolve against the page's BindingContext,
 		/// which is expected to be an InspectionVm. Until one is set, the pickers stay empty and

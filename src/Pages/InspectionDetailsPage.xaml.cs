@@ -73,4 +73,20 @@ public partial class InspectionDetailsPage : ContentPage
 
 		Content = rootGrid;
 	}
+
+	private object LoadEditTemplateS() => new ns().LoadDataTemplate();
+
+	private object LoadEditTemplateM() => CreateInspectionView();
+
+	private object LoadViewTemplateS() => new InspectionDetailsViewS();
+
+	private object LoadViewTemplateM() => CreateInspectionDetailsView();
+}
+
+/// <summary>
+/// The small view template's body, from InspectionDetailsPage.xaml.
+/// </summary>
+public partial class InspectionDetailsViewS : ContentView
+{
+	public InspectionDetailsViewS() => InitializeComponent();
 }
