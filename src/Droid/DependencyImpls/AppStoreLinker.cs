@@ -2,6 +2,8 @@ using Android.App;
 using Android.Content;
 using Android.Net;
 using Microsoft.Maui.ApplicationModel;
+using Platform = Microsoft.Maui.ApplicationModel.AndroidPlatform;
+using Uri = Android.Net.Uri;
 
 namespace MireVel.Droid.DependencyImpls;
 

@@ -15,6 +15,7 @@ using IFirebaseService = MireVel.Notifications.IFirebaseService;
 using INotificationService = MireVel.Notifications.INotificationService;
 using Notification = MireVel.Models.Notifications.Notification;
 using VmNotification = MireVel.ViewModels.NotificationVm;
+using Application = Android.App.Application;
 
 namespace MireVel.Droid.DependencyImpls;
 

@@ -1,6 +1,7 @@
 using Android.App;
 using MireVel.Memory;
 using System;
+using Application = Android.App.Application;
 
 namespace MireVel.Droid.DependencyImpls;
 

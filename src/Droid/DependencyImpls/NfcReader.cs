@@ -3,6 +3,8 @@ using Android.Nfc;
 using Android.OS;
 using MireVel.NFC;
 using Microsoft.Maui.ApplicationModel;
+using Platform = Microsoft.Maui.ApplicationModel.AndroidPlatform;
+using Application = Android.App.Application;
 using System;
 
 namespace MireVel.Droid.DependencyImpls;

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.Provider;
 using MireVel.Wifi;
+using Application = Android.App.Application;
 
 namespace MireVel.Droid.DependencyImpls;
 

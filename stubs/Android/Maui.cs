@@ -1,0 +1,272 @@
+// Stand-in for MAUI's Android layer (see README), which exists only in MAUI's Android build:
+// the application and activity base classes that build the MauiApp, create its Application and
+// Window and raise its lifecycle, and the platform services MAUI Essentials gets from Android.
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text.Json;
+using Android.App;
+using Android.Content.Res;
+using Android.OS;
+using Android.Runtime;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Media;
+using Microsoft.Maui.Platform;
+using Microsoft.Maui.Storage;
+
+namespace Microsoft.Maui
+{
+    public abstract class MauiApplication : Android.App.Application, IPlatformApplication
+    {
+        protected MauiApplication(IntPtr handle, JniHandleOwnership ownership) : base(handle, ownership) { }
+
+        protected abstract MauiApp CreateMauiApp();
+
+        public IServiceProvider Services { get; private set; }
+        public IApplication Application { get; private set; }
+
+        public override void OnCreate()
+        {
+            AndroidPlatform.Init();
+            var mauiApp = CreateMauiApp();
+            Services = mauiApp.Services;
+            IPlatformApplication.Current = this;
+            Application = Services.GetRequiredService<IApplication>();
+            base.OnCreate();
+        }
+    }
+
+    public class MauiAppCompatActivity : Activity
+    {
+        IMauiContext _context;
+        IWindow _window;
+
+        protected internal override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            AndroidPlatform.CurrentActivity = this;
+            var app = IPlatformApplication.Current.Application;
+            _context = new MauiContext(IPlatformApplication.Current.Services);
+            ((Controls.Application)app).PageAppearing += OnPageAppearing;
+            _window = app.CreateWindow(new ActivationState(_context));
+            _window.Created();
+        }
+
+        protected internal override void OnResume()
+        {
+            base.OnResume();
+            AndroidPlatform.CurrentActivity = this;
+            _window.Activated();
+        }
+
+        protected internal override void OnPause()
+        {
+            base.OnPause();
+            _window.Deactivated();
+        }
+
+        protected internal override void OnStop()
+        {
+            base.OnStop();
+            _window.Stopped();
+        }
+
+        protected internal override void OnRestart()
+        {
+            base.OnRestart();
+            _window.Resumed();
+        }
+
+        public override void OnConfigurationChanged(Configuration newConfig)
+        {
+            base.OnConfigurationChanged(newConfig);
+            IPlatformApplication.Current.Application.ThemeChanged();
+        }
+
+        /// <summary>
+        /// Nothing is drawn here, so only the views whose handlers make an Android view get their
+        /// handlers (and so their platform views) when their page shows.
+        /// </summary>
+        void OnPageAppearing(object sender, Controls.Page page)
+        {
+            foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
+                if (view.Handler == null && MakesAndroidView(_context.Handlers.GetHandlerType(view.GetType())))
+                    view.ToHandler(_context);
+        }
+
+        static bool MakesAndroidView(Type handler)
+        {
+            for (; handler != null; handler = handler.BaseType)
+                if (handler.IsGenericType && handler.GetGenericTypeDefinition() == typeof(Handlers.ViewHandler<,>))
+                    return typeof(Android.Views.View).IsAssignableFrom(handler.GetGenericArguments()[1]);
+            return false;
+        }
+    }
+}
+
+namespace Microsoft.Maui.ApplicationModel
+{
+    public static class AndroidPlatform
+    {
+        public static Activity CurrentActivity { get; internal set; }
+
+        /// <summary>Installs the Android implementations of the Essentials services the app uses.</summary>
+        internal static void Init()
+        {
+            Install(typeof(SecureStorage), "SetDefault", new FileSecureStorage());
+            Install(typeof(DeviceInfo), "SetCurrent", new AndroidDeviceInfo());
+            Install(typeof(DeviceDisplay), "SetCurrent", new AndroidDeviceDisplay());
+            Install(typeof(Clipboard), "SetDefault", new AndroidClipboard());
+            Install(typeof(MediaPicker), "SetDefault", new AndroidMediaPicker());
+            Install(typeof(AppInfo), "SetCurrent", new AndroidAppInfo());
+            DispatcherProvider.SetCurrent(Looper.MainLooper);
+        }
+
+        static void Install(Type api, string setter, object service) =>
+            api.GetMethod(setter, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, new[] { service });
+    }
+
+    /// <summary>Kept in a file in the app's data folder (the user profile), so it outlives the app.</summary>
+    sealed class FileSecureStorage : ISecureStorage
+    {
+        static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SecureStorage.json");
+
+        static Dictionary<string, string> Load() =>
+            File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new();
+
+        static T Change<T>(Func<Dictionary<string, string>, T> change)
+        {
+            lock (typeof(FileSecureStorage))
+            {
+                var values = Load();
+                var result = change(values);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
+                return result;
+            }
+        }
+
+        public Task<string> GetAsync(string key)
+        {
+            lock (typeof(FileSecureStorage)) return Task.FromResult(Load().GetValueOrDefault(key));
+        }
+
+        public Task SetAsync(string key, string value) => Task.FromResult(Change(a => a[key] = value));
+        public bool Remove(string key) => Change(a => a.Remove(key));
+        public void RemoveAll() => Change(a => { a.Clear(); return 0; });
+    }
+
+    sealed class AndroidDeviceInfo : IDeviceInfo
+    {
+        public string Model => Build.Model;
+        public string Manufacturer => Build.Manufacturer;
+        public string Name => Environment.MachineName;
+        public string VersionString => Build.VERSION.Release;
+        public Version Version => Version.TryParse(VersionString.Contains('.') ? VersionString : VersionString + ".0", out var v) ? v : new();
+        public DevicePlatform Platform => DevicePlatform.Android;
+        public DeviceIdiom Idiom => DeviceIdiom.Phone;
+        public DeviceType DeviceType => DeviceType.Virtual;
+    }
+
+    sealed class AndroidDeviceDisplay : IDeviceDisplay
+    {
+        public bool KeepScreenOn { get; set; }
+        public DisplayInfo MainDisplayInfo { get; } = new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
+        public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
+    }
+
+    sealed class AndroidClipboard : IClipboard
+    {
+        string _text;
+        public bool HasText => !string.IsNullOrEmpty(_text);
+        public Task<string> GetTextAsync() => Task.FromResult(_text);
+        public event EventHandler<EventArgs> ClipboardContentChanged;
+
+        public Task SetTextAsync(string text)
+        {
+            _text = text;
+            ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+            return Task.CompletedTask;
+        }
+    }
+
+    sealed class AndroidAppInfo : IAppInfo
+    {
+        static AssemblyName App => Android.App.Application.Context.GetType().Assembly.GetName();
+        public string PackageName => Android.App.Application.Context.PackageName;
+        public string Name => App.Name;
+        public string VersionString => App.Version?.ToString();
+        public Version Version => App.Version;
+        public string BuildString => App.Version?.Build.ToString();
+        public void ShowSettingsUI() => Android.App.Application.Context.StartActivity(new("android.settings.APPLICATION_DETAILS_SETTINGS"));
+        public AppTheme RequestedTheme => Resources.Device.Configuration.IsNightModeActive ? AppTheme.Dark : AppTheme.Light;
+        public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
+        public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+    }
+}
+
+namespace Microsoft.Maui.Media
+{
+    /// <summary>The camera: a capture returns the JPEG file given as the next photo, or null (backed out).</summary>
+    public sealed class AndroidMediaPicker : IMediaPicker
+    {
+        static readonly Lazy<Type> _fileType = new(MakeFileType);
+
+        public static string NextPhoto { get; set; }
+
+        public bool IsCaptureSupported => true;
+
+        public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options)
+        {
+            var photo = NextPhoto;
+            NextPhoto = null;
+            return Task.FromResult(photo == null ? null : (FileResult)Activator.CreateInstance(_fileType.Value, photo));
+        }
+
+        public Task<FileResult> PickPhotoAsync(MediaPickerOptions options) => Task.FromResult<FileResult>(null);
+        public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options) => Task.FromResult(new List<FileResult>());
+        public Task<FileResult> PickVideoAsync(MediaPickerOptions options) => Task.FromResult<FileResult>(null);
+        public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions options) => Task.FromResult(new List<FileResult>());
+        public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options) => Task.FromResult<FileResult>(null);
+
+        public static Task<Stream> OpenRead(string path) => Task.FromResult<Stream>(File.OpenRead(path));
+
+        /// <summary>
+        /// Essentials' FileResult opens its file only through an internal override, which its
+        /// Android build has and net10.0 lacks: a FileResult type with that override is made here.
+        /// </summary>
+        static Type MakeFileType()
+        {
+            var ignoreChecks = new CustomAttributeBuilder(typeof(System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute).GetConstructor(new[] { typeof(string) }),
+                new object[] { typeof(FileResult).Assembly.GetName().Name });
+            var type = AssemblyBuilder.DefineDynamicAssembly(new("AndroidFiles"), AssemblyBuilderAccess.Run, new[] { ignoreChecks })
+                .DefineDynamicModule("AndroidFiles").DefineType("AndroidFileResult", TypeAttributes.Public, typeof(FileResult));
+            var ctor = type.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new[] { typeof(string) }).GetILGenerator();
+            ctor.Emit(OpCodes.Ldarg_0);
+            ctor.Emit(OpCodes.Ldarg_1);
+            ctor.Emit(OpCodes.Call, typeof(FileResult).GetConstructor(new[] { typeof(string) }));
+            ctor.Emit(OpCodes.Ret);
+            var baseOpen = typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+            var open = type.DefineMethod(baseOpen.Name, MethodAttributes.Assembly | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(Task<Stream>), Type.EmptyTypes);
+            var il = open.GetILGenerator();
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Call, typeof(FileBase).GetProperty(nameof(FileBase.FullPath)).GetMethod);
+            il.Emit(OpCodes.Call, typeof(AndroidMediaPicker).GetMethod(nameof(OpenRead)));
+            il.Emit(OpCodes.Ret);
+            type.DefineMethodOverride(open, baseOpen);
+            return type.CreateType();
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    internal sealed class IgnoresAccessChecksToAttribute : Attribute
+    {
+        public IgnoresAccessChecksToAttribute(string assemblyName) { }
+    }
+}
