@@ -83,13 +83,13 @@ namespace Android.App
 
     public class ActivityManager
     {
-        /// <summary>Fills in this machine's memory, as the GC sees it.</summary>
+        /// <summary>Fills in this machine's memory (the kernel's figures); low is where .NET's GC sees high load.</summary>
         public void GetMemoryInfo(MemoryInfo info)
         {
-            var gc = GC.GetGCMemoryInfo();
-            info.TotalMem = gc.TotalAvailableMemoryBytes;
-            info.AvailMem = gc.TotalAvailableMemoryBytes - gc.MemoryLoadBytes;
-            info.Threshold = gc.TotalAvailableMemoryBytes - gc.HighMemoryLoadThresholdBytes;
+            var bytes = File.ReadLines("/proc/meminfo").Select(a => a.Split(':')).ToDictionary(a => a[0], a => long.Parse(a[1].Trim().Split(' ')[0]) * 1024);
+            info.TotalMem = bytes["MemTotal"];
+            info.AvailMem = bytes["MemAvailable"];
+            info.Threshold = info.TotalMem - GC.GetGCMemoryInfo().HighMemoryLoadThresholdBytes;
         }
 
         public class MemoryInfo
