@@ -13,7 +13,7 @@ namespace Android.OS
         public void PutString(string key, string value) => _values[key] = value;
     }
 
-    public enum BuildVersionCodes { O = 26, R = 30, UpsideDownCake = 34 }
+    public enum BuildVersionCodes { R = 30, UpsideDownCake = 34 }
 
     public static class Build
     {
