@@ -13,6 +13,7 @@ public static class MauiProgram
 		var builder = MauiApp.CreateBuilder();
 		builder
 			.UseMauiApp<App>()
+			.UseMauiMaps()
 			.ConfigureFonts(fonts => fonts.AddEmbeddedResourceFont(typeof(MauiProgram).Assembly, "fa-solid-900.ttf", "FontAwesome6Solid"))
 			.ConfigureMauiHandlers(handlers => handlers.AddHandler<CustomMapView, CustomMapHandler>());
 
