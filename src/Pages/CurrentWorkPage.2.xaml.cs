@@ -140,4 +140,69 @@ public partial class CurrentWorkPage : ContentPage, GlobalVm.ITimerListener
             return value;
         return null;
     }
+
+    /// <summary>
+    /// What the page's DataTemplates load: each builds one item's view from the factory that holds
+    /// its content.
+    /// </summary>
+    private abstract class TemplateContent
+    {
+        public object[] parentValues;
+        public CurrentWorkPage root;
+        public abstract object LoadDataTemplate();
+    }
+
+    private sealed class DateTemplateContent : TemplateContent
+    {
+        public override object LoadDataTemplate() => CreateDayHeaderTemplate().CreateContent();
+    }
+
+    private sealed class CartageTemplateSContent : TemplateContent
+    {
+        public override object LoadDataTemplate() => CreateCartageTemplateS().CreateContent();
+    }
+
+    private sealed class CartageTemplateMContent : TemplateContent
+    {
+        public override object LoadDataTemplate() => LoadRunItemTemplate();
+    }
+
+    private sealed class ServiceTemplateContent : TemplateContent
+    {
+        public override object LoadDataTemplate() => CreateRunItemTemplate().CreateContent();
+    }
+
+    /// <summary>
+    /// A recurring run: its runs, listed through the page's own selector, then the buttons that
+    /// repeat the run or end the series, shown under the root run's last group only.
+    /// </summary>
+    private sealed class RecurrenceCartageTemplateContent : TemplateContent
+    {
+        public override object LoadDataTemplate()
+        {
+            var runsStack = new VerticalStackLayout { Spacing = 20 };
+            runsStack.SetBinding(BindableLayout.ItemTemplateSelectorProperty, new Binding(nameof(RunRecurrenceVm.TemplateSelector)));
+            runsStack.SetBinding(BindableLayout.ItemsSourceProperty, new Binding(nameof(RunRecurrenceVm.Items)));
+
+            var addButton = new Button { Text = "Do Again" };
+            addButton.SetBinding(Button.CommandProperty, new Binding(nameof(RunRecurrenceVm.AddRecurrenceCommand)));
+
+            var completeButton = new Button { Text = "Finish", Style = root.FindStaticResource("secondaryButtonStyle") as Style };
+            Grid.SetColumn(completeButton, 1);
+            completeButton.SetBinding(Button.CommandProperty, new Binding(nameof(RunRecurrenceVm.CompleteRecurrencesCommand)));
+
+            var buttonsGrid = new Grid { ColumnSpacing = 10 };
+            buttonsGrid.ColumnDefinitions = new ColumnDefinitionCollection(
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Star));
+            buttonsGrid.SetBinding(VisualElement.IsVisibleProperty, new Binding(nameof(RunRecurrenceVm.AreButtonsVisible)));
+            buttonsGrid.Children.Add(addButton);
+            buttonsGrid.Children.Add(completeButton);
+
+            var recurrenceStack = new VerticalStackLayout { Spacing = 20 };
+            recurrenceStack.Children.Add(runsStack);
+            recurrenceStack.Children.Add(buttonsGrid);
+            return recurrenceStack;
+        }
+    }
 }

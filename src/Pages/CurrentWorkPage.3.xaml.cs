@@ -1,7 +1,5 @@
 using MireVel.DataTemplateSelectors;
-using MireVel.Popups;
 using MireVel.ViewModels;
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml.Diagnostics;
 

@@ -1,28 +1,20 @@
 using System;
 using Microsoft.Maui.Controls;
-using MireVel.ViewModels.CurrentWorkVm;
 using MireVel.Views;
 using MireVel.Models.Bd2Api;
 using MireVel.ViewModels;
-using MireVel.ViewModels.CompleteRunVm;
-using MireVel.ViewModels.CompleteRunVm.Entry;
-using MireVel.ViewModels.GlobalVm;
 
 namespace MireVel.Pages;
 
-public partial class CurrentWorkPage : ContentPage, ITimerListener
+public partial class CurrentWorkPage : ContentPage, GlobalVm.ITimerListener
 {
-    public CurrentWorkPage()
+    /// <summary>
+    /// The small cartage run template, one column. Every binding path is relative to a RunVm, so
+    /// the items must be RunVm instances.
+    /// </summary>
+    private static DataTemplate CreateCartageTemplateS()
     {
-        InitializeComponent();
-
-        ErrorView.HideAction += ErrorView_HideAction;
-
-        VmCommands.IsRefreshingChanged += OnIsRefreshingChanged;
-
-        // The row template is built in code. Every binding path is relative to a RunVm, so the
-        // list's items must be RunVm instances.
-        RunsList.ItemTemplate = new DataTemplate(() =>
+        return new DataTemplate(() =>
         {
             var item = new RunStackItemView();
             
@@ -75,27 +67,5 @@ public partial class CurrentWorkPage : ContentPage, ITimerListener
 
             return item;
         });
-    }
-
-    /// <summary>
-    /// All refresh and resize actions are disabled while a refresh runs, so a second refresh cannot
-    /// start on top of the first.
-    /// </summary>
-    private void OnIsRefreshingChanged(object? sender, EventArgs e)
-    {
-        RefreshButton.IsEnabled = !VmCommands.IsRefreshing;
-        ToolbarMaximiseItem.IsEnabled = !VmCommands.IsRefreshing;
-        ToolbarMinimiseItem.IsEnabled = !VmCommands.IsRefreshing;
-        ToolbarRefreshItem.IsEnabled = !VmCommands.IsRefreshing;
-    }
-
-
-    /// <summary>
-    /// Hiding only sets visibility; the error view's contents stay as they were until it is shown
-    /// again.
-    /// </summary>
-    private void ErrorView_HideAction(object? sender, EventArgs e)
-    {
-        ErrorView.IsVisible = false;
     }
 }

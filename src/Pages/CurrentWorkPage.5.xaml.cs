@@ -4,23 +4,11 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace MireVel.Pages;
 
-using MireVel.ViewModels.GlobalVm;
 using MireVel.ViewModels;
 using MireVel.Views;
 
-[XamlFilePath("Pages\\CurrentWorkPage.xaml")]
-public partial class CurrentWorkPage : ContentPage, ITimerListener
+public partial class CurrentWorkPage : ContentPage, GlobalVm.ITimerListener
 {
-    /// <summary>
-    /// Creates the view model before InitializeComponent so bindings declared in the XAML resolve
-    /// against it on first load.
-    /// </summary>
-    public CurrentWorkPage()
-    {
-        ViewModel = new CurrentWorkPageVm();
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one run item for the list: a RunStackItemView whose Content2 is a four-row,
     /// two-column grid; bindings resolve against each item's own context.

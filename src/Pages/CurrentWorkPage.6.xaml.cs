@@ -2,14 +2,12 @@ using MireVel.Models;
 using MireVel.Models.Bd2Api;
 using MireVel.ViewModels;
 using MireVel.Views;
-using CommunityToolkit.Maui.Views;
-using MireVel.ViewModels.GlobalVm;
 using Geolocator = Microsoft.Maui.Devices.Sensors.Geolocation;
 using Microsoft.Maui.ApplicationModel;
 
 namespace MireVel.Pages;
 
-public partial class CurrentWorkPage : ContentPage, ITimerListener
+public partial class CurrentWorkPage : ContentPage, GlobalVm.ITimerListener
 {
     /// <summary>
     /// Builds the template for one run row. Every binding path is resolved against the item's

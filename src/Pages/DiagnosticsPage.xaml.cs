@@ -1,11 +1,10 @@
 using MireVel.DataTemplateSelectors;
 using MireVel.Models;
 using MireVel.ViewModels;
-using MireVel.ViewModels.GlobalVm;
 
 namespace MireVel.Pages;
 
-public partial class DiagnosticsPage : ITimerListener {
+public partial class DiagnosticsPage : GlobalVm.ITimerListener {
     DiagnosticsPage() {
         InitializeComponent();
         // The view model gets this page so it can reach it; every handler below casts

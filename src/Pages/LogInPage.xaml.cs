@@ -1,10 +1,9 @@
 using MireVel.ViewModels;
-using MireVel.ViewModels.GlobalVm;
 
 
 namespace MireVel.Pages;
 [XamlCompilation(XamlCompilationOptions.Compile)]
-public partial class LogInPage : ContentPage, IBehaviorModifier
+public partial class LogInPage : ContentPage, GlobalVm.IBehaviorModifier
 {
     /// <summary>
     /// Create a new log-in page.

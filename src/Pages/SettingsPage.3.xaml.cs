@@ -3,8 +3,6 @@ using MireVel.Views;
 
 namespace MireVel.Pages;
 
-[QueryProperty(nameof(ForceChangePassword), "forceChangePassword")]
-[QueryProperty(nameof(Message), "message")]
 public partial class SettingsPage : ContentPage
 {
     // Page

@@ -1,7 +1,6 @@
 using MireVel.Models;
 using MireVel.Models.Bd2Api;
 using MireVel.Services;
-using MireVel.Services.Printer;
 using MireVel.ViewModels;
 using MireVel.Views;
 using System.Diagnostics.Metrics;
@@ -9,8 +8,6 @@ using System.Dynamic;
 
 namespace MireVel.Pages
 {
-    [QueryProperty(nameof(Message), "message")]
-    [QueryProperty(nameof(ForceChangePassword), "forceChangePassword")]
     public partial class SettingsPage : ContentPage
     {
         private View BuildSettingsFormTemplate()

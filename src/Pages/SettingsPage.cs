@@ -14,92 +14,10 @@ public partial class SettingsPage : ContentPage
 	{
 		static Style FindStyle(string key) => (Style)Application.Current!.Resources[key];
 
-		var editTemplateS = new DataTemplate(() =>
-		{
-			var grid = new Grid
-			{
-				RowDefinitions = new RowDefinitionCollection(new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto)),
-				ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star)),
-				RowSpacing = 10.0,
-				ColumnSpacing = 10.0,
-			};
-
-			var label = new Label
-			{
-				HorizontalOptions = LayoutOptions.Center,
-				HorizontalTextAlignment = TextAlignment.Center,
-			};
-			Grid.SetColumnSpan(label, 2);
-			label.SetBinding(Label.TextProperty, "ClientNameLabelText");
-			grid.Children.Add(label);
-
-			var entry = new Entry();
-			Grid.SetRow(entry, 1);
-			Grid.SetColumnSpan(entry, 2);
-			entry.SetBinding(Entry.TextProperty, "AccountName");
-			grid.Children.Add(entry);
-
-			var cancelButton = new Button();
-			Grid.SetRow(cancelButton, 2);
-			cancelButton.SetBinding(Button.CommandProperty, "GoBackCommand");
-			cancelButton.Text = "Cancel";
-			grid.Children.Add(cancelButton);
-
-			var commitButton = new Button();
-			Grid.SetRow(commitButton, 2);
-			Grid.SetColumn(commitButton, 1);
-			commitButton.SetBinding(Button.CommandProperty, "CommitAccountNameCommand");
-			commitButton.Text = "Commit";
-			grid.Children.Add(commitButton);
-
-			return grid;
-		});
-
-		var editTemplateM = new DataTemplate(() =>
-		{
-			var grid = new Grid
-			{
-				RowDefinitions = new RowDefinitionCollection(new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto)),
-				ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star)),
-				RowSpacing = 10.0,
-				ColumnSpacing = 10.0,
-			};
-
-			var label = new Label
-			{
-				HorizontalOptions = LayoutOptions.Center,
-				HorizontalTextAlignment = TextAlignment.Center,
-			};
-			Grid.SetColumnSpan(label, 2);
-			label.SetBinding(Label.TextProperty, "AccountNameLabelText");
-			grid.Children.Add(label);
-
-			var entry = new Entry();
-			Grid.SetRow(entry, 1);
-			Grid.SetColumnSpan(entry, 2);
-			entry.SetBinding(Entry.TextProperty, "ClientName");
-			grid.Children.Add(entry);
-
-			var cancelButton = new Button();
-			Grid.SetRow(cancelButton, 2);
-			cancelButton.SetBinding(Button.CommandProperty, "GoBackCommand");
-			cancelButton.Text = "Cancel";
-			grid.Children.Add(cancelButton);
-
-			var commitButton = new Button();
-			Grid.SetRow(commitButton, 2);
-			Grid.SetColumn(commitButton, 1);
-			commitButton.SetBinding(Button.CommandProperty, "CommitClientNameCommand");
-			commitButton.Text = "Commit";
-			grid.Children.Add(commitButton);
-
-			return grid;
-		});
-
 		var resources = new ResourceDictionary();
 		Resources = resources;
-		resources.Add("editTemplateS", editTemplateS);
-		resources.Add("editTemplateM", editTemplateM);
+		resources.Add("editTemplateS", CreateSettingsTemplate());
+		resources.Add("editTemplateM", new DataTemplate(BuildSettingsFormTemplate));
 		Resources = resources;
 
 		var reloadItem = new ToolbarItem();

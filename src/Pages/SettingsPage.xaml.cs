@@ -1,4 +1,3 @@
-using MireVel.Application;
 using MireVel.Services;
 using MireVel.ViewModels;
 

@@ -14,11 +14,47 @@ public partial class LabeledDateTimePickerView : ContentView
     /// <summary>
     /// Two-way by default so picker edits flow back to the bound source.
     /// </summary>
-    public static readonly BindableProperty DateTimeProperty = BindableProperty.Create(nameof(DateTime), typeof(DateTime), typeof(LabeledDateTimePickerView), defaultBindingMode: BindingMode.TwoWay);
+    public static readonly BindableProperty DateTimeProperty = BindableProperty.Create(nameof(DateTime), typeof(DateTime), typeof(LabeledDateTimePickerView), propertyChanged: OnDateTimeChanged, defaultBindingMode: BindingMode.TwoWay);
     public DateTime DateTime
     {
         get => (DateTime) GetValue(DateTimeProperty);
         set => SetValue(DateTimeProperty, value);
+    }
+    public DateTime? Date
+    {
+        get
+        {
+            DateTime dt = DateTime;
+
+            // Date always carries midnight and DateTimeKind.Utc regardless of the source Kind; it
+            // is never null even though the type is nullable.
+            return new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0, 0, DateTimeKind.Utc);
+        }
+        // A null value stores default(DateTime) (year 1).
+        set => DateTime = value?.Date.Add(Time ?? System.DateTime.Today.TimeOfDay) ?? default;
+    }
+    public TimeSpan? Time
+    {
+        get
+        {
+            DateTime dt = DateTime;
+            // Only the time-of-day components survive; Day and Ticks beyond milliseconds are
+            // dropped.
+            return new TimeSpan(0, dt.Hour, dt.Minute, dt.Second, dt.Millisecond);
+        }
+        set => DateTime = Date?.Add(value ?? System.DateTime.Today.TimeOfDay) ?? default;
+    }
+    public static void OnDateTimeChanged(BindableObject bindable, object o, object n)
+    {
+        // The property type is non-nullable DateTime, so this guard only matters if a null is
+        // pushed in some other way.
+        var newDate = n as DateTime?;
+        if (newDate is null) return;
+        if (bindable is LabeledDateTimePickerView view)
+        {
+            view.OnPropertyChanged(nameof(Date));
+            view.OnPropertyChanged(nameof(Time));
+        }
     }
 
     public static readonly BindableProperty IsRequiredProperty = BindableProperty.Create(nameof(IsRequired), typeof(bool), typeof(LabeledDateTimePickerView));
