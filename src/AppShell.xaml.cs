@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using MireVel.ViewModels;
 
 namespace MireVel;
@@ -31,5 +32,30 @@ public partial class AppShell : Shell
         // True means the press is handled and swallowed: only when the stack has one page or no
         // shell exists, since a null comparison yields false.
         return preventFlyoutFromDisappearing is false;
+    }
+
+    /// <summary>
+    /// Writes a trace event to the app's log at the level its type gives.
+    /// </summary>
+    public static Task LogTraceEvent(string message, TraceEventType eventType)
+    {
+        if (eventType <= TraceEventType.Error)
+            Log.Error(message);
+        else if (eventType == TraceEventType.Warning)
+            Log.Warn(message);
+        else if (eventType == TraceEventType.Information)
+            Log.Info(message);
+        else
+            Log.Debug(message);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Shows the message to the user in an error alert.
+    /// </summary>
+    public static Task Alert(string message)
+    {
+        App.DisplayErrorAlert(message);
+        return Task.CompletedTask;
     }
 }

@@ -77,8 +77,8 @@ public partial class LabeledDateTimePickerView : ContentView
         {
             Log.Debug($"LabeledDateTimePickerView.OnDateSelected() '{Label}' DateTime={e.NewDate + _timePicker.Time}");
             // The date picker yields midnight, so adding the picker's time joins both halves into
-            // one value.
-            DateTime = e.NewDate + _timePicker.Time;
+            // one value. Either picker may be cleared (null); the value then stays as it was.
+            DateTime = e.NewDate + _timePicker.Time ?? DateTime;
         }
     }
 
@@ -89,7 +89,7 @@ public partial class LabeledDateTimePickerView : ContentView
         if (!_ignoreDateTimeChanged && _string.DyIsEmptyOrMatches(e.PropertyName, TimePicker.TimeProperty))
         {
             Log.Debug($"LabeledDateTimePickerView.OnTimePropertyChanged() '{Label}' DateTime={_datePicker.Date + _timePicker.Time}");
-            DateTime = _datePicker.Date + _timePicker.Time;
+            DateTime = _datePicker.Date + _timePicker.Time ?? DateTime;
         }
     }
 
