@@ -5,7 +5,6 @@ using System.Windows.Input;
 using MireVel.DataTemplateSelectors;
 using MireVel.Models.Bd2Api;
 using MireVel.Pages;
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 
 namespace MireVel.ViewModels;
