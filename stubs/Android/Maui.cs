@@ -123,6 +123,8 @@ namespace Microsoft.Maui.ApplicationModel
             Install(typeof(Clipboard), "SetDefault", new AndroidClipboard());
             Install(typeof(MediaPicker), "SetDefault", new AndroidMediaPicker());
             Install(typeof(AppInfo), "SetCurrent", new AndroidAppInfo());
+            Install(typeof(Launcher), "SetDefault", new AndroidLauncher());
+            Controls.DependencyService.Register<Controls.Internals.IFontNamedSizeService, AndroidFontNamedSizes>();
             DispatcherProvider.SetCurrent(Looper.MainLooper);
         }
 
@@ -191,6 +193,37 @@ namespace Microsoft.Maui.ApplicationModel
             ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
             return Task.CompletedTask;
         }
+    }
+
+    /// <summary>Opens a URI as Android does: a view intent the system starts.</summary>
+    sealed class AndroidLauncher : ILauncher
+    {
+        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+        public Task<bool> OpenAsync(Uri uri) => TryOpenAsync(uri);
+        public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
+
+        public Task<bool> TryOpenAsync(Uri uri)
+        {
+            Android.App.Application.Context.StartActivity(new Android.Content.Intent(Android.Content.Intent.ActionView).SetData(Android.Net.Uri.Parse(uri.ToString())));
+            return Task.FromResult(true);
+        }
+    }
+
+    /// <summary>Android's sizes for XAML's named font sizes.</summary>
+    sealed class AndroidFontNamedSizes : Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(Controls.NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            Controls.NamedSize.Micro => 10,
+            Controls.NamedSize.Medium => 17,
+            Controls.NamedSize.Large => 22,
+            Controls.NamedSize.Body => 16,
+            Controls.NamedSize.Caption => 12,
+            Controls.NamedSize.Header => 14,
+            Controls.NamedSize.Title => 24,
+            Controls.NamedSize.Subtitle => 16,
+            _ => 14,
+        };
     }
 
     sealed class AndroidAppInfo : IAppInfo
