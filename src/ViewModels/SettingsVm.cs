@@ -269,6 +269,10 @@ public class SettingsVm : VmBase, IViewOrEditVm
     {
         _thisArray = new SettingsVm[] { this };
         TemplateSelector.Page = page;
+        // Made here, not on appearing: the forced-change query property runs it before the page appears.
+        BeginChangePasswordCommand = new DebouncedCommand(
+            execute: DoBeginChangePasswordAsync
+        );
     }
 
     public void OnSettingsAppearing()
@@ -298,9 +302,6 @@ public class SettingsVm : VmBase, IViewOrEditVm
         );
         ClearTagCommand = new DebouncedCommand(
             execute: DoClearTagAsync
-        );
-        BeginChangePasswordCommand = new DebouncedCommand(
-            execute: DoBeginChangePasswordAsync
         );
         SaveAndCloseCommand = new DebouncedCommand(
             execute: DoSaveAndCloseAsync

@@ -36,6 +36,7 @@ namespace Microsoft.Maui
             Services = mauiApp.Services;
             IPlatformApplication.Current = this;
             Application = Services.GetRequiredService<IApplication>();
+            new HostHandler<IApplication>(this).Attach(Application, new MauiContext(Services));
             base.OnCreate();
         }
     }
@@ -50,9 +51,14 @@ namespace Microsoft.Maui
             base.OnCreate(savedInstanceState);
             AndroidPlatform.CurrentActivity = this;
             var app = IPlatformApplication.Current.Application;
-            _context = new MauiContext(IPlatformApplication.Current.Services);
+            _context = new MauiContext(new AlertDialog.Services(IPlatformApplication.Current.Services));
             ((Controls.Application)app).PageAppearing += OnPageAppearing;
             _window = app.CreateWindow(new ActivationState(_context));
+            new HostHandler<IWindow>(this).Attach(_window, _context);
+            // As MAUI's Android window does once its page is shown: dialogs go to the activity.
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
+            ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
             _window.Created();
         }
 
@@ -88,15 +94,40 @@ namespace Microsoft.Maui
         }
 
         /// <summary>
+        /// A shell's pages are made from their templates when Android shows them: here, on the
+        /// main loop's next turn after the shell becomes the window's page or navigates.
+        /// </summary>
+        void OnWindowPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(Controls.Window.Page))
+                ShowOnScreen(((Controls.Window)sender).Page);
+            if (e.PropertyName == nameof(Controls.Window.Page) && ((Controls.Window)sender).Page is Controls.Shell shell)
+            {
+                shell.Navigated -= OnShellNavigated;
+                shell.Navigated += OnShellNavigated;
+                OnShellNavigated(shell, null);
+            }
+        }
+
+        static void OnShellNavigated(object sender, Controls.ShellNavigatedEventArgs e) => Looper.MainLooper.Dispatch(() =>
+            ((Controls.IShellContentController)((Controls.Shell)sender).CurrentItem?.CurrentItem?.CurrentItem)?.GetOrCreateContent());
+
+        /// <summary>
         /// Nothing is drawn here, so only the views whose handlers make an Android view get their
         /// handlers (and so their platform views) when their page shows.
         /// </summary>
         void OnPageAppearing(object sender, Controls.Page page)
         {
+            for (var shown = page; shown != null; shown = shown.Parent as Controls.Page)
+                ShowOnScreen(shown);
             foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
                 if (view.Handler == null && MakesAndroidView(_context.Handlers.GetHandlerType(view.GetType())))
                     view.ToHandler(_context);
         }
+
+        /// <summary>A page Android shows is platform-enabled: its dialogs and pending work go ahead.</summary>
+        static void ShowOnScreen(Controls.Page page) =>
+            typeof(Controls.VisualElement).GetProperty("IsPlatformEnabled").SetValue(page, true);
 
         static bool MakesAndroidView(Type handler)
         {
@@ -104,6 +135,87 @@ namespace Microsoft.Maui
                 if (handler.IsGenericType && handler.GetGenericTypeDefinition() == typeof(Handlers.ViewHandler<,>))
                     return typeof(Android.Views.View).IsAssignableFrom(handler.GetGenericArguments()[1]);
             return false;
+        }
+    }
+}
+
+namespace Microsoft.Maui
+{
+    /// <summary>
+    /// The handler MAUI's Android layer gives the application and its window: it joins them to
+    /// their Android objects and hands their MAUI context down to the pages they hold.
+    /// </summary>
+    sealed class HostHandler<T>(object platform) : Handlers.ElementHandler<T, object>(new PropertyMapper<T, Handlers.ElementHandler<T, object>>())
+        where T : class, IElement
+    {
+        protected override object CreatePlatformElement() => platform;
+
+        public void Attach(T element, IMauiContext context)
+        {
+            SetMauiContext(context);
+            SetVirtualView(element);
+        }
+    }
+}
+
+namespace Android.App
+{
+    /// <summary>
+    /// The dialogs the app has open, as Android shows them over the activity. Nothing is drawn:
+    /// each waits in Open until the user answers it with one of its buttons (a prompt's text).
+    /// </summary>
+    public sealed class AlertDialog
+    {
+        static readonly List<AlertDialog> _open = new();
+        readonly TaskCompletionSource<string> _answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        AlertDialog(string title, string message, string[] buttons)
+        {
+            Title = title;
+            Message = message;
+            Buttons = buttons.Where(a => a != null).ToArray();
+        }
+
+        public string Title { get; }
+        public string Message { get; }
+        public string[] Buttons { get; }
+
+        public static AlertDialog[] Open
+        {
+            get { lock (_open) return _open.ToArray(); }
+        }
+
+        public void Answer(string button)
+        {
+            lock (_open) _open.Remove(this);
+            Android.Util.Log.WriteLine(Android.Util.LogPriority.Info, "AlertDialog", $"'{Title}' answered '{button}'");
+            _answer.SetResult(button);
+        }
+
+        static Task<string> Show(string title, string message, params string[] buttons)
+        {
+            var dialog = new AlertDialog(title, message, buttons);
+            Android.Util.Log.WriteLine(Android.Util.LogPriority.Info, "AlertDialog", $"'{title}': '{message}' [{string.Join(" | ", dialog.Buttons)}]");
+            lock (_open) _open.Add(dialog);
+            return dialog._answer.Task;
+        }
+
+        /// <summary>The window's services, with the dialogs MAUI's Android layer shows for DisplayAlert and the like.</summary>
+        internal sealed class Services(IServiceProvider services) : IKeyedServiceProvider
+        {
+            public object GetService(Type serviceType) => services.GetService(serviceType);
+
+            public object GetRequiredKeyedService(Type serviceType, object serviceKey) =>
+                GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No service {serviceType} '{serviceKey}'");
+
+            public object GetKeyedService(Type serviceType, object serviceKey) => serviceKey switch
+            {
+                "Microsoft.Maui.Controls.DisplayAlert" => new Func<Microsoft.Maui.Controls.Page, Microsoft.Maui.Controls.Internals.AlertArguments, Task<bool>>(async (_, a) =>
+                    await Show(a.Title, a.Message, a.Accept, a.Cancel) == a.Accept && a.Accept != null),
+                "Microsoft.Maui.Controls.DisplayActionSheet" => new Func<Microsoft.Maui.Controls.Page, Microsoft.Maui.Controls.Internals.ActionSheetArguments, Task<string>>((_, a) =>
+                    Show(a.Title, null, a.Buttons.Prepend(a.Destruction).Append(a.Cancel).ToArray())),
+                _ => (services as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey),
+            };
         }
     }
 }
