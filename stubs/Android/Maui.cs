@@ -95,7 +95,7 @@ namespace Microsoft.Maui
 
         /// <summary>
         /// A shell's pages are made from their templates when Android shows them: here, on the
-        /// main loop's next turn after the shell becomes the window's page or navigates.
+        /// main loop's next turn after the shell becomes the window's page or goes to another place.
         /// </summary>
         void OnWindowPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -103,14 +103,18 @@ namespace Microsoft.Maui
                 ShowOnScreen(((Controls.Window)sender).Page);
             if (e.PropertyName == nameof(Controls.Window.Page) && ((Controls.Window)sender).Page is Controls.Shell shell)
             {
-                shell.Navigated -= OnShellNavigated;
-                shell.Navigated += OnShellNavigated;
-                OnShellNavigated(shell, null);
+                shell.PropertyChanged -= OnShellPropertyChanged;
+                shell.PropertyChanged += OnShellPropertyChanged;
+                OnShellPropertyChanged(shell, new(nameof(Controls.Shell.CurrentState)));
             }
         }
 
-        static void OnShellNavigated(object sender, Controls.ShellNavigatedEventArgs e) => Looper.MainLooper.Dispatch(() =>
-            ((Controls.IShellContentController)((Controls.Shell)sender).CurrentItem?.CurrentItem?.CurrentItem)?.GetOrCreateContent());
+        static void OnShellPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(Controls.Shell.CurrentState))
+                Looper.MainLooper.Dispatch(() =>
+                    ((Controls.IShellContentController)((Controls.Shell)sender).CurrentItem?.CurrentItem?.CurrentItem)?.GetOrCreateContent());
+        }
 
         /// <summary>
         /// Nothing is drawn here, so only the views whose handlers make an Android view get their
