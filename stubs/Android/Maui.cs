@@ -56,8 +56,7 @@ namespace Microsoft.Maui
             _window = app.CreateWindow(new ActivationState(_context));
             new HostHandler<IWindow>(this).Attach(_window, _context);
             // As MAUI's Android window does once its page is shown: dialogs go to the activity.
-            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
-            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
+            Subscribe();
             ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
             _window.Created();
         }
@@ -93,6 +92,14 @@ namespace Microsoft.Maui
             IPlatformApplication.Current.Application.ThemeChanged();
         }
 
+        /// <summary>Dialogs go to the activity; MAUI drops them when the window's page is replaced.</summary>
+        void Subscribe()
+        {
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            if (alerts.GetType().GetProperty("Subscription").GetValue(alerts) == null)
+                alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
+        }
+
         /// <summary>
         /// A shell's pages are made from their templates when Android shows them: here, on the
         /// main loop's next turn after the shell becomes the window's page or goes to another place.
@@ -122,6 +129,8 @@ namespace Microsoft.Maui
         /// </summary>
         void OnPageAppearing(object sender, Controls.Page page)
         {
+            if (_window != null)
+                Subscribe();
             for (var shown = page; shown != null; shown = shown.Parent as Controls.Page)
                 ShowOnScreen(shown);
             foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
