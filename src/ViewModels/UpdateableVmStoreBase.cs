@@ -60,8 +60,8 @@ public abstract class UpdateableVmStoreBase<TVm, TItem> : VmStoreBase<TVm, TItem
         {
             PatchUpdatedItem(updated, original);
             SetItem(vm, updated);
-            // The same collection is passed again to force a re-sort after the item changed.
-            SetVmCollection(VmCollection);
+            // A copy is passed to re-sort after the item changed, so the new order is raised.
+            SetVmCollection(VmCollection.ToArray());
         }
     }
 

@@ -194,6 +194,8 @@ IResult Upsert(string kind, List<JsonObject> list, JsonObject item)
         var run = items["run"].FirstOrDefault(a => runId != Guid.Empty ? G(a, "Id") == runId : runMireVelId != null && G(a, "MireVelId") == runMireVelId && G(a, "LobId") == lobId);
         if (run == null) return Errors("The docket's run was not found.");
         item["RunId"] = run["Id"]!.DeepClone();
+        // A new docket gets the next electronic number.
+        if (old == null) item["ElectronicNo"] = (list.Max(a => (long?)a["ElectronicNo"]) ?? 0) + 1;
         Photos(item, old);
     }
     if (kind == "cleaning")
