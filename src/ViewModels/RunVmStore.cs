@@ -89,5 +89,7 @@ public class RunVmStore : UpdateableVmStoreBase<RunVm, Run>
         var items = VmCollection.Select(a => a.Run);
         Init([]);
         Init(items);
+        // Docket view models are made again, so they hold the new RunVms.
+        DocketVmStore.Instance.Init(DocketVmStore.Vms.Select(a => a.Docket));
     }
 }
