@@ -678,7 +678,7 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 			var cleanStatus = _allCombinedStatuses.SingleOrDefault(a => a.Code == combinedStatusCode);
 			if (cleanStatus != null)
 			{
-				ApplyCombinedStatusAndSave(cleanStatus);
+				DoSetCombinedStatusWithAutosaveProperty(cleanStatus);
 			}
 			else
 			{
