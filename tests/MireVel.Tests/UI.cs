@@ -77,10 +77,13 @@ public static class UI
 		return await OnMain(() => Current);
 	}
 
-	/// <summary>Logs in as the driver and picks the truck if the app asks for one; ends on current work.</summary>
+	/// <summary>Logs in as the driver and picks the truck if the app asks for one, or in Settings if it kept another; ends on current work.</summary>
 	public static async Task<CurrentWorkPage> LogInWithTruck(string fleetNo = "T101", string username = "driver", string password = "Driver123")
 	{
-		if (await LogIn(username, password) is SettingsPage)
+		var asked = await LogIn(username, password) is SettingsPage;
+		if (!asked && await OnMain(() => GlobalVm.Instance.Truck?.FleetNo) != fleetNo)
+			await OnMain(() => AppShell.Instance.GoToAsync("//settings"));
+		if (asked || await OnMain(() => GlobalVm.Instance.Truck?.FleetNo) != fleetNo)
 			await PickTruck(fleetNo);
 		return await UntilPage<CurrentWorkPage>();
 	}
