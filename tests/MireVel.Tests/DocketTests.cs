@@ -122,24 +122,36 @@ public class DocketTests
 		Assert.Equal(quantity, (double)(await Runs.Server("docket", Runs.Docket(14)))["Quantity"]);
 	}
 
-	[Fact]
-	public async Task J14_PaperAndCargoPhotosAreResizedSavedAndShownAfterReload()
+	/// <summary>What the camera takes next: a photo of one colour.</summary>
+	static void Camera(SKColor colour)
 	{
-		var jpeg = Path.Combine(AppFixture.Home, "camera.jpg");
+		var jpeg = Path.Combine(AppFixture.Home, $"camera-{colour}.jpg");
 		using (var bitmap = new SKBitmap(3000, 2000))
 		{
-			bitmap.Erase(SKColors.Orange);
+			bitmap.Erase(colour);
 			File.WriteAllBytes(jpeg, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
 		}
-		var run = await Runs.Open(16);
-		var docket = await UI.OnMain(() => run.DocketsVm.DocketVms.Single());
+		AndroidHost.NextPhoto(jpeg);
+	}
+
+	static async Task<DocketPhotosVm> ManagePhotos(DocketVm docket)
+	{
 		await UI.Run(() => docket.ManagePhotosCommand);
 		var photos = await UI.Vm<DocketManagePhotosPage, DocketPhotosVm>();
 		await UI.Until(() => photos.UpdatePaperPhotoCommand != null, "the photos page");
-		AndroidHost.NextPhoto(jpeg);
+		return photos;
+	}
+
+	[Fact]
+	public async Task J14_PaperAndCargoPhotosAreResizedSavedAndShownAfterReload()
+	{
+		var run = await Runs.Open(16);
+		var docket = await UI.OnMain(() => run.DocketsVm.DocketVms.Single());
+		var photos = await ManagePhotos(docket);
+		Camera(SKColors.Orange);
 		await UI.Run(() => photos.UpdatePaperPhotoCommand);
 		await UI.Until(() => photos.IsPaperThumbVisible, "the paper photo");
-		AndroidHost.NextPhoto(jpeg);
+		Camera(SKColors.Orange);
 		await UI.Run(() => photos.UpdateCargoPhoto0Command);
 		await UI.Until(() => photos.IsCargoThumb0Visible, "the cargo photo");
 		await UI.Run(() => photos.BeginSaveCommand);
@@ -159,5 +171,34 @@ public class DocketTests
 		await UI.Until(() => DocketVmStore.Vms.Any(a => a.Docket.Id == Runs.Docket(14) && a != docket), "the reload");
 		var reloaded = await UI.OnMain(() => DocketVmStore.Vms.Single(a => a.Docket.Id == Runs.Docket(14)));
 		Assert.True(await UI.OnMain(() => reloaded.PaperThumb != null && reloaded.CargoThumbs[0] != null && reloaded.IsSmallThumb1Visible));
+	}
+
+	[Fact]
+	public async Task DeletedCargoPhotoMakesWayForTheNextOneOnTheServer()
+	{
+		var run = await Runs.Open(15);
+		var docket = await UI.OnMain(() => run.DocketsVm.DocketVms.Single(a => a.PaperNo == "M2"));
+		var photos = await ManagePhotos(docket);
+		Camera(SKColors.Red);
+		await UI.Run(() => photos.UpdateCargoPhoto0Command);
+		await UI.Until(() => photos.IsCargoThumb0Visible, "the first cargo photo");
+		Camera(SKColors.Blue);
+		await UI.Run(() => photos.UpdateCargoPhoto1Command);
+		await UI.Until(() => photos.IsCargoThumb1Visible, "the second cargo photo");
+		await UI.Run(() => photos.BeginSaveCommand);
+		await UI.UntilPage<RunDetailsPage>();
+		await Runs.Uploaded(() => docket.Docket);
+		var second = (string)(await Runs.Server("docket", Runs.Docket(13)))["CargoThumbs"][1];
+
+		photos = await ManagePhotos(docket);
+		await UI.Run(() => photos.UpdateCargoPhoto0Command);
+		await UI.Until(() => Android.App.AlertDialog.Open.Any(a => a.Buttons.Contains("Delete")), "the photo's actions");
+		await UI.OnMain(() => Android.App.AlertDialog.Open.Single().Answer("Delete"));
+		await UI.Until(() => !photos.IsCargoThumb1Visible, "the photos to close up");
+		await UI.Run(() => photos.BeginSaveCommand);
+		await UI.UntilPage<RunDetailsPage>();
+		await Runs.Uploaded(() => docket.Docket);
+		var thumbs = (await Runs.Server("docket", Runs.Docket(13)))["CargoThumbs"];
+		Assert.Equal((second, null), ((string)thumbs[0], (string)thumbs[1]));
 	}
 }
