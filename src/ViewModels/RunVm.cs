@@ -243,8 +243,8 @@ namespace MireVel.ViewModels
 				return;
 			}
 			// A back navigation is always cancelled here and redone once every panel agrees; any
-			// panel returning false keeps the page open.
-			if (e.Source == ShellNavigationSource.Pop)
+			// panel returning false keeps the page open. Going back to the list is a PopToRoot.
+			if (e.Source is ShellNavigationSource.Pop or ShellNavigationSource.PopToRoot)
 			{
 				App.BeginInvokeOnMainThread(async () =>
 				{
