@@ -55,9 +55,7 @@ namespace Microsoft.Maui
             ((Controls.Application)app).PageAppearing += OnPageAppearing;
             _window = app.CreateWindow(new ActivationState(_context));
             new HostHandler<IWindow>(this).Attach(_window, _context);
-            // As MAUI's Android window does once its page is shown: dialogs go to the activity.
-            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
-            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
+            SubscribeAlerts();
             ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
             _window.Created();
         }
@@ -100,13 +98,24 @@ namespace Microsoft.Maui
         void OnWindowPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(Controls.Window.Page))
+            {
                 ShowOnScreen(((Controls.Window)sender).Page);
+                // The window drops its dialogs' link when its page changes; the new page takes it once shown.
+                Looper.MainLooper.Dispatch(SubscribeAlerts);
+            }
             if (e.PropertyName == nameof(Controls.Window.Page) && ((Controls.Window)sender).Page is Controls.Shell shell)
             {
                 shell.PropertyChanged -= OnShellPropertyChanged;
                 shell.PropertyChanged += OnShellPropertyChanged;
                 OnShellPropertyChanged(shell, new(nameof(Controls.Shell.CurrentState)));
             }
+        }
+
+        /// <summary>As MAUI's Android window does once its page is shown: dialogs go to the activity.</summary>
+        void SubscribeAlerts()
+        {
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
         }
 
         static void OnShellPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
