@@ -275,10 +275,11 @@ public class GlobalVm : VmBase
 
                 var data = await _service.ReadTrucksDataAsync();
                 var truckId = SecureSettingsVm.Instance.GetTruckId();
-                // The truck is set before TruckStore is filled. A saved truck id that is missing
-                // from the new list gives null, which clears the truck data.
-                await SetTruckAsync(data.Trucks.SingleOrDefault(a => a.Id == truckId));
+                // TruckStore is filled before the truck is set, so the truck data's view models
+                // find their truck. A saved truck id that is missing from the new list gives null,
+                // which clears the truck data.
                 TruckStore.Instance.Init(data.Trucks);
+                await SetTruckAsync(data.Trucks.SingleOrDefault(a => a.Id == truckId));
             }
             else
             {
