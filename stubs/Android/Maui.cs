@@ -55,9 +55,7 @@ namespace Microsoft.Maui
             ((Controls.Application)app).PageAppearing += OnPageAppearing;
             _window = app.CreateWindow(new ActivationState(_context));
             new HostHandler<IWindow>(this).Attach(_window, _context);
-            // As MAUI's Android window does once its page is shown: dialogs go to the activity.
-            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
-            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
+            SubscribeAlerts();
             ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
             _window.Created();
         }
@@ -122,11 +120,24 @@ namespace Microsoft.Maui
         /// </summary>
         void OnPageAppearing(object sender, Controls.Page page)
         {
+            if (_window != null)
+                SubscribeAlerts();
             for (var shown = page; shown != null; shown = shown.Parent as Controls.Page)
                 ShowOnScreen(shown);
             foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
                 if (view.Handler == null && MakesAndroidView(_context.Handlers.GetHandlerType(view.GetType())))
                     view.ToHandler(_context);
+        }
+
+        /// <summary>
+        /// As MAUI's Android window does once its page is shown (also after the window's page
+        /// changes, which drops the subscription): dialogs go to the activity.
+        /// </summary>
+        void SubscribeAlerts()
+        {
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            if (alerts.GetType().GetProperty("Subscription").GetValue(alerts) == null)
+                alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
         }
 
         /// <summary>A page Android shows is platform-enabled: its dialogs and pending work go ahead.</summary>
