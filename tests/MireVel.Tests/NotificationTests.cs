@@ -13,8 +13,8 @@ public class NotificationTests
 	static Dictionary<string, string> Message(string title, string timeSent = "2026-01-02T03:04:05+13:00") =>
 		new() { ["Title"] = title, ["Body"] = "Call the depot", ["TimeSent"] = timeSent };
 
-	static Dictionary<int, AndroidX.Core.App.NotificationCompat.Builder> Shown =>
-		((NotificationManager)AndroidHost.Application.GetSystemService(Android.Content.Context.NotificationService)).Shown;
+	static NotificationManager Manager => (NotificationManager)AndroidHost.Application.GetSystemService(Android.Content.Context.NotificationService);
+	static Dictionary<int, AndroidX.Core.App.NotificationCompat.Builder> Shown => Manager.Shown;
 
 	[Fact]
 	public async Task J17_TokenSentPushStoredTapOpensTheListAndClearEmptiesIt()
@@ -22,6 +22,7 @@ public class NotificationTests
 		await UI.LogInWithTruck("T101");
 		Assert.Contains($"Notification token of truck 20000000-0000-0000-0000-000000000001: {FirebaseMessaging.Instance.Token}", AppFixture.ServerLines());
 		Assert.Contains("ALL_" + await UI.OnMain(() => GlobalVm.Instance.ClusterName), FirebaseMessaging.Instance.Topics);
+		Assert.Contains("mirevel", Manager.Channels.Keys);
 
 		await AndroidHost.Push(Message("Road closed"));
 		Assert.True(AndroidHost.TapNotification());
