@@ -55,10 +55,8 @@ namespace Microsoft.Maui
             ((Controls.Application)app).PageAppearing += OnPageAppearing;
             _window = app.CreateWindow(new ActivationState(_context));
             new HostHandler<IWindow>(this).Attach(_window, _context);
-            // As MAUI's Android window does once its page is shown: dialogs go to the activity.
-            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
-            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
             ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
+            SubscribeAlerts();
             _window.Created();
         }
 
@@ -100,7 +98,10 @@ namespace Microsoft.Maui
         void OnWindowPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(Controls.Window.Page))
+            {
                 ShowOnScreen(((Controls.Window)sender).Page);
+                Looper.MainLooper.Dispatch(SubscribeAlerts);
+            }
             if (e.PropertyName == nameof(Controls.Window.Page) && ((Controls.Window)sender).Page is Controls.Shell shell)
             {
                 shell.PropertyChanged -= OnShellPropertyChanged;
@@ -127,6 +128,16 @@ namespace Microsoft.Maui
             foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
                 if (view.Handler == null && MakesAndroidView(_context.Handlers.GetHandlerType(view.GetType())))
                     view.ToHandler(_context);
+        }
+
+        /// <summary>
+        /// As MAUI's Android window does once its page is shown (again after the window's page
+        /// changes, which ends the subscription): dialogs go to the activity.
+        /// </summary>
+        void SubscribeAlerts()
+        {
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
         }
 
         /// <summary>A page Android shows is platform-enabled: its dialogs and pending work go ahead.</summary>
