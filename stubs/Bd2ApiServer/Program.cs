@@ -2,7 +2,7 @@
 // here. It answers every call of src/Services/Bd2Api/RemoteService.cs from the data in seed.json
 // beside it and does the work itself: users and sessions (cookie "sid"), log-in checks, password
 // reset with a one-time code written to this console (in place of an SMS or e-mail), trucks and
-// their data, upserts, deletes and the read-updates diff. Everything is kept in memory.
+// their data, upserts, deletes and the read-updates diff. Everything but the sessions is kept in memory.
 // Start: dotnet run --project stubs/Bd2ApiServer [--urls http://127.0.0.1:5080] [--Seed file]
 //        [--MinAppVersion 1.0] [--MinOsVersions:Android 8.0]
 using System.Security.Cryptography;
@@ -32,7 +32,11 @@ JsonObject[] Statuses(string name) => (
 var statuses = Statuses("RunStatuses");
 var subStatuses = Statuses("RunSubStatuses");
 var items = new[] { "run", "docket", "cleaning", "inspection" }.ToDictionary(k => k, k => Objs(char.ToUpper(k[0]) + k[1..] + "s").ToList());
+// Sessions outlive a restart, as the real service's do: each log-in is kept as "sid username" in a file beside it.
+var sessionsFile = Path.Combine(AppContext.BaseDirectory, "sessions.txt");
 var sessions = new Dictionary<string, JsonObject>();
+foreach (var line in File.Exists(sessionsFile) ? File.ReadAllLines(sessionsFile) : [])
+    if (users.FirstOrDefault(a => (string?)a["Username"] == line[41..]) is { } known) sessions[line[..40]] = known;
 var lastUpdatedOn = DateTimeOffset.MinValue;
 foreach (var item in items.Values.SelectMany(a => a)) item["UpdatedOn"] = NextUpdatedOn();
 foreach (var docket in items["docket"]) Photos(docket, null);
@@ -65,6 +69,7 @@ Api("POST", "login", (c, b, _) =>
     if (password != null && left <= TimeSpan.Zero) return Plain("EXPIRED");
     var sid = Convert.ToHexString(RandomNumberGenerator.GetBytes(20));
     sessions[sid] = u;
+    File.AppendAllText(sessionsFile, $"{sid} {u["Username"]}\n");
     c.Response.Headers.SetCookie = $"sid={sid}; path=/";
     Console.WriteLine($"{u["Username"]} logged in by {(password != null ? "password" : "tag")}");
     return Json(new JsonObject
