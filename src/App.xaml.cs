@@ -114,10 +114,8 @@ public partial class App : Microsoft.Maui.Controls.Application
     protected override void OnResume()
     {
         Log.Info("App.OnResume()");
-        // Base is called before GlobalVm resumes, the reverse of OnSleep, where GlobalVm is
-        // notified before base.
+        // GlobalVm resumes in MainActivity.OnResume, which also follows this on Android.
         base.OnResume();
-        GlobalVm.Instance.OnResume();
     }
 
     public static string GetFilePath(string filename)
