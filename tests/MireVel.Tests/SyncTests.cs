@@ -35,15 +35,22 @@ public class SyncTests
 			var (run, before) = await EditRun();
 			var inspection = await SaveInspection();
 			var from = AppFixture.ServerLines().Length;
-			await AndroidHost.Background();
 			string[] Puts() => AppFixture.ServerLines()[from..].Where(a => a?.StartsWith("PUT") == true).ToArray();
-			await UI.Until(() => Puts().Length == 2, "the flush");
+			int polls, pollsInBackground;
+			await AndroidHost.Background();
+			try
+			{
+				await UI.Until(() => Puts().Length == 2, "the flush");
+				polls = Polls();
+				await Task.Delay(3000);
+				pollsInBackground = Polls() - polls;
+			}
+			finally
+			{
+				await AndroidHost.Foreground();
+			}
 			Assert.Equal(new[] { "PUT /lordatro/inspection -> 200", "PUT /lordatro/run -> 200" }, Puts());
-			var polls = Polls();
-			await Task.Delay(3000);
-			Assert.Equal(polls, Polls());
-
-			await AndroidHost.Foreground();
+			Assert.Equal(0, pollsInBackground);
 			await UI.Until(() => Polls() > polls, "a poll after coming back");
 			await UI.Until(() => run.Run.PendingRemoteAction == null && run.Run.UpdatedOn > before && inspection.Inspection.PendingRemoteAction == null, "the server's copies");
 			Assert.IsType<InspectionsPage>(await UI.OnMain(() => UI.Current));
