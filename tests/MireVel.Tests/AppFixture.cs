@@ -22,7 +22,11 @@ public sealed class AppFixture : IAsyncLifetime
 		Environment.SetEnvironmentVariable("HOME", Home);
 		await StartServerAsync();
 		await AndroidHost.Start();
+		PageAtStart = await UI.UntilPage<Page>();
 	}
+
+	/// <summary>The first page the user saw after the start.</summary>
+	public static Page PageAtStart { get; private set; }
 
 	public async Task DisposeAsync()
 	{

@@ -11,7 +11,7 @@ public class StartTests
 	[Fact]
 	public async Task J1_AppStartsOnTheLogInPage()
 	{
-		var page = await UI.UntilPage<LogInPage>();
+		var page = Assert.IsType<LogInPage>(AppFixture.PageAtStart);
 		Assert.IsType<LogInVm>(await UI.OnMain(() => page.BindingContext));
 	}
 
