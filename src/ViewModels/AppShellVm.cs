@@ -23,15 +23,27 @@ public class AppShellVm : VmBase
 
     public ICommand LogOutCommand => GlobalVm.Instance.LogOutCommand;
 
+    /// <summary>
+    /// A truck-data load empties the lines of business before it fills them again, so the items
+    /// follow once it ends: hidden in between, the shell would leave the page it shows.
+    /// </summary>
     private AppShellVm()
     {
         LobStore.Instance.PropertyChanged += (s, e) =>
         {
-            if (e.PropertyName.DyIsEmptyOrEquals(nameof(LobStore.ItemCollection)))
-            {
-                InvokePropertyChanged(nameof(IsCleaningsFlyoutItemVisible));
-                InvokePropertyChanged(nameof(IsInspectionsFlyoutItemVisible));
-            }
+            if (e.PropertyName.DyIsEmptyOrEquals(nameof(LobStore.ItemCollection)) && !GlobalVm.Instance.IsLoading)
+                OnFlyoutItemsChanged();
         };
+        GlobalVm.Instance.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(GlobalVm.IsLoading) && !GlobalVm.Instance.IsLoading)
+                OnFlyoutItemsChanged();
+        };
+    }
+
+    private void OnFlyoutItemsChanged()
+    {
+        InvokePropertyChanged(nameof(IsCleaningsFlyoutItemVisible));
+        InvokePropertyChanged(nameof(IsInspectionsFlyoutItemVisible));
     }
 }

@@ -136,6 +136,20 @@ public class ShellTests
 	}
 
 	[Fact]
+	public async Task ReloadingTruckDataKeepsTheFlyoutPageShown()
+	{
+		await UI.LogInWithTruck("T101");
+		await UI.OnMain(() => AppShell.Instance.GoToAsync("//cleanings"));
+		var vm = await UI.Vm<CleaningsPage, CleaningsVm>();
+		await UI.Until(() => vm.ReloadCommand != null, "the cleanings");
+		static int Loads() => AppFixture.ServerLines().Count(a => a?.StartsWith("GET /lordatro/truckmarker/") == true);
+		var loads = Loads();
+		await UI.Run(() => vm.ReloadCommand);
+		await UI.Until(() => Loads() > loads && !GlobalVm.Instance.IsLoading, "the reload");
+		Assert.IsType<CleaningsPage>(await UI.OnMain(() => UI.Current));
+	}
+
+	[Fact]
 	public async Task J25_DarkAndLightModeSetTheStatusBar()
 	{
 		var window = AndroidHost.Activity.Window;
