@@ -55,8 +55,7 @@ namespace Microsoft.Maui
             ((Controls.Application)app).PageAppearing += OnPageAppearing;
             _window = app.CreateWindow(new ActivationState(_context));
             new HostHandler<IWindow>(this).Attach(_window, _context);
-            // As MAUI's Android window does once its page is shown: dialogs go to the activity.
-            Subscribe();
+            TakeDialogs();
             ((Controls.Window)_window).PropertyChanged += OnWindowPropertyChanged;
             _window.Created();
         }
@@ -92,14 +91,6 @@ namespace Microsoft.Maui
             IPlatformApplication.Current.Application.ThemeChanged();
         }
 
-        /// <summary>Dialogs go to the activity; MAUI drops them when the window's page is replaced.</summary>
-        void Subscribe()
-        {
-            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
-            if (alerts.GetType().GetProperty("Subscription").GetValue(alerts) == null)
-                alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
-        }
-
         /// <summary>
         /// A shell's pages are made from their templates when Android shows them: here, on the
         /// main loop's next turn after the shell becomes the window's page or goes to another place.
@@ -130,12 +121,23 @@ namespace Microsoft.Maui
         void OnPageAppearing(object sender, Controls.Page page)
         {
             if (_window != null)
-                Subscribe();
+                TakeDialogs();
             for (var shown = page; shown != null; shown = shown.Parent as Controls.Page)
                 ShowOnScreen(shown);
             foreach (var view in page.GetVisualTreeDescendants().OfType<IView>())
                 if (view.Handler == null && MakesAndroidView(_context.Handlers.GetHandlerType(view.GetType())))
                     view.ToHandler(_context);
+        }
+
+        /// <summary>
+        /// As MAUI's Android window does once its page is shown: dialogs go to the activity. The
+        /// window drops them when its page is replaced, so a page that appears takes them again.
+        /// </summary>
+        void TakeDialogs()
+        {
+            var alerts = typeof(Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_window);
+            if (alerts.GetType().GetProperty("Subscription").GetValue(alerts) == null)
+                alerts.GetType().GetMethod("Subscribe").Invoke(alerts, null);
         }
 
         /// <summary>A page Android shows is platform-enabled: its dialogs and pending work go ahead.</summary>

@@ -9,7 +9,7 @@ using ZXing.Net.Maui.Controls;
 
 namespace MireVel.Tests;
 
-/// <summary>Dockets of the milk run ...15 (M1, M2) and the grapes run ...16 (G1) of truck T103.</summary>
+/// <summary>Dockets of the milk run ...15 (M1, M2) and the grapes run ...16 (G1) of truck T104.</summary>
 [Collection("app")]
 public class DocketTests
 {

@@ -9,18 +9,18 @@ using AlertDialog = Android.App.AlertDialog;
 
 namespace MireVel.Tests;
 
-/// <summary>The runs of truck T103 in the seed (ids ...11 to ...16), driven as the driver does.</summary>
+/// <summary>The runs of truck T104 in the seed (ids ...11 to ...16), driven as the driver does.</summary>
 public static class Runs
 {
 	public static Guid Id(int n) => Guid.Parse($"60000000-0000-0000-0000-0000000000{n}");
 
 	public static Guid Docket(int n) => Guid.Parse($"70000000-0000-0000-0000-0000000000{n}");
 
-	/// <summary>Logs in on T103 (unless told not to) and opens the run's details from current work, past the start-of-work caution.</summary>
+	/// <summary>Logs in on T104 (unless told not to) and opens the run's details from current work, past the start-of-work caution.</summary>
 	public static async Task<RunVm> Open(int n, bool logIn = true)
 	{
 		if (logIn)
-			await UI.LogInWithTruck("T103");
+			await UI.LogInWithTruck("T104");
 		var run = await UI.OnMain(() => RunVmStore.AllVms.Single(a => a.Run.Id == Id(n)));
 		await UI.Until(() => run.EditCommand != null, "the run on current work");
 		await UI.Run(() => run.EditCommand);
@@ -48,7 +48,7 @@ public static class Runs
 	{
 		using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080/lordatro/") };
 		(await http.PostAsJsonAsync("login", new { Username = "driver", Password = "Driver123", Client = "tests|9.9|Android|14.0" }, System.Text.Json.JsonSerializerOptions.Default)).EnsureSuccessStatusCode();
-		var items = JsonNode.Parse(await http.GetStringAsync($"{kind}/truck/20000000-0000-0000-0000-000000000003"))!.AsArray();
+		var items = JsonNode.Parse(await http.GetStringAsync($"{kind}/truck/20000000-0000-0000-0000-000000000004"))!.AsArray();
 		return items.Select(a => a!.AsObject()).SingleOrDefault(a => (Guid?)a["Id"] == id);
 	}
 
