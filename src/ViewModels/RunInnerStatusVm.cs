@@ -560,6 +560,8 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 					// Post-step because we bypassed normal procedure
 					if (newCombinedStatus.Code == "CPLT")
 					{
+						// Validation stops first, or OnShellNavigating would hold the pop until after ReInit.
+						RunVm.StopValidating();
 						await RunVm.PopAsync();
 						RunVmStore.Instance.ReInit();
 					}
