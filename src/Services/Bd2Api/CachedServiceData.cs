@@ -168,9 +168,9 @@ public class CachedServiceData
             if (tenantCodeUpper != TenantCodeUpper)
             {
                 Log.Info($"Tenant changed. Clearing CachedServiceData");
-                // Clear drops every user, including the entry passed in as a, which stays
-                // detached; it is filled but not stored by this call.
+                // Clear drops every user, including the entry passed in as a, so it is added back.
                 Clear();
+                UserDataByUncaUpper.Add(login.UsernameAndClusterAlias.ToUpper(), a);
                 if (!SecureSettingsVm.Instance.CanSetTenantCode)
                 {
                     if (tenantCodeUpper != SecureSettingsVm.Instance.TenantCode?.ToUpper())
