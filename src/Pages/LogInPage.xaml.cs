@@ -41,6 +41,8 @@ public partial class LogInPage : ContentPage, GlobalVm.IBehaviorModifier
         _passwordEntry.HideKeyboard();
     }
 
+    void OnScanPasswordClicked(object sender, EventArgs e) => Navigation.PushAsync(new ScanPasswordPage((LogInVm)BindingContext));
+
     protected override void OnAppearing()
     {
         base.OnAppearing();

@@ -2,7 +2,7 @@
 // starts the main-launcher activity on the main thread's loop, and hands the app what the device
 // would. As a program it reads those host events from standard input, one a line:
 //   tag HEX | push {json} | tap | restrictions {json} | background | foreground | dark | light
-//   | photo FILE.jpg | quit (or end of input)
+//   | photo FILE.jpg | scan FILE.jpg | quit (or end of input)
 using System.Reflection;
 using System.Text.Json;
 using Android.App;
@@ -144,6 +144,9 @@ public static class AndroidHost
     /// <summary>The JPEG file the camera takes next.</summary>
     public static void NextPhoto(string path) => AndroidMediaPicker.NextPhoto = path;
 
+    /// <summary>The camera sees the image (on its own thread); false when no barcode reader shows a barcode in it.</summary>
+    public static Task<bool> Scan(string path) => Task.Run(() => ZXing.Net.Maui.Controls.CameraBarcodeReaderView.Show(path));
+
     public static async Task Main()
     {
         await Start();
@@ -162,6 +165,7 @@ public static class AndroidHost
                 case "foreground": await Foreground(); break;
                 case "dark": case "light": await Theme(parts[0] == "dark"); break;
                 case "photo": NextPhoto(arg); break;
+                case "scan": await Scan(arg); break;
                 default: Console.Error.WriteLine($"Unknown host event '{line}'"); break;
             }
         }
