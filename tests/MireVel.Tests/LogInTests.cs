@@ -256,10 +256,10 @@ public class LogInTests
 		return vm;
 	}
 
-	/// <summary>A log-in that stays on the form; its message. A retry on the same form waits out the button's cooldown.</summary>
+	/// <summary>A log-in on a new form that stays on the form; its message.</summary>
 	static async Task<string> Failed(string username, string password)
 	{
-		await Task.Delay(2100);
+		await LogInForm();
 		Assert.IsType<LogInPage>(await UI.LogIn(username, password));
 		return await UI.OnMain(() => ((LogInVm)UI.Current.BindingContext).MessageLabelText);
 	}
