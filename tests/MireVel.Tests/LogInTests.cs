@@ -200,7 +200,10 @@ public class LogInTests
 	public async Task J20_Unauthorized401EndsTheSession()
 	{
 		var work = await UI.LogInWithTruck();
+		// The service drops its sessions (as when they expire on its side): it restarts without its session file.
+		var bin = new DirectoryInfo(AppContext.BaseDirectory);
 		AppFixture.StopServer();
+		File.Delete(Path.Combine(bin.FullName, "../../../../../stubs/Bd2ApiServer/bin", bin.Parent.Name, "net10.0/sessions.txt"));
 		await AppFixture.StartServerAsync();
 		await UI.Run(() => ((CurrentWorkVm)work.BindingContext).ReloadCommand);
 		await UI.Answer("Your session has ended", "Ok");
