@@ -181,7 +181,7 @@ public class LogInTests
 		settings = await TagPopup();
 		await UI.Run(() => settings.ClearTagCommand);
 		await UI.Answer("tag was cleared successfully", "Ok");
-		Assert.Contains("Tag of tagger set to (none)", AppFixture.ServerLines());
+		await UI.Until(() => AppFixture.ServerLines().Contains("Tag of tagger set to (none)"), "the server's cleared tag");
 	}
 
 	[Fact]
