@@ -8,6 +8,10 @@ public partial class App : Microsoft.Maui.Controls.Application
     //  Keeps track of whether this is first time the app has been started, or whether the app is restarting
     private static bool _AppDomainStarted = false;
 
+    // The App is made (in MainApplication) before MainActivity registers the handlers, so they
+    // keep a flag of their own.
+    private static bool _ExceptionHandlersRegistered = false;
+
     public static bool IsLogInPageShowing
     {
         get
@@ -21,12 +25,13 @@ public partial class App : Microsoft.Maui.Controls.Application
     {
         // Static handlers outlive App instances; registering again on restart would log each
         // unhandled exception once per registration.
-        if (_AppDomainStarted)
+        if (_ExceptionHandlersRegistered)
         {
             Log.Info($"App.RegisterExceptionHandlers() not re-registering exception handlers");
             return false;
         }
 
+        _ExceptionHandlersRegistered = true;
         Log.Info("App.RegisterExceptionHandlers() registering exception handlers");
         AppDomain.CurrentDomain.UnhandledException += (s, a) =>
         {

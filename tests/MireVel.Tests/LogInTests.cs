@@ -234,16 +234,24 @@ public class LogInTests
 	public async Task J24_LastCriticalErrorAndCheckpointAreMailedAfterLogIn()
 	{
 		await LogInForm();
-		await UI.OnMain(() =>
-		{
-			Log.CriticalError(new InvalidOperationException("Test crash"), "Left from the last run");
-			Log.SetCheckpoint("Left from the last run");
-		});
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		await UI.OnMain(() => Log.SetCheckpoint("Left from the last run"));
+		LeaveAnUnobservedFault();
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		Assert.Contains("Left from the last run", File.ReadAllText(Path.Combine(AppFixture.Home, "last-critical-error.txt")));
+
 		var before = AppFixture.ServerLines().Length;
 		await UI.LogIn("driver", "Driver123");
-		await UI.Until(() => AppFixture.ServerLines().Skip(before).Count(a => a.Contains("'Critical error: Lordatro Transport driver") || a.Contains("'Last checkpoint: Lordatro Transport driver")) == 2, "the two mails");
-		Assert.Empty(Directory.GetFiles(AppFixture.Home, "last-*.txt"));
+		await UI.Until(() => AppFixture.ServerLines().Skip(before).Where(a => a?.StartsWith("Diagnostics e-mail") == true)
+			.Count(a => File.ReadAllText(a[(a.IndexOf(" kept in ") + 9)..]).Contains("Left from the last run")) == 2, "the two mails");
 	}
+
+	/// <summary>A crash the app's own handlers catch: a task's exception that nobody observed.</summary>
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	static void LeaveAnUnobservedFault() =>
+		((IAsyncResult)Task.Run(() => throw new InvalidOperationException("Left from the last run"))).AsyncWaitHandle.WaitOne();
 
 	/// <summary>
 	/// A new log-in form (logged out), so no earlier attempt's button cooldown is left, with the
