@@ -54,14 +54,11 @@ public static class UI
 
 	public static Task Run(Func<System.Windows.Input.ICommand> command) => OnMain(() => command().Execute(null));
 
-	/// <summary>Logs out if needed, then logs in through the log-in form; returns the page it lands on.</summary>
+	/// <summary>Logs out, then logs in through a new log-in form; returns the page it lands on.</summary>
 	public static async Task<Page> LogIn(string username, string password, string tenant = "lordatro")
 	{
-		await OnMain(async () =>
-		{
-			if (Current is not LogInPage)
-				await GlobalVm.Instance.LogOutAndShowLogInPageAsync("Test logs in again");
-		});
+		// A new form each time: an earlier attempt's button cooldown would swallow this one.
+		await OnMain(() => GlobalVm.Instance.LogOutAndShowLogInPageAsync("Test logs in again"));
 		var vm = await Vm<LogInPage, LogInVm>();
 		await Until(() => vm.LogInCommand != null, "the log-in form");
 		var welcome = await OnMain(() => vm.MessageLabelText);
