@@ -43,7 +43,7 @@ public static class Runs
 			await UI.Answer(titlesAndButtons[i], titlesAndButtons[i + 1]);
 	}
 
-	/// <summary>The truck's items of a kind as the server holds them, read in a session of the test's own.</summary>
+	/// <summary>An item of T104 as the server holds it, read in a session of the test's own.</summary>
 	public static async Task<JsonObject> Server(string kind, Guid id)
 	{
 		using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080/lordatro/") };
