@@ -58,7 +58,7 @@ public class RunTests
 			var vm = await OpenSettings();
 			await UI.Run(() => vm.ReloadCommand);
 			await UI.Until(() => !GlobalVm.Instance.IsBusy && vm.Trucks.Any(), "the trucks reloaded");
-			Assert.Equal(new[] { "T101", "T102", "T103" }, await UI.OnMain(() => vm.Trucks.Select(a => a.FleetNo).ToArray()));
+			Assert.Equal(new[] { "T101", "T102", "T103", "T104" }, await UI.OnMain(() => vm.Trucks.Select(a => a.FleetNo).ToArray()));
 			Assert.Equal("T101", await UI.OnMain(() => vm.Truck.FleetNo));
 			await UI.PickTruck("T102");
 			Assert.Equal("T102", await UI.OnMain(() => GlobalVm.Instance.Truck.FleetNo));
