@@ -97,9 +97,11 @@ namespace Microsoft.Maui
         /// </summary>
         void OnWindowPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(Controls.Window.Page))
-                ShowOnScreen(((Controls.Window)sender).Page);
-            if (e.PropertyName == nameof(Controls.Window.Page) && ((Controls.Window)sender).Page is Controls.Shell shell)
+            if (e.PropertyName != nameof(Controls.Window.Page))
+                return;
+            var page = ((Controls.Window)sender).Page;
+            ShowOnScreen(page);
+            if (page is Controls.Shell shell)
             {
                 shell.PropertyChanged -= OnShellPropertyChanged;
                 shell.PropertyChanged += OnShellPropertyChanged;
@@ -115,8 +117,9 @@ namespace Microsoft.Maui
         }
 
         /// <summary>
-        /// Nothing is drawn here, so only the views whose handlers make an Android view get their
-        /// handlers (and so their platform views) when their page shows.
+        /// A page that appears is on screen: it and the pages holding it are platform-enabled and
+        /// take the window's dialogs. Nothing is drawn here, so only the views whose handlers make
+        /// an Android view get their handlers (and so their platform views).
         /// </summary>
         void OnPageAppearing(object sender, Controls.Page page)
         {

@@ -33,7 +33,7 @@ public class CleaningTests
 		await UI.Answer("Source temperature is too low", "Go Back");
 
 		await UI.OnMain(() => Form.Type(page, "Temperature (°C)", "70"));
-		await Form.Again(() => vm.BeginSaveCommand);
+		await UI.Again(() => vm.BeginSaveCommand);
 		await UI.Until(() => vm.IsTrailerIssuesPopupVisible, "the trailer issues popup");
 		await UI.OnMain(() => Form.Pick(page, "Trailer 2 Issue", "Valve Leak"));
 		await UI.Run(() => vm.CommitSaveAndCloseCommand);
@@ -101,7 +101,7 @@ public class CleaningTests
 
 		await UI.Run(() => vm.CancelCommand);
 		await UI.Answer("You have unsaved changes", "No");
-		await Form.Again(() => vm.CancelCommand);
+		await UI.Again(() => vm.CancelCommand);
 		await UI.Answer("You have unsaved changes", "Yes");
 		await UI.UntilPage<CleaningsPage>();
 		Assert.Null(await UI.OnMain(() => vm.Lob));
@@ -151,11 +151,4 @@ static class Form
 	public static void Type(Page page, string label, string text) =>
 		page.GetVisualTreeDescendants().OfType<LabeledEntryView>().Single(a => a.Label == label)
 			.GetVisualTreeDescendants().OfType<Entry>().Single().Text = text;
-
-	/// <summary>Taps a command again once its debounce has passed.</summary>
-	public static async Task Again(Func<ICommand> command)
-	{
-		await Task.Delay(2100);
-		await UI.Run(command);
-	}
 }

@@ -80,7 +80,7 @@ public class DocketTests
 		var docket = await UI.OnMain(() => (DocketVm)entry.BindingContext);
 		await UI.OnMain(() => { entry.Text = "0.5"; entry.SendCompleted(); });
 		await UI.Answer("Weight must be 1 kg or higher", "Go Back");
-		await Task.Delay(2100); // the entry's command ignores another completion within its cooldown
+		await UI.Ready(() => docket.SaveKgCommand);
 		await UI.OnMain(() => { entry.Text = "2100"; entry.SendCompleted(); });
 		await UI.Until(() => docket.Docket.Kg == 2100, "the weight saved");
 		await Runs.Uploaded(() => docket.Docket);

@@ -30,7 +30,7 @@ public class InspectionTests
 			Form.Pick(page, "Type", "Filter Change");
 			Form.Pick(page, "Location", "Depot Inspection Yard");
 		});
-		await Form.Again(() => vm.SaveAndCloseCommand);
+		await UI.Again(() => vm.SaveAndCloseCommand);
 		await UI.Answer("You MUST complete a Cleaning", "Ok");
 		await UI.UntilPage<InspectionsPage>();
 		Assert.Equal(new object[] { new DateTime(DateTime.Now.Year, 1, 1), vm }, await UI.OnMain(() => list.Items.Take(2).ToArray()));

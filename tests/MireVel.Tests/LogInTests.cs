@@ -112,7 +112,7 @@ public class LogInTests
 		await UI.Until(() => (code = AppFixture.ServerLines().LastOrDefault(a => a?.StartsWith("[SMS to reset]") == true)?.Split(' ')[^1]) != null && cp.ContinueSetPasswordCommand != null, "the code");
 		await UI.OnMain(() => { cp.OneTimePassword = "000000"; cp.ContinueSetPasswordCommand.Execute(null); });
 		await UI.Until(() => cp.SetPasswordContinueMessageLabelText == "Password reset code is incorrect.\nPlease try again.", "the wrong code's message");
-		await Task.Delay(2100);
+		await UI.Ready(() => cp.ContinueSetPasswordCommand);
 		await UI.OnMain(() => { cp.OneTimePassword = code; cp.ContinueSetPasswordCommand.Execute(null); });
 		await UI.Until(() => cp.IsSetPasswordCommitPopupVisible, "the new password");
 		await UI.OnMain(() => { cp.NewPassword = cp.ConfirmNewPassword = "lowercase1"; });
@@ -120,7 +120,7 @@ public class LogInTests
 			await UI.OnMain(() => string.Join(", ", cp.Items.Select(a => a.Description + (a.IsMet ? " ✓" : " ✗")))));
 		await UI.Run(() => cp.CommitSetPasswordCommand);
 		await UI.Until(() => cp.SetPasswordCommitMessageLabelText == "New password does not meet the requirements", "the rules' message");
-		await Task.Delay(2100);
+		await UI.Ready(() => cp.CommitSetPasswordCommand);
 		var password = $"Reset{DateTime.Now:HHmmssff}";
 		await UI.OnMain(() => { cp.NewPassword = cp.ConfirmNewPassword = password; cp.CommitSetPasswordCommand.Execute(null); });
 		await UI.Answer("reset successfully", "Ok");
@@ -157,7 +157,7 @@ public class LogInTests
 		await UI.Until(() => cp.ContinueSetPasswordCommand != null, "the current password");
 		await UI.OnMain(() => { cp.CurrentPassword = "Wrong123"; cp.ContinueSetPasswordCommand.Execute(null); });
 		await UI.Until(() => cp.SetPasswordContinueMessageLabelText == "Your current password was incorrect.\nPlease try again.", "the wrong password's message");
-		await Task.Delay(2100);
+		await UI.Ready(() => cp.ContinueSetPasswordCommand);
 		await UI.OnMain(() => { cp.CurrentPassword = "Driver123"; cp.ContinueSetPasswordCommand.Execute(null); });
 		await UI.Until(() => cp.IsSetPasswordCommitPopupVisible, "the new password");
 		await UI.OnMain(() => { cp.NewPassword = cp.ConfirmNewPassword = "Driver123"; cp.CommitSetPasswordCommand.Execute(null); });
@@ -189,7 +189,7 @@ public class LogInTests
 	{
 		await UI.LogInWithTruck();
 		await LogOutMenu("No");
-		await Task.Delay(2100);
+		await UI.Ready(() => GlobalVm.Instance.LogOutCommand);
 		Assert.IsType<CurrentWorkPage>(await UI.OnMain(() => UI.Current));
 		await LogOutMenu("Yes");
 		await UI.UntilPage<LogInPage>();

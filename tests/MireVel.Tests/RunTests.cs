@@ -75,7 +75,7 @@ public class RunTests
 		var vm = await OpenSettings();
 		await UI.OnMain(() => { vm.Truck = vm.Trucks.Single(a => a.FleetNo == "T102"); vm.CancelCommand.Execute(null); });
 		await UI.Answer("unsaved changes", "No");
-		await Task.Delay(2100); // the command's cooldown
+		await UI.Ready(() => vm.CancelCommand);
 		Assert.IsType<SettingsPage>(await UI.OnMain(() => UI.Current));
 		await UI.Run(() => vm.CancelCommand);
 		await UI.Answer("unsaved changes", "Yes");
@@ -97,8 +97,7 @@ public class RunTests
 			await UI.Answer("Please turn Flight Mode off", "Ok");
 			await UI.Until(() => Context.StartedActivities.Any(a => a.Action == "android.settings.AIRPLANE_MODE_SETTINGS"), "the flight mode settings");
 			settings["airplane_mode_on"] = 0;
-			await Task.Delay(2100); // the command's cooldown
-			await UI.Run(() => vm.ReloadCommand);
+			await UI.Again(() => vm.ReloadCommand);
 			await UI.Answer("Please check that you have cell coverage", "Ok");
 			Assert.Equal("T101", await UI.OnMain(() => vm.Truck.FleetNo));
 		}
@@ -188,7 +187,7 @@ public class RunTests
 		await UI.Run(() => group.CompleteRecurrencesCommand);
 		await UI.Answer("don't want to do this run any more", "No");
 		Assert.True(await UI.OnMain(() => group.AreButtonsVisible));
-		await Task.Delay(2100); // the command's cooldown
+		await UI.Ready(() => group.CompleteRecurrencesCommand);
 		var stored = AppFixture.ServerLines().Count(a => a == $"run {Run1} stored");
 		await UI.Run(() => group.CompleteRecurrencesCommand);
 		await UI.Answer("don't want to do this run any more", "Yes");

@@ -56,8 +56,7 @@ public class ShellTests
 		await UI.Answer("copied", "Ok");
 		Assert.Contains("Shown on the next tick", await await UI.OnMain(() => Clipboard.Default.GetTextAsync()));
 
-		await Task.Delay(2100); // the menu command's cool-down
-		await UI.Run(() => vm.ShowMoreMenuCommand);
+		await UI.Again(() => vm.ShowMoreMenuCommand);
 		await Sheet("Clear");
 		await UI.Answer("clear all diagnostics", "Yes");
 		await UI.Until(() => vm.Text.Contains("Log manually cleared") && !vm.Text.Contains("Shown on the next tick"), "the cleared log");

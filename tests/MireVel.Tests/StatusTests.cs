@@ -86,8 +86,7 @@ public class StatusTests
 		await Runs.Pick("PKUPQ");
 		await UI.Until(() => run.StatusVm.IsQueueStatusDetailsPopupVisible, "the queue popup");
 		await UI.OnMain(() => run.StatusVm.SubStatus = run.StatusVm.QueueReasonSubStatuses.Single(a => a.Code == "NOOP"));
-		await Task.Delay(2100); // the popup's Save ignores a second tap within its cooldown
-		await UI.Run(() => run.StatusVm.CommitQueueStatusChangeCommand);
+		await UI.Again(() => run.StatusVm.CommitQueueStatusChangeCommand);
 		await UI.Until(() => run.Run.StatusCode == "PKUPQ" && !run.StatusVm.IsQueueStatusDetailsPopupVisible, "the queued status");
 		await Runs.Uploaded(() => run.Run);
 		Assert.Equal("NOOP", (string)(await Runs.Server("run", Runs.Id(12)))["SubStatusCode"]);

@@ -54,6 +54,19 @@ public static class UI
 
 	public static Task Run(Func<System.Windows.Input.ICommand> command) => OnMain(() => command().Execute(null));
 
+	static readonly System.Reflection.FieldInfo _executing = typeof(DebouncedCommand).GetField("_executing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+	/// <summary>Waits until the command takes taps again: a DebouncedCommand ignores them while it runs and for its cooldown after.</summary>
+	public static Task Ready(Func<System.Windows.Input.ICommand> command) =>
+		Until(() => command() is not DebouncedCommand a || !(bool)_executing.GetValue(a), "the command's cooldown", 30);
+
+	/// <summary>Taps the command again once it takes taps.</summary>
+	public static async Task Again(Func<System.Windows.Input.ICommand> command)
+	{
+		await Ready(command);
+		await Run(command);
+	}
+
 	/// <summary>Logs out, then logs in through a new log-in form; returns the page it lands on.</summary>
 	public static async Task<Page> LogIn(string username, string password, string tenant = "lordatro")
 	{
