@@ -791,6 +791,8 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
     {
 	    UpdateModel();
 	    ScheduleUpsert();
+	    // The run's row shows this view model, so it shows the saved values at once.
+	    InvokePropertyChanged(nameof(Details));
     }
     
     private Task CloseAsync()

@@ -303,11 +303,21 @@ namespace Microsoft.Maui.ApplicationModel
         public DeviceType DeviceType => DeviceType.Virtual;
     }
 
-    sealed class AndroidDeviceDisplay : IDeviceDisplay
+    public sealed class AndroidDeviceDisplay : IDeviceDisplay
     {
         public bool KeepScreenOn { get; set; }
-        public DisplayInfo MainDisplayInfo { get; } = new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
-        public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
+        public DisplayInfo MainDisplayInfo { get; private set; } = new(1080, 2400, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
+        public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged;
+
+        /// <summary>The phone is turned sideways or upright: the display's sides swap and the change is raised.</summary>
+        public void Turn(bool landscape)
+        {
+            var info = MainDisplayInfo;
+            if (info.Orientation == (landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait))
+                return;
+            MainDisplayInfo = new(info.Height, info.Width, info.Density, landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait, landscape ? DisplayRotation.Rotation90 : DisplayRotation.Rotation0);
+            MainDisplayInfoChanged?.Invoke(this, new(MainDisplayInfo));
+        }
     }
 
     sealed class AndroidClipboard : IClipboard

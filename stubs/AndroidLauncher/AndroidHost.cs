@@ -2,7 +2,7 @@
 // starts the main-launcher activity on the main thread's loop, and hands the app what the device
 // would. As a program it reads those host events from standard input, one a line:
 //   tag HEX | push {json} | tap | restrictions {json} | background | foreground | dark | light
-//   | photo FILE.jpg | scan FILE.jpg | quit (or end of input)
+//   | landscape | portrait | photo FILE.jpg | scan FILE.jpg | quit (or end of input)
 using System.Reflection;
 using System.Text.Json;
 using Android.App;
@@ -12,6 +12,8 @@ using Android.Nfc;
 using Android.OS;
 using Android.Runtime;
 using Firebase.Messaging;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Media;
 using MireVel;
 
@@ -141,6 +143,13 @@ public static class AndroidHost
         Activity.OnConfigurationChanged(resources.Configuration);
     });
 
+    /// <summary>The user turns the phone sideways (landscape) or upright: the display changes, then the activity's configuration.</summary>
+    public static Task Turn(bool landscape) => OnMain(() =>
+    {
+        ((AndroidDeviceDisplay)DeviceDisplay.Current).Turn(landscape);
+        Activity.OnConfigurationChanged(Activity.Resources.Configuration);
+    });
+
     /// <summary>The JPEG file the camera takes next.</summary>
     public static void NextPhoto(string path) => AndroidMediaPicker.NextPhoto = path;
 
@@ -164,6 +173,7 @@ public static class AndroidHost
                 case "background": await Background(); break;
                 case "foreground": await Foreground(); break;
                 case "dark": case "light": await Theme(parts[0] == "dark"); break;
+                case "landscape": case "portrait": await Turn(parts[0] == "landscape"); break;
                 case "photo": NextPhoto(arg); break;
                 case "scan": await Scan(arg); break;
                 default: Console.Error.WriteLine($"Unknown host event '{line}'"); break;

@@ -118,6 +118,7 @@ public class DocketTests
 		await UI.Run(() => docket.BeginSaveCommand);
 		await UI.Answer("Tank Outlets sealed", "Yes");
 		await UI.UntilPage<RunDetailsPage>();
+		Assert.Contains($"{quantity} L", await UI.OnMain(() => UI.Current.GetVisualTreeDescendants().OfType<Label>().Select(a => a.Text).ToArray()));
 		await Runs.Uploaded(() => docket.Docket);
 		Assert.Equal(quantity, (double)(await Runs.Server("docket", Runs.Docket(14)))["Quantity"]);
 	}

@@ -217,6 +217,27 @@ public class RunTests
 	}
 
 	[Fact]
+	public async Task J11_TurningThePhoneSwitchesTheRunToItsMediumViewsAndBack()
+	{
+		await OnTruck("T101");
+		var run = await Run(Run1);
+		var page = await Open(run);
+		try
+		{
+			await AndroidLauncher.AndroidHost.Turn(landscape: true);
+			await UI.Until(() => page.GetVisualTreeDescendants().OfType<RunInnerCartageDetailsViewM>().Any()
+				&& page.GetVisualTreeDescendants().OfType<RunInnerStatusViewM>().Any()
+				&& page.GetVisualTreeDescendants().OfType<RunInnerCartageDocketsViewM>().Any(), "the medium views");
+			Assert.Empty(await Views<RunInnerCartageDetailsViewS>(page));
+		}
+		finally { await AndroidLauncher.AndroidHost.Turn(landscape: false); }
+		await UI.Until(() => page.GetVisualTreeDescendants().OfType<RunInnerCartageDocketsViewS>().Any(), "the small views");
+		Assert.Empty(await Views<RunInnerCartageDocketsViewM>(page));
+		await UI.Run(() => run.CloseCommand);
+		await UI.UntilPage<CurrentWorkPage>();
+	}
+
+	[Fact]
 	public async Task J11_AnotherThanTheCurrentRunWarnsAndGoBackLeaves()
 	{
 		await OnTruck("T101");
