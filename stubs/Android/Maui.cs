@@ -313,9 +313,10 @@ namespace Microsoft.Maui.ApplicationModel
         public void Turn(bool landscape)
         {
             var info = MainDisplayInfo;
-            if (info.Orientation == (landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait))
+            var orientation = landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait;
+            if (info.Orientation == orientation)
                 return;
-            MainDisplayInfo = new(info.Height, info.Width, info.Density, landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait, landscape ? DisplayRotation.Rotation90 : DisplayRotation.Rotation0);
+            MainDisplayInfo = new(info.Height, info.Width, info.Density, orientation, landscape ? DisplayRotation.Rotation90 : DisplayRotation.Rotation0);
             MainDisplayInfoChanged?.Invoke(this, new(MainDisplayInfo));
         }
     }
