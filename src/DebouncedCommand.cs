@@ -99,16 +99,15 @@ namespace MireVel
                     }
                     catch (Exception err)
                     {
+                        // Logged, not rethrown: nothing awaits this work, so a rethrow would only
+                        // crash the app.
                         Log.CriticalError(err, $"{nameof(DebouncedCommand)} failed");
-                        // Rethrown after logging, so callers still see the failure.
-                        throw;
                     }
                 }
                 finally
                 {
                     // The cooldown runs in finally, so the flag stays set for the whole cooldown
-                    // even after a failure, and the exception leaves only once it ends. A null
-                    // cooldown means no wait.
+                    // even after a failure. A null cooldown means no wait.
                     await Task.Delay(_cooldown ?? TimeSpan.Zero);
                     lock (_syncRoot)
                     {

@@ -126,8 +126,8 @@ namespace MireVel
             var maxDigits = (long)Math.Floor(Math.Log10(long.MaxValue));
             foreach (var c in s.ToCharArray().Reverse())
             {
-                // char.IsDigit also accepts non-ASCII Unicode decimal digits.
-                if (!char.IsDigit(c))
+                // Only ASCII digits, the ones long.Parse reads.
+                if (!char.IsAsciiDigit(c))
                 {
                     break;
                 }

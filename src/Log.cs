@@ -88,8 +88,9 @@ namespace MireVel
 							  ex?.ToString()));
 
 			// Flush skips the cooldown but still needs a pending status, and nothing is sent when
-			// the cooldown setting is zero or less.
-			ProcessDiagnosticsAutoMailAsync(flush: true).Wait();
+			// the cooldown setting is zero or less. The send runs on the thread pool, so its awaits
+			// never need the caller's thread, which Wait blocks (the UI thread, say).
+			Task.Run(() => ProcessDiagnosticsAutoMailAsync(flush: true)).Wait();
 		}
 
 		public static void LogLastCriticalError()

@@ -43,9 +43,9 @@ namespace MireVel.DataTemplateSelectors {
 						key = "emptyTemplate";
 			}
 
-			// If the page is gone, Page is null and template stays null, so the error is logged
-			// below.
-			var template = Page?.Resources[key] as DataTemplate;
+			// If the page is gone, Page is null, and without a key nothing is looked up; either way
+			// template stays null, so the error is logged below.
+			var template = key != null && Page?.Resources.TryGetValue(key, out var found) == true ? found as DataTemplate : null;
 			if (template == null) {
 				Log.Error($"RunInnerVmTemplateSelector.OnSelectTemplate() failed to find template for item '${item}' (key='${key}', Page='${Page}', StatusVm='${StatusVm}')");
 			}

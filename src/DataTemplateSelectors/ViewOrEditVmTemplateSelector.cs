@@ -14,7 +14,7 @@ namespace MireVel.DataTemplateSelectors {
 		}
 
 		protected override DataTemplate OnSelectTemplate(object item) {
-			// An item that is not IViewOrEditVm gets a null key.
+			// An item that is not IViewOrEditVm gets a null key, so no template is looked up.
 			var key = item is not IViewOrEditVm viewOrEditVm ? null :
 				viewOrEditVm.CanEdit ?
 					Select("editTemplateS", "editTemplateM", "editTemplateM") :
@@ -22,7 +22,7 @@ namespace MireVel.DataTemplateSelectors {
 
 			// CanEdit is read once per selection, so a change only shows when the template is
 			// selected again.
-			var template = Page?.Resources[key] as DataTemplate;
+			var template = key != null && Page?.Resources.TryGetValue(key, out var found) == true ? found as DataTemplate : null;
 			if (template == null) {
 				Log.Error($"ViewOrEditVmTemplateSelector.OnSelectTemplate() failed to find template for item '${item}' (key='${key}', Page='${Page}')");
 			}

@@ -47,7 +47,7 @@ public partial class CurrentWorkPage : ContentPage, GlobalVm.ITimerListener
 
             var pickupLabel = new Label();
             Grid.SetRow(pickupLabel, 2);
-            pickupLabel.SetBinding(Label.TextProperty, new Binding("DetailsVm.Pickup", stringFormat: "Dropoff {0:d MMM h:mm tt}"));
+            pickupLabel.SetBinding(Label.TextProperty, new Binding("DetailsVm.Pickup", stringFormat: "Pickup {0:d MMM h:mm tt}"));
             grid.Children.Add(pickupLabel);
 
             // The grid is set as the item's Content2 only after all three labels are added.

@@ -72,11 +72,11 @@ public partial class DocketDetailsPage : ContentPage
         quantity.SetBinding(LabeledEntryView.TextProperty, nameof(DocketVm.Quantity));
         grid.Children.Add(quantity);
 
-        // Weight has no read-only or required binding, so it stays editable whenever IsKgVisible
-        // is true, even when the rest of the docket is read-only.
+        // Weight has no required binding; like the other fields it is read-only with the docket.
         var weight = new LabeledEntryView { Margin = new Thickness(0, 20, 0, 0) };
         Grid.SetRow(weight, 3);
         Grid.SetColumnSpan(weight, 2);
+        weight.SetBinding(LabeledEntryView.IsReadOnlyProperty, nameof(DocketVm.IsReadOnly));
         weight.SetBinding(VisualElement.IsVisibleProperty, nameof(DocketVm.IsKgVisible));
         weight.SetValue(LabeledEntryView.LabelProperty, "Weight (Kg)");
         weight.SetBinding(LabeledEntryView.MaxValueProperty, nameof(DocketVm.KgMaxValue));

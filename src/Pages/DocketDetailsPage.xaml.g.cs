@@ -64,6 +64,7 @@ namespace MireVel.Pages
 				Grid.SetRow(kgEntry, 1);
 				Grid.SetColumn(kgEntry, 2);
 				Grid.SetColumnSpan(kgEntry, 2);
+				kgEntry.SetBinding(LabeledEntryView.IsReadOnlyProperty, "IsReadOnly");
 				kgEntry.SetBinding(VisualElement.IsVisibleProperty, "IsKgVisible");
 				kgEntry.SetValue(LabeledEntryView.LabelProperty, "Weight (Kg)");
 				kgEntry.SetBinding(LabeledEntryView.MaxValueProperty, "KgMaxValue");

@@ -23,8 +23,10 @@ public class ChangePasswordVm : VmBase {
          bool isResettingPassword
    ) {
       IsResettingPassword = isResettingPassword;
-      // The flow always opens on the authorize popup.
+      // The flow always opens on the authorize popup, and never on a commit popup that an
+      // earlier page left open.
       IsSetPasswordInitialPopupVisible = true;
+      IsSetPasswordCommitPopupVisible = false;
    }
 
    public ICommand ContinueSetPasswordCommand {

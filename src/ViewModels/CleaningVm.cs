@@ -408,15 +408,15 @@ public class CleaningVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 
 	public static void UpdateTrailers(TrailerLob trailer1Lob, TrailerLob trailer2Lob, CleaningVm currCleaning = null)
 	{
-		UpdateTrailer(trailer1Lob, currCleaning, a => a.Trailer1Issue);
+		UpdateTrailer(trailer1Lob, currCleaning);
 
 		if (trailer2Lob != null)
 		{
-			UpdateTrailer(trailer2Lob, currCleaning, a => a.Trailer2Issue);
+			UpdateTrailer(trailer2Lob, currCleaning);
 		}
 	}
 
-	private static void UpdateTrailer(TrailerLob trailerLob, CleaningVm currCleaning, System.Func<CleaningVm, NamedCode> getIssue)
+	private static void UpdateTrailer(TrailerLob trailerLob, CleaningVm currCleaning)
 	{
 		// get latest cleaning
 
@@ -439,9 +439,9 @@ public class CleaningVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 			.OrderByDescending(a => a.Performed)
 			.FirstOrDefault();
 
-		// update object
+		// update object, with the issue of the slot the trailer had on that cleaning
 
-		trailerLob.RequiresClean = trailerCleaning == null || getIssue(trailerCleaning) != null || trailerInspection?.Performed >= trailerCleaning.Performed;
+		trailerLob.RequiresClean = trailerCleaning == null || (trailerCleaning.Trailer1Id == trailerLob.Id ? trailerCleaning.Trailer1Issue : trailerCleaning.Trailer2Issue) != null || trailerInspection?.Performed >= trailerCleaning.Performed;
 	}
 
 	public void OnCleaningsAppearing()

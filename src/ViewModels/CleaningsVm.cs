@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -155,7 +154,7 @@ namespace MireVel.ViewModels
                 .FirstOrDefault();
         }
 
-        public static bool CalcIsCleaningDue([NotNullWhen(true)] out CleaningType? dueType)
+        public static bool CalcIsCleaningDue(out CleaningType? dueType)
         {
             // Only visible runs picking up within the configured lookahead window from now are
             // considered.
@@ -163,12 +162,12 @@ namespace MireVel.ViewModels
             return CalcIsCleaningDue(RunVmStore.VisibleVms.Where(a => a.Run.Pickup < maxPickup), out dueType);
         }
 
-        public static bool CalcIsCleaningDue(RunVm runVm, [NotNullWhen(true)] out CleaningType? dueType)
+        public static bool CalcIsCleaningDue(RunVm runVm, out CleaningType? dueType)
         {
             return CalcIsCleaningDue(new [] { runVm }, out dueType);
         }
 
-        private static bool CalcIsCleaningDue(IEnumerable<RunVm> runVms, [NotNullWhen(true)] out CleaningType? dueType)
+        private static bool CalcIsCleaningDue(IEnumerable<RunVm> runVms, out CleaningType? dueType)
         {
             // Only the first two distinct trailers met in pickup order are checked, so later runs
             // using other trailers are ignored.

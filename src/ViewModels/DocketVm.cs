@@ -772,7 +772,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 		// Trimmed, and blank becomes null, so Validate sees the same Paper No. that is saved.
 		Docket.PaperNo = PaperNo != null ? _string.DyToNull(PaperNo.Trim()) : null;
 		Docket.Quantity = Quantity.HasValue ? _double.DyToNull(Quantity.Value) : null;
-	    // The cast drops the fraction, so 12.7 kg is stored as 12.
+	    // Validate refuses a fraction, so the cast to the model's whole kilograms loses nothing.
 	    Docket.Kg = (int?)(Kg.HasValue ? _double.DyToNull(Kg.Value) : null);
 	    Docket.JoValue_CMPT = Jo_CMPT != null ? _string.DyToNull(Jo_CMPT.Trim()) : null;
 	    Docket.JoValue_SET = Jo_SET != null ? _string.DyToNull(Jo_SET.Trim()) : null;
@@ -952,6 +952,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 	    // quantity.
 	    _List.DyAddIf(errorList, !(!isRequired && Kg == 0) && Kg < AppSettings.Instance.DocketMinKg, $"Weight must be {AppSettings.Instance.DocketMinKg} kg or higher");
 	    _List.DyAddIf(errorList, Kg > AppSettings.Instance.DocketMaxKg, $"Weight must be {AppSettings.Instance.DocketMaxKg} kg or lower");
+	    _List.DyAddIf(errorList, Kg.HasValue && Kg.Value % 1 != 0, "Weight must not have any decimals");
 	    
 	    _List.DyAddIf(errorList, IsJoRequired_SPECIES && Jo_SPECIES == null, "Species must be specified");
 	    _List.DyAddIf(errorList, IsJoRequired_GRADE && Jo_GRADE == null, "Grade must be specified");

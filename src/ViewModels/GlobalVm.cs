@@ -103,7 +103,7 @@ public class GlobalVm : VmBase
     /// "LIVE" in any letter case leaves out the cluster name. For example, tenant T on cluster LIVE
     /// gives "T • ", and on cluster UAT it gives "T • UAT • ".
     /// </summary>
-    public string? TitlePrefix => ClusterName!.ToUpper() == "LIVE" ? $"{TenantName} • " : $"{TenantName} • {ClusterName} • ";
+    public string? TitlePrefix => ClusterName?.ToUpper() == "LIVE" ? $"{TenantName} • " : $"{TenantName} • {ClusterName} • ";
 
     public Style? ShellStyle
     {
@@ -470,10 +470,12 @@ public class GlobalVm : VmBase
         }
         finally
         {
-            // The next poll is scheduled even after a failure, but HandleServiceException has
-            // already set _pollDue to MaxValue. This line overwrites that value, so polling
-            // continues.
-            _pollDue = DateTimeOffset.Now + TimeSpan.FromSeconds(AppSettings.Instance.PollIntervalSec);
+            // The next poll is scheduled unless polling was turned off meanwhile: after a failure
+            // HandleServiceException has set _pollDue to MaxValue, which holds until a reload.
+            if (_pollDue != DateTimeOffset.MaxValue)
+            {
+                _pollDue = DateTimeOffset.Now + TimeSpan.FromSeconds(AppSettings.Instance.PollIntervalSec);
+            }
         }
     }
 

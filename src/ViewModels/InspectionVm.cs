@@ -297,13 +297,13 @@ namespace MireVel.ViewModels
 
         void UpdateTrailers()
         {
-            UpdateTrailer(Trailer1Lob, a => a.Trailer1Issue);
+            UpdateTrailer(Trailer1Lob);
 
             if (Trailer2Lob is not null)
-                UpdateTrailer(Trailer2Lob, a => a.Trailer2Issue);
+                UpdateTrailer(Trailer2Lob);
         }
 
-        void UpdateTrailer(TrailerLob trailerLob, Func<CleaningVm, NamedCode> getIssue)
+        void UpdateTrailer(TrailerLob trailerLob)
         {
             CleaningVm lastClean = CleaningVmStore.Vms.Where(a => a.Trailer1Id == trailerLob.Id || a.Trailer2Id == trailerLob.Id).OrderByDescending(a => a.Performed).FirstOrDefault();
             // This inspection is left out of the query so that the comparison below uses the
@@ -316,9 +316,9 @@ namespace MireVel.ViewModels
                 lastInspection = this;
 
             // A trailer needs cleaning when it has no recorded cleaning, when its latest cleaning
-            // reported an issue, or when the latest inspection is at or after that cleaning. Equal
-            // timestamps count as needing a clean.
-            trailerLob.RequiresClean = lastClean == null || getIssue(lastClean) is not null || lastInspection.Performed >= lastClean.Performed;
+            // reported an issue for it (in the slot it had on that cleaning), or when the latest
+            // inspection is at or after that cleaning. Equal timestamps count as needing a clean.
+            trailerLob.RequiresClean = lastClean == null || (lastClean.Trailer1Id == trailerLob.Id ? lastClean.Trailer1Issue : lastClean.Trailer2Issue) is not null || lastInspection.Performed >= lastClean.Performed;
         }
 
         /// <summary>

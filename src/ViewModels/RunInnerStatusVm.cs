@@ -287,14 +287,13 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 			_combinedStatuses.SingleOrDefault(a => (a.Code == Run.StatusCode));
 		Log.Debug($"RunInnerStatusVm.InitFromModel() setting _combinedStatus '{_combinedStatus}' => '{combinedStatus}'");
 		_combinedStatus = combinedStatus;
-		// Status still holds its previous value here because _status is assigned below.
-		// GetNextStatus returns Status for a substatus code, so for a substatus this yields the
-		// old status.
-		_nextStatus = GetNextStatus(combinedStatus?.Code, _combinedStatuses);
 		Log.Debug($"RunInnerStatusVm.InitFromModel() set _combinedStatus");
 
 		_status = RunStatusStore.Items
 			.SingleOrDefault(a => ((a.Code == Run.StatusCode) && (a.JobTypeCode == Run.JobTypeCode) && (a.LobId == Run.LobId)));
+		// After _status, because GetNextStatus returns Status for a substatus code: leaving the
+		// substatus returns to the run's main status.
+		_nextStatus = GetNextStatus(combinedStatus?.Code, _combinedStatuses);
 		_subStatus = RunSubStatusStore.Items
 			.SingleOrDefault(a => ((a.Code == Run.SubStatusCode) && (a.JobTypeCode == Run.JobTypeCode) && (a.LobId == Run.LobId)));
 		_statusComment = Run.StatusComment;
@@ -778,6 +777,7 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 			if (!_.Validate(newStatus, out var childErrors, out var childWarnings))
 			{
 				errorList.AddRange(childErrors.Select(__ => "Docket " + _.Number + ": " + __));
+				warningList.AddRange(childWarnings.Select(__ => "Docket " + _.Number + ": " + __));
 			}
 		});
 
@@ -788,7 +788,8 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 	private bool ValidateQueueStatusDetails(out string[] errors)
 	{
 		var errorList = new List<string>();
-		errorList.DyAddIf((SubStatus == null), "Please select a Queue Reason");
+		// A substatus the run was in before (WEIGH, say) is no queue reason.
+		errorList.DyAddIf((SubStatus == null) || !QueueReasonSubStatuses.Contains(SubStatus), "Please select a Queue Reason");
 		errors = errorList.ToArray();
 		return errors.Length == 0;
 	}

@@ -81,8 +81,8 @@ public class RunVmStore : UpdateableVmStoreBase<RunVm, Run>
     }
 
     /// <summary>
-    /// The items are read eagerly into an array before the clear. This matters because the lazy
-    /// query would otherwise see the empty collection.
+    /// The lazy query reads the collection held before Init([]), which replaces that collection
+    /// rather than clearing it, so every run is made again.
     /// </summary>
     public void ReInit()
     {

@@ -236,10 +236,11 @@ public abstract class UpdateableVmStoreBase<TVm, TItem> : VmStoreBase<TVm, TItem
                 _scheduledUpdates_UNSAFE.Remove(existing);
             }
 
-            // A pending delete is never downgraded to an upsert by a later edit.
+            // A pending delete is never downgraded to an upsert by a later edit, even one that
+            // comes with another instance of the item.
             if (item.PendingRemoteAction != RemoteActions.Delete)
             {
-                item.PendingRemoteAction = remoteAction;
+                item.PendingRemoteAction = existing?.Item1.PendingRemoteAction == RemoteActions.Delete ? RemoteActions.Delete : remoteAction;
             }
 
             _scheduledUpdates_UNSAFE.Add(Tuple.Create(item, scheduledDateTime));

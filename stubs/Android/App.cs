@@ -120,7 +120,7 @@ namespace Android.App
     }
 
     [Flags]
-    public enum PendingIntentFlags { Immutable = 0x4000000, OneShot = 0x40000000 }
+    public enum PendingIntentFlags { Immutable = 0x4000000, UpdateCurrent = 0x8000000, OneShot = 0x40000000 }
 
     public class PendingIntent
     {

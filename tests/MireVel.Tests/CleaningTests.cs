@@ -10,7 +10,9 @@ namespace MireVel.Tests;
 [Collection("app")]
 public class CleaningTests
 {
-	static readonly Guid Tr304 = Guid.Parse("30000000-0000-0000-0000-000000000004"), CalleriaMilk = Guid.Parse("71a964b4-162b-43c8-8ac1-dee895632a06");
+	static readonly Guid Tr303 = Guid.Parse("30000000-0000-0000-0000-000000000003"), Tr304 = Guid.Parse("30000000-0000-0000-0000-000000000004"), CalleriaMilk = Guid.Parse("71a964b4-162b-43c8-8ac1-dee895632a06");
+
+	static TrailerLob Trailer(Guid id) => TrailerLobStore.Items.Single(a => a.Id == id && a.LobId == CalleriaMilk);
 
 	[Fact]
 	public async Task J15_CleaningAddedWithTrailerIssueEditedAndDeleted()
@@ -23,6 +25,8 @@ public class CleaningTests
 		{
 			Form.Pick(page, "Work Type", "Calleria Milk");
 			Form.Pick(page, "Cleaning Type", "Clean In Place");
+			Form.Pick(page, "Trailer 1", "TR304");
+			Form.Pick(page, "Trailer 2", "TR303");
 			Form.Pick(page, "Chemical", "Caustic");
 			Form.Pick(page, "Titration", "0.5");
 			Form.Pick(page, "Location", "Plant Wash Bay");
@@ -35,13 +39,13 @@ public class CleaningTests
 		await UI.OnMain(() => Form.Type(page, "Temperature (°C)", "70"));
 		await UI.Again(() => vm.BeginSaveCommand);
 		await UI.Until(() => vm.IsTrailerIssuesPopupVisible, "the trailer issues popup");
-		await UI.OnMain(() => Form.Pick(page, "Trailer 2 Issue", "Valve Leak"));
+		await UI.OnMain(() => Form.Pick(page, "Trailer 1 Issue", "Valve Leak"));
 		await UI.Run(() => vm.CommitSaveAndCloseCommand);
 		await UI.Answer("You MUST complete another Cleaning", "Ok");
 		await UI.UntilPage<CleaningsPage>();
 		Assert.Equal(new object[] { new DateTime(DateTime.Now.Year, 1, 1), vm }, await UI.OnMain(() => list.Items.Take(2).ToArray()));
 		Assert.Equal("Calleria Milk • Clean In Place • Caustic", await UI.OnMain(() => vm.Description));
-		Assert.True(await UI.OnMain(() => vm.StackItemBorderStyle != null && TrailerLobStore.Items.Single(a => a.Id == Tr304 && a.LobId == CalleriaMilk).RequiresClean));
+		Assert.True(await UI.OnMain(() => vm.StackItemBorderStyle != null && Trailer(Tr304).RequiresClean));
 		await UI.Until(() => vm.Cleaning.Id != Guid.Empty, "the server's copy", 30);
 
 		await UI.Run(() => vm.EditCommand);
@@ -49,13 +53,13 @@ public class CleaningTests
 		await UI.OnMain(() =>
 		{
 			Form.Pick(page, "Cleaning Type", "Drain and Rinse");
-			Form.Pick(page, "Trailer 2 Issue", "(none)");
+			Form.Pick(page, "Trailer 1 Issue", "(none)");
 		});
 		await UI.Run(() => vm.BeginSaveCommand);
 		await UI.Until(() => vm.IsTrailerIssuesPopupVisible, "the trailer issues popup");
 		await UI.Run(() => vm.CommitSaveAndCloseCommand);
 		await UI.UntilPage<CleaningsPage>();
-		Assert.False(await UI.OnMain(() => TrailerLobStore.Items.Single(a => a.Id == Tr304 && a.LobId == CalleriaMilk).RequiresClean));
+		Assert.False(await UI.OnMain(() => Trailer(Tr304).RequiresClean));
 		// The server's reply replaces the model sent: it got the edited type.
 		var sent = await UI.OnMain(() => vm.Cleaning);
 		await UI.Until(() => vm.Cleaning != sent && vm.Cleaning.TypeCode == "DRAIN", "the server's copy", 30);
@@ -66,6 +70,8 @@ public class CleaningTests
 		await UI.Answer("delete this Cleaning", "Yes");
 		await UI.UntilPage<CleaningsPage>();
 		Assert.DoesNotContain(vm, await UI.OnMain(() => list.Items));
+		// The trailers' last cleaning is the seeded one again: its issue is TR303's, first there.
+		Assert.Equal((true, false), await UI.OnMain(() => (Trailer(Tr303).RequiresClean, Trailer(Tr304).RequiresClean)));
 		await UI.Until(() => AppFixture.ServerLines().Contains($"cleaning {vm.Cleaning.Id} deleted"), "the server's delete", 30);
 	}
 

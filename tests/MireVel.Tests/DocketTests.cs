@@ -70,6 +70,16 @@ public class DocketTests
 	}
 
 	[Fact]
+	public async Task DocketOfARunWithItsPhotosSubmittedShowsItsWeightReadOnly()
+	{
+		var run = await Runs.Open(14);
+		var docket = await Edit(await UI.OnMain(() => run.DocketsVm.DocketVms.Single()));
+		Assert.True(await UI.OnMain(() => UI.Current.GetVisualTreeDescendants().OfType<LabeledEntryView>().Single(a => a.Label == "Weight (Kg)").IsReadOnly));
+		await UI.Run(() => docket.CancelCommand);
+		await UI.UntilPage<RunDetailsPage>();
+	}
+
+	[Fact]
 	public async Task WeighingSavesTheKgTypedInTheListWithinTheSettingsAndShowsTheBarcode()
 	{
 		var run = await Runs.Open(15);

@@ -246,6 +246,11 @@ public class LogInTests
 		await UI.LogIn("driver", "Driver123");
 		await UI.Until(() => AppFixture.ServerLines().Skip(before).Where(a => a?.StartsWith("Diagnostics e-mail") == true)
 			.Count(a => File.ReadAllText(a[(a.IndexOf(" kept in ") + 9)..]).Contains("Left from the last run")) == 2, "the two mails");
+
+		// A critical error on the UI thread sends the pending auto mail there and then.
+		before = AppFixture.ServerLines().Length;
+		await UI.OnMain(() => { Log.SetDiagnosticsAutoMailPending(); Log.CriticalError("Critical on the UI thread"); }).WaitAsync(TimeSpan.FromSeconds(20));
+		await UI.Until(() => AppFixture.ServerLines().Skip(before).Any(a => a?.StartsWith("Diagnostics e-mail") == true), "the auto mail");
 	}
 
 	/// <summary>A crash the app's own handlers catch: a task's exception that nobody observed.</summary>

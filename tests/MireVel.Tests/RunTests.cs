@@ -127,6 +127,7 @@ public class RunTests
 		var page = await UI.UntilPage<CurrentWorkPage>();
 		Assert.Equal(4, (await Views<RunStackItemView>(page)).Length);
 		Assert.Contains(await Views<Label>(page), a => a.Text == today.ToString("d MMMM"));
+		Assert.DoesNotContain(await Views<Label>(page), a => a.Text?.StartsWith("Dropoff") == true);
 
 		Assert.StartsWith("Clean In Place Due (Last Clean: ", await UI.OnMain(() => vm.CleaningDueButtonText));
 		Assert.False(await UI.OnMain(() => vm.IsInspectionDueButtonVisible));

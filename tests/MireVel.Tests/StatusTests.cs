@@ -76,12 +76,20 @@ public class StatusTests
 	public async Task QueuedStatusIsSavedOnlyWithAReasonFromItsPopup()
 	{
 		var run = await Runs.Open(12);
+		await Runs.Pick("_SUB_WEIGH");
+		await UI.Until(() => run.Run.SubStatusCode == "WEIGH", "the WEIGH status");
+		await Runs.Uploaded(() => run.Run);
+		// Opened again after a log-in, the run in its substatus offers its main status next.
+		run = await Runs.Open(12);
+		Assert.Equal("PKUP", await UI.OnMain(() => run.StatusVm.NextStatus?.Code));
+
+		// The substatus it is in is no queue reason.
 		await Runs.Pick("PKUPQ");
 		await UI.Until(() => run.StatusVm.IsQueueStatusDetailsPopupVisible, "the queue popup");
 		await UI.Run(() => run.StatusVm.CommitQueueStatusChangeCommand);
 		await UI.Answer("Please select a Queue Reason", "Go Back");
 		await UI.Until(() => !run.StatusVm.IsQueueStatusDetailsPopupVisible, "the popup to close");
-		Assert.Equal("PKUP", await UI.OnMain(() => run.StatusVm.CombinedStatusWithAutosave.Code));
+		Assert.Equal("_SUB_WEIGH", await UI.OnMain(() => run.StatusVm.CombinedStatusWithAutosave.Code));
 
 		await Runs.Pick("PKUPQ");
 		await UI.Until(() => run.StatusVm.IsQueueStatusDetailsPopupVisible, "the queue popup");

@@ -134,6 +134,37 @@ public class SyncTests
 		}
 	}
 
+	[Fact]
+	public async Task J21_AnOfflineEditIsStillSentAfterAnotherTruckIsOpenedOffline()
+	{
+		await UI.LogInWithTruck();
+		var offline = await UI.OnMain(() => Application.Current.Resources["offlineShellStyle"]);
+		int from;
+		RunVm vm;
+		try
+		{
+			await UI.OnMain(() => AppSettings.Init(new() { ["Bd2ApiReconnectCooldownSec"] = 1, ["UpdateCooldownSec"] = 0 }));
+			AppFixture.StopServer();
+			(vm, _) = await EditRun();
+			await UI.Until(() => AppShell.Instance.Style == offline && !GlobalVm.Instance.HasPendingUpdate(), "the edit cached offline");
+			await UI.OnMain(() => AppShell.Instance.GoToAsync("//settings"));
+			await UI.PickTruck("T102");
+		}
+		finally
+		{
+			from = AppFixture.ServerLines().Length;
+			await AppFixture.StartServerAsync();
+		}
+		try
+		{
+			await UI.Until(() => AppFixture.ServerLines()[from..].Contains($"run {vm.Run.Id} stored"), "the edit sent", 30);
+		}
+		finally
+		{
+			await RestoreSettings();
+		}
+	}
+
 	/// <summary>A status comment saved on an open run, as the run's status panel saves one.</summary>
 	static Task<(RunVm, DateTimeOffset?)> EditRun() => UI.OnMain(() =>
 	{

@@ -82,10 +82,12 @@ public class FirebaseNotificationService : FirebaseMessagingService, INotificati
                 intent.PutExtra(key, data[key]);
 
             // Immutable is required for pending intents on recent Android versions. OneShot makes
-            // the tap usable only once.
+            // the tap usable only once. UpdateCurrent gives an untapped pending intent this
+            // message's extras, so the tap opens the latest message.
             const PendingIntentFlags flags =
                 PendingIntentFlags.OneShot |
-                PendingIntentFlags.Immutable;
+                PendingIntentFlags.Immutable |
+                PendingIntentFlags.UpdateCurrent;
 
             var pendingIntent = PendingIntent.GetActivity(this, _notificationId, intent, flags);
 

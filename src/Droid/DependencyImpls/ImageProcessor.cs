@@ -71,7 +71,8 @@ public class ImageProcessor : ImageProcessing.IImageProcessor
     {
         Log.SetCheckpoint($"{GetType().Name}.ResizeJpeg() 1 maxDimensionPx={maxDimensionPx} qualityPct={qualityPct}");
 
-        var bmp = BitmapFactory.DecodeStream(stream);
+        var bmp = BitmapFactory.DecodeStream(stream)
+            ?? throw new ArgumentException("The stream holds no image that can be decoded", nameof(stream));
 
         try
         {

@@ -40,19 +40,22 @@ public class CustomMapCallbackHandler : Java.Lang.Object, IOnMapReadyCallback
         _mapHandler.UpdateValue("Pins");
     }
 
+    /// <summary>
+    /// Does nothing while the map is not ready; OnMapReady styles it then.
+    /// </summary>
     public void UpdateTheme()
     {
         if (Microsoft.Maui.Controls.Application.Current?.RequestedTheme == AppTheme.Dark)
         {
             using (var streamReader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("MireVel.Platforms.Android.dark-map-style.json")!))
             {
-                _mapHandler.Map.SetMapStyle(new AMapStyleOptions(streamReader.ReadToEnd()));
+                _mapHandler.Map?.SetMapStyle(new AMapStyleOptions(streamReader.ReadToEnd()));
             }
         }
         else
         {
             // An empty style array resets the map to the default light style.
-            _mapHandler.Map.SetMapStyle(new AMapStyleOptions("[]"));
+            _mapHandler.Map?.SetMapStyle(new AMapStyleOptions("[]"));
         }
     }
 }
@@ -72,14 +75,23 @@ public class CustomMapHandler : MapHandler
         : base(CustomMapper, CommandMapper)
     {
         _mapCallbackHandler = new CustomMapCallbackHandler(this);
-        // This subscription is never removed, so the static Application keeps this handler alive.
-        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += OnThemeChanged;
     }
 
+    /// <summary>
+    /// The theme is followed while connected; disconnecting lets the static Application release
+    /// this handler.
+    /// </summary>
     protected override void ConnectHandler(MapView platformView)
     {
         base.ConnectHandler(platformView);
+        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += OnThemeChanged;
         platformView.GetMapAsync(_mapCallbackHandler);
+    }
+
+    protected override void DisconnectHandler(MapView platformView)
+    {
+        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged -= OnThemeChanged;
+        base.DisconnectHandler(platformView);
     }
 
     private void OnThemeChanged(object? sender, AppThemeChangedEventArgs e)
@@ -94,12 +106,11 @@ public class CustomMapHandler : MapHandler
     {
         if (handler is CustomMapHandler customMapHandler)
         {
-            // The list is not cleared after the markers are removed, so removed markers pile up in
-            // it.
             foreach (var marker in customMapHandler.Markers)
             {
                 marker.Remove();
             }
+            customMapHandler.Markers.Clear();
 
             customMapHandler.AddPins(map.Pins);
         }

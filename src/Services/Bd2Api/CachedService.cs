@@ -415,10 +415,14 @@ namespace MireVel.Services.Bd2Api
                     var userData = _cachedData_UNSAFE.GetUserData(Session.UsernameAndClusterAlias);
                     // Only one truck's data is cached per user. When an offline request asks for a
                     // different truck, the cache is reset to an empty TruckData for that truck
-                    // rather than returning another truck's data. The previous truck's queued
-                    // edits are dropped with it.
+                    // rather than returning another truck's data. While the previous truck still
+                    // has queued edits, the cache is kept for them instead, so they are sent once
+                    // online, and the other truck gets an empty TruckData.
                     if (userData.TruckId != truckId)
                     {
+                        var queued = userData.TruckData;
+                        if (queued.Runs.Concat<Models.Bd2Api.IUpdateable>(queued.Dockets).Concat(queued.Cleanings).Concat(queued.Inspections).Any(a => a.PendingRemoteAction != null))
+                            return new Models.Bd2Api.TruckData();
                         userData.TruckId = truckId;
                         userData.TruckData = new TruckData();
                         Log.Debug("Cached TruckData updated. Saving");
