@@ -42,5 +42,14 @@ public class MapTests
 		Assert.Contains("geometry", await UI.OnMain(() => GoogleMap(page).Style));
 		await AndroidHost.Theme(dark: false);
 		Assert.Equal("[]", await UI.OnMain(() => GoogleMap(page).Style));
+
+		// Once its page is closed, the map follows the theme no more.
+		var map = await UI.OnMain(() => GoogleMap(page));
+		await UI.OnMain(() => AppShell.Instance.Navigation.PopAsync());
+		await UI.UntilPage<CurrentWorkPage>();
+		await AndroidHost.Theme(dark: true);
+		var style = await UI.OnMain(() => map.Style);
+		await AndroidHost.Theme(dark: false);
+		Assert.Equal("[]", style);
 	}
 }
