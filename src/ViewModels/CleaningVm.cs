@@ -218,6 +218,11 @@ public class CleaningVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 
 	public string Trailer2FleetNo => Cleaning.Trailer2FleetNo;
 
+	/// <summary>
+	/// The issue this cleaning recorded for the trailer, in whichever slot the trailer had.
+	/// </summary>
+	public NamedCode GetTrailerIssue(System.Guid trailerId) => Trailer1Id == trailerId ? Trailer1Issue : Trailer2Issue;
+
 	public string DriverName => Cleaning.DriverName;
 
 	public string LocationName => Cleaning.LocationName;
@@ -439,9 +444,9 @@ public class CleaningVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 			.OrderByDescending(a => a.Performed)
 			.FirstOrDefault();
 
-		// update object, with the issue of the slot the trailer had on that cleaning
+		// update object
 
-		trailerLob.RequiresClean = trailerCleaning == null || (trailerCleaning.Trailer1Id == trailerLob.Id ? trailerCleaning.Trailer1Issue : trailerCleaning.Trailer2Issue) != null || trailerInspection?.Performed >= trailerCleaning.Performed;
+		trailerLob.RequiresClean = trailerCleaning == null || trailerCleaning.GetTrailerIssue(trailerLob.Id) != null || trailerInspection?.Performed >= trailerCleaning.Performed;
 	}
 
 	public void OnCleaningsAppearing()

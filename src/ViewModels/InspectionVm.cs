@@ -318,7 +318,7 @@ namespace MireVel.ViewModels
             // A trailer needs cleaning when it has no recorded cleaning, when its latest cleaning
             // reported an issue for it (in the slot it had on that cleaning), or when the latest
             // inspection is at or after that cleaning. Equal timestamps count as needing a clean.
-            trailerLob.RequiresClean = lastClean == null || (lastClean.Trailer1Id == trailerLob.Id ? lastClean.Trailer1Issue : lastClean.Trailer2Issue) is not null || lastInspection.Performed >= lastClean.Performed;
+            trailerLob.RequiresClean = lastClean == null || lastClean.GetTrailerIssue(trailerLob.Id) is not null || lastInspection.Performed >= lastClean.Performed;
         }
 
         /// <summary>
