@@ -16,7 +16,7 @@ using AMap = Android.Gms.Maps.GoogleMap;
 using AMapMarker = Android.Gms.Maps.Model.Marker;
 using AMapMarkerOptions = Android.Gms.Maps.Model.MarkerOptions;
 using AMapStyleOptions = Android.Gms.Maps.Model.MapStyleOptions;
-using ABitmapDrawableDescriptorFactory = Android.Gms.Maps.Model.BitmapDescriptorFactory;
+using ABitmapDescriptorFactory = Android.Gms.Maps.Model.BitmapDescriptorFactory;
 using IMap = Microsoft.Maui.Maps.IMap;
 
 namespace MireVel.Platforms.Android;
@@ -131,25 +131,25 @@ public class CustomMapHandler : MapHandler
 
                 if (pin is CustomPin customPin)
                 {
-                    var bindingContext = customPin.Image;
+                    var image = customPin.Image;
 
                     // The image may load asynchronously, so custom pins can be added after plain
                     // pins and in a different order.
-                    bindingContext.Source.LoadImage(MauiContext, result =>
+                    image.Source.LoadImage(MauiContext, result =>
                     {
-                        var resizedDrawable = (result?.Value as global::Android.Graphics.Drawables.BitmapDrawable);
+                        var drawable = result?.Value as global::Android.Graphics.Drawables.BitmapDrawable;
 
                         // If the image fails to load, the pin is still added with its default
                         // icon.
-                        if (resizedDrawable is not null)
+                        if (drawable is not null)
                         {
                             var resizedBitmap = global::Android.Graphics.Bitmap.CreateScaledBitmap(
-                                resizedDrawable.Bitmap,
-                                (int)(bindingContext.Scale * resizedDrawable.IntrinsicWidth),
-                                (int)(bindingContext.Scale * resizedDrawable.IntrinsicHeight),
+                                drawable.Bitmap,
+                                (int)(image.Scale * drawable.IntrinsicWidth),
+                                (int)(image.Scale * drawable.IntrinsicHeight),
                                 true);
 
-                            markerOption.SetIcon(ABitmapDrawableDescriptorFactory.FromBitmap(resizedBitmap));
+                            markerOption.SetIcon(ABitmapDescriptorFactory.FromBitmap(resizedBitmap));
                         }
 
                         AddMarker(Map, pin, Markers, markerOption);
