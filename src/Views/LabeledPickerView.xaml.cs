@@ -146,7 +146,7 @@ public partial class LabeledPickerView
         // Reference comparison against the NoneLabel constant: CreateItemsSource inserts this same
         // string instance, so only the inserted "(none)" entry matches, not a caller item that
         // merely has equal text.
-        if ((object)this._picker.SelectedItem == (object)NoneLabel)
+        if (this._picker.SelectedItem == (object)NoneLabel)
         {
             // Choosing "(none)" while SelectedItem is already null leaves nothing to propagate, so
             // the picker is cleared back to no selection under the ignore flag to keep this

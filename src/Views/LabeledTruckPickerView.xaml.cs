@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using MireVel.Models.Bd2Api;
 
@@ -75,7 +74,7 @@ public partial class LabeledTruckPickerView : ContentView {
         var prefixValue = SelectedTruck?.FleetNo.DyLeadingString();
         var suffixValue = SelectedTruck?.FleetNo.DyTrailingString();
 
-        _fleetNoPrefixPicker.ItemsSource = (IList)_fleetNoPrefixes;
+        _fleetNoPrefixPicker.ItemsSource = _fleetNoPrefixes;
         // SingleOrDefault throws if two prefix items share a value; grouping by prefix makes the
         // keys distinct, so at most one matches.
         _fleetNoPrefixPicker.SelectedItem = _fleetNoPrefixes.SingleOrDefault(a => a.Value == prefixValue);
@@ -86,7 +85,7 @@ public partial class LabeledTruckPickerView : ContentView {
                 ? value
                 : Array.Empty<PickerItem>();
 
-        _fleetNoSuffixPicker.ItemsSource = (IList)suffixSource;
+        _fleetNoSuffixPicker.ItemsSource = suffixSource;
 
         if (suffixSource.Length > 0) {
             _fleetNoSuffixPicker.SelectedItem = suffixSource.SingleOrDefault(a => a.Value == suffixValue);
@@ -115,7 +114,7 @@ public partial class LabeledTruckPickerView : ContentView {
                 ? value
                 : Array.Empty<PickerItem>();
 
-        _fleetNoSuffixPicker.ItemsSource = (IList)suffixSource;
+        _fleetNoSuffixPicker.ItemsSource = suffixSource;
 
         if (suffixSource.Length > 0) {
             // Picking a prefix selects its first suffix, so a complete truck is chosen straight

@@ -17,9 +17,9 @@ public class MemoryInfoGetter : Java.Lang.Object, IMemoryInfoGetter
 
         return new MemoryInfo
         {
-            DeviceTotalMib = ((double)mi.TotalMem) / 1048576.0,
-            DeviceAvailableMib = ((double)mi.AvailMem) / 1048576.0,
-            DeviceLowThresholdMib = ((double)mi.Threshold) / 1048576.0
+            DeviceTotalMib = mi.TotalMem / 1048576.0,
+            DeviceAvailableMib = mi.AvailMem / 1048576.0,
+            DeviceLowThresholdMib = mi.Threshold / 1048576.0
         };
     }
 }
