@@ -44,11 +44,11 @@ public partial class LabeledDateTimePickerView : ContentView
         }
         set => DateTime = Date?.Add(value ?? System.DateTime.Today.TimeOfDay) ?? default;
     }
-    public static void OnDateTimeChanged(BindableObject bindable, object o, object n)
+    public static void OnDateTimeChanged(BindableObject bindable, object oldValue, object newValue)
     {
         // The property type is non-nullable DateTime, so this guard only matters if a null is
         // pushed in some other way.
-        var newDate = n as DateTime?;
+        var newDate = newValue as DateTime?;
         if (newDate is null) return;
         if (bindable is LabeledDateTimePickerView view)
         {

@@ -3,7 +3,7 @@ using Microsoft.Maui.Controls;
 
 namespace MireVel.Views;
 
-public partial class LabeledTextView : global::Microsoft.Maui.Controls.ContentView
+public partial class LabeledTextView : ContentView
 {
 	public static readonly BindableProperty OrientationProperty = BindableProperty.Create(nameof(Orientation), typeof(StackOrientation), typeof(LabeledTextView), StackOrientation.Horizontal, BindingMode.OneWay);
 	public static readonly BindableProperty LabelProperty = BindableProperty.Create(nameof(Label), typeof(string), typeof(LabeledTextView), null, BindingMode.OneWay);
