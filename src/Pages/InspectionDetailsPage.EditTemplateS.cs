@@ -6,7 +6,7 @@ namespace MireVel.Pages {
 
     public partial class InspectionDetailsPage : ContentPage {
 
-        private sealed partial class ns
+        private sealed partial class InspectionFormTemplate
         {
             /// <summary>
             /// Builds the inspection form as one two-column grid of eight auto-sized rows; every

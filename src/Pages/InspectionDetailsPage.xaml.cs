@@ -74,7 +74,7 @@ public partial class InspectionDetailsPage : ContentPage
 		Content = rootGrid;
 	}
 
-	private object LoadEditTemplateS() => new ns().LoadDataTemplate();
+	private object LoadEditTemplateS() => new InspectionFormTemplate().LoadDataTemplate();
 
 	private object LoadEditTemplateM() => CreateInspectionView();
 
