@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 namespace MireVel.Pages;
 
 // Represents a card for enrouting, with button and action text
-public class CardForEnroutingc
+public class CardForEnrouting
 {
     /// <summary>
     /// New cards start in the enroute state unless it is set otherwise.
