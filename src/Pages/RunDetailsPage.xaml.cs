@@ -17,11 +17,11 @@ public partial class RunDetailsPage : ContentPage
 
     public static RunDetailsPage Show(RunVm vm)
     {
-		var namePage = new RunDetailsPage();
-		vm.OnDetailsBinding(namePage);
-		namePage.BindingContext = vm;
+		var page = new RunDetailsPage();
+		vm.OnDetailsBinding(page);
+		page.BindingContext = vm;
 
-		return namePage;
+		return page;
     }
 
     protected override async void OnAppearing()
