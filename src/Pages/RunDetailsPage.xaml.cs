@@ -44,7 +44,7 @@ public partial class RunDetailsPage : ContentPage
     // There is no M view for service details, so M shows the S view.
     private object LoadServiceDetailsTemplateS() => InnerServiceDetailsTemplate.CreateContent();
     private object LoadServiceDetailsTemplateM() => InnerServiceDetailsTemplate.CreateContent();
-    private object LoadStatusTemplateS() => LoadDataTemplate();
+    private object LoadStatusTemplateS() => CreateInnerStatusViewS();
     private object LoadStatusTemplateM() => CreateInnerStatusTemplate().CreateContent();
     private object LoadCartageDocketsTemplateS() => _innerCartageDocketsTemplate.CreateContent();
     private object LoadCartageDocketsTemplateM() => CreateInnerCartageDocketsTemplate().CreateContent();
@@ -74,13 +74,13 @@ public partial class RunDetailsPage : ContentPage
     /// Factory for the item layout: every call builds a new status view, so no view instance is
     /// ever shared between items.
     /// </summary>
-    private static object LoadDataTemplate() {
-        global::MireVel.Views.RunInnerStatusViewS statusView = new global::MireVel.Views.RunInnerStatusViewS();
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.NextStatusProperty, new global::Microsoft.Maui.Controls.Binding("NextStatus"));
+    private static object CreateInnerStatusViewS() {
+        var statusView = new RunInnerStatusViewS();
+        statusView.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding("NextStatus"));
         // Bound to the autosave-aware status rather than the plain one, so unsaved selections
         // still show.
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.SelectedStatusProperty, new global::Microsoft.Maui.Controls.Binding("CombinedStatusWithAutosave"));
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.StatusesSourceProperty, new global::Microsoft.Maui.Controls.Binding("CombinedStatuses"));
+        statusView.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding("CombinedStatusWithAutosave"));
+        statusView.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding("CombinedStatuses"));
         return statusView;
     }
 
