@@ -95,14 +95,11 @@ public partial class RunDetailsPage : ContentPage
         {
             // Binding by nameof ties each path to RunInnerStatusVm members, so renaming a property
             // there updates the path instead of silently breaking it.
-            var obj = new RunInnerStatusViewM();
-            // obj.NextStatus=Binding("NextStatus")
-            obj.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding(nameof(RunInnerStatusVm.NextStatus)));
-            // obj.SelectedStatus=Binding("CombinedStatusWithAutosave")
-            obj.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatusWithAutosave)));
-            // obj.StatusesSource=Binding("CombinedStatuses")
-            obj.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatuses)));
-            return obj;
+            var statusView = new RunInnerStatusViewM();
+            statusView.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding(nameof(RunInnerStatusVm.NextStatus)));
+            statusView.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatusWithAutosave)));
+            statusView.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatuses)));
+            return statusView;
         });
     }
 
