@@ -289,7 +289,7 @@ public class StatusRowStyleConverter : IValueConverter
             else
             {
                 if (executeAsBackgroundColour)
-                    switch ((decimal)statusValue)
+                    switch (statusValue)
                     {
                         // Status 21 is the only order status with its own row style. It also shows
                         // as "Enroute To PoD" in text mode.
@@ -301,7 +301,7 @@ public class StatusRowStyleConverter : IValueConverter
                             break; // Plain otherwise
                     }
                 else
-                    switch ((decimal)statusValue)
+                    switch (statusValue)
                     {
                         case 19:
                             returnValue = "Mark As Arrived Near Dropoff";

@@ -18,7 +18,6 @@ public partial class SettingsPage : ContentPage
 		Resources = resources;
 		resources.Add("editTemplateS", CreateSettingsTemplate());
 		resources.Add("editTemplateM", new DataTemplate(BuildSettingsFormTemplate));
-		Resources = resources;
 
 		var reloadItem = new ToolbarItem();
 		reloadItem.SetBinding(MenuItem.CommandProperty, "ReloadCommand");

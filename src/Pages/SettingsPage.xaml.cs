@@ -11,7 +11,7 @@ public partial class SettingsPage : ContentPage
     {
         // Null, empty or whitespace-only values clear the view model's message; anything else is
         // URL-decoded first, since it arrives as a query parameter.
-        set => ((SettingsVm)BindingContext).Message = !String.IsNullOrWhiteSpace(value) ? Uri.UnescapeDataString((string)value) : null;
+        set => ((SettingsVm)BindingContext).Message = !String.IsNullOrWhiteSpace(value) ? Uri.UnescapeDataString(value) : null;
     }
 
     public bool ForceChangePassword
