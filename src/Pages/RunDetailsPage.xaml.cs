@@ -17,11 +17,11 @@ public partial class RunDetailsPage : ContentPage
 
     public static RunDetailsPage Show(RunVm vm)
     {
-		var namePage = new RunDetailsPage();
-		vm.OnDetailsBinding(namePage);
-		namePage.BindingContext = vm;
+		var page = new RunDetailsPage();
+		vm.OnDetailsBinding(page);
+		page.BindingContext = vm;
 
-		return namePage;
+		return page;
     }
 
     protected override async void OnAppearing()
@@ -44,7 +44,7 @@ public partial class RunDetailsPage : ContentPage
     // There is no M view for service details, so M shows the S view.
     private object LoadServiceDetailsTemplateS() => InnerServiceDetailsTemplate.CreateContent();
     private object LoadServiceDetailsTemplateM() => InnerServiceDetailsTemplate.CreateContent();
-    private object LoadStatusTemplateS() => LoadDataTemplate();
+    private object LoadStatusTemplateS() => CreateInnerStatusViewS();
     private object LoadStatusTemplateM() => CreateInnerStatusTemplate().CreateContent();
     private object LoadCartageDocketsTemplateS() => _innerCartageDocketsTemplate.CreateContent();
     private object LoadCartageDocketsTemplateM() => CreateInnerCartageDocketsTemplate().CreateContent();
@@ -74,13 +74,13 @@ public partial class RunDetailsPage : ContentPage
     /// Factory for the item layout: every call builds a new status view, so no view instance is
     /// ever shared between items.
     /// </summary>
-    private static object LoadDataTemplate() {
-        global::MireVel.Views.RunInnerStatusViewS statusView = new global::MireVel.Views.RunInnerStatusViewS();
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.NextStatusProperty, new global::Microsoft.Maui.Controls.Binding("NextStatus"));
+    private static object CreateInnerStatusViewS() {
+        var statusView = new RunInnerStatusViewS();
+        statusView.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding("NextStatus"));
         // Bound to the autosave-aware status rather than the plain one, so unsaved selections
         // still show.
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.SelectedStatusProperty, new global::Microsoft.Maui.Controls.Binding("CombinedStatusWithAutosave"));
-        statusView.SetBinding(global::MireVel.Views.RunInnerStatusViewBase.StatusesSourceProperty, new global::Microsoft.Maui.Controls.Binding("CombinedStatuses"));
+        statusView.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding("CombinedStatusWithAutosave"));
+        statusView.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding("CombinedStatuses"));
         return statusView;
     }
 
@@ -95,14 +95,11 @@ public partial class RunDetailsPage : ContentPage
         {
             // Binding by nameof ties each path to RunInnerStatusVm members, so renaming a property
             // there updates the path instead of silently breaking it.
-            var obj = new RunInnerStatusViewM();
-            // obj.NextStatus=Binding("NextStatus")
-            obj.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding(nameof(RunInnerStatusVm.NextStatus)));
-            // obj.SelectedStatus=Binding("CombinedStatusWithAutosave")
-            obj.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatusWithAutosave)));
-            // obj.StatusesSource=Binding("CombinedStatuses")
-            obj.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatuses)));
-            return obj;
+            var statusView = new RunInnerStatusViewM();
+            statusView.SetBinding(RunInnerStatusViewBase.NextStatusProperty, new Binding(nameof(RunInnerStatusVm.NextStatus)));
+            statusView.SetBinding(RunInnerStatusViewBase.SelectedStatusProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatusWithAutosave)));
+            statusView.SetBinding(RunInnerStatusViewBase.StatusesSourceProperty, new Binding(nameof(RunInnerStatusVm.CombinedStatuses)));
+            return statusView;
         });
     }
 

@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 namespace MireVel.Pages;
 
 // Represents a card for enrouting, with button and action text
-public class CardForEnroutingc
+public class CardForEnrouting
 {
     /// <summary>
     /// New cards start in the enroute state unless it is set otherwise.
@@ -289,7 +289,7 @@ public class StatusRowStyleConverter : IValueConverter
             else
             {
                 if (executeAsBackgroundColour)
-                    switch ((decimal)statusValue)
+                    switch (statusValue)
                     {
                         // Status 21 is the only order status with its own row style. It also shows
                         // as "Enroute To PoD" in text mode.
@@ -301,7 +301,7 @@ public class StatusRowStyleConverter : IValueConverter
                             break; // Plain otherwise
                     }
                 else
-                    switch ((decimal)statusValue)
+                    switch (statusValue)
                     {
                         case 19:
                             returnValue = "Mark As Arrived Near Dropoff";
