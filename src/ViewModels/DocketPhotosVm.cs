@@ -83,9 +83,9 @@ namespace MireVel.ViewModels
         private string _paperPhotoStr;
         public ImageSource PaperThumbSource => _paperThumb == null ? null : ImageSource.FromStream(() => new MemoryStream(_paperThumb));
 
-        private readonly byte[][] _cargoThumbs = new byte[4][];
-        private readonly string[] _cargoThumbStrs = new string[4];
-        private readonly string[] _cargoPhotoStrs = new string[4];
+        private readonly byte[][] _cargoThumbs = new byte[Docket.CargoPhotoCount][];
+        private readonly string[] _cargoThumbStrs = new string[Docket.CargoPhotoCount];
+        private readonly string[] _cargoPhotoStrs = new string[Docket.CargoPhotoCount];
         public ImageSource CargoThumb0Source => _cargoThumbs[0] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[0]));
         public ImageSource CargoThumb1Source => _cargoThumbs[1] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[1]));
         public ImageSource CargoThumb2Source => _cargoThumbs[2] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[2]));
@@ -121,9 +121,9 @@ namespace MireVel.ViewModels
             
             // Work on copies so that edits can be abandoned on Cancel. The DocketVm arrays are
             // expected to hold at least four entries.
-            Array.Copy(_docketVm.CargoThumbs, _cargoThumbs, 4);
-            Array.Copy(_docketVm.CargoThumbStrs, _cargoThumbStrs, 4);
-            Array.Copy(_docketVm.CargoPhotoStrs, _cargoPhotoStrs, 4);
+            Array.Copy(_docketVm.CargoThumbs, _cargoThumbs, Docket.CargoPhotoCount);
+            Array.Copy(_docketVm.CargoThumbStrs, _cargoThumbStrs, Docket.CargoPhotoCount);
+            Array.Copy(_docketVm.CargoPhotoStrs, _cargoPhotoStrs, Docket.CargoPhotoCount);
         }
 
         private bool HasChanges()
@@ -222,12 +222,12 @@ namespace MireVel.ViewModels
                 return;
             }
 
-            const int maxDigits = 4;
+            const int slotCount = Docket.CargoPhotoCount;
             // A change string of at most one character that parses as an integer is a reference to
-            // an existing slot. With maxDigits = 4, Math.Log10(4) is about 0.602, which rounds up
+            // an existing slot. With slotCount = 4, Math.Log10(4) is about 0.602, which rounds up
             // to 1. So "2" is a reference, while a "thumb,photo" pair is always longer and falls
             // through to the split below.
-            if (change.Length <= Math.Ceiling(Math.Log10(maxDigits)) && int.TryParse(change, out int refIndex)) // reference existing entry
+            if (change.Length <= Math.Ceiling(Math.Log10(slotCount)) && int.TryParse(change, out int refIndex)) // reference existing entry
             {
                 thumbStr = docket.CargoThumbs[refIndex];
                 return;

@@ -173,11 +173,11 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 
     public string PaperPhotoStr { get; set; }
     
-    public byte[][] CargoThumbs { get; } = new byte[4][];
+    public byte[][] CargoThumbs { get; } = new byte[Docket.CargoPhotoCount][];
     
-    public string[] CargoThumbStrs { get; } = new string[4];
+    public string[] CargoThumbStrs { get; } = new string[Docket.CargoPhotoCount];
 
-    public string[] CargoPhotoStrs { get; } = new string[4];
+    public string[] CargoPhotoStrs { get; } = new string[Docket.CargoPhotoCount];
 
     /// <summary>
     /// Paper photos are required only for dockets entered on the device.
@@ -733,14 +733,14 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 	    PaperThumbStr = thumbStr;
 	    PaperPhotoStr = photoStr;
 	    
-	    for (int i = 0; i < 4; i++)
+	    for (int i = 0; i < Docket.CargoPhotoCount; i++)
 	    {
 		    DocketPhotosVm.ApplyCargoPhotoChangeStr(Docket, i, out CargoThumbStrs[i], out CargoPhotoStrs[i]);
 	    }
 	    
 	    PaperThumb = this.PaperThumbStr is not null ? Convert.FromBase64String(this.PaperThumbStr) : null;
 	    
-	    for (int i = 0; i < 4; i++)
+	    for (int i = 0; i < Docket.CargoPhotoCount; i++)
 	    {
 		    CargoThumbs[i] = this.CargoThumbStrs[i] is not null ? Convert.FromBase64String(this.CargoThumbStrs[i]) : null;
 	    }
