@@ -473,9 +473,9 @@ namespace MireVel.ViewModels
                 var result = await GlobalVm.Instance.WithoutFlushOnSleepAsync(() =>
                 {
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 2.1");
-                    var result2 = MediaPicker.CapturePhotoAsync();
+                    var capture = MediaPicker.CapturePhotoAsync();
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 2.2");
-                    return result2;
+                    return capture;
                 }, true);
 
                 // The result is null when the user backs out of the camera. In that case nothing
@@ -483,26 +483,26 @@ namespace MireVel.ViewModels
                 if (result != null)
                 {
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 3");
-                    using (var s = await result.OpenReadAsync())
+                    using (var stream = await result.OpenReadAsync())
                     {
                         Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 4");
-                        using (var i =
-                               imageProcessor.ResizeJpeg(s,
+                        using (var photo =
+                               imageProcessor.ResizeJpeg(stream,
                                    AppSettings.Instance.PhotoMaxDimensionPx,
                                    AppSettings.Instance.PhotoQualityPct))
                         {
                             Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 5");
                             // The thumbnail is resized from the already reduced image, not from
                             // the camera stream, which has been consumed by the first resize.
-                            using (var t =
-                                   imageProcessor.ResizeJpeg(i,
+                            using (var thumb =
+                                   imageProcessor.ResizeJpeg(photo,
                                        AppSettings.Instance.ThumbnailMaxDimensionPx,
                                        AppSettings.Instance.PhotoQualityPct))
                             {
                                 Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 6");
                                 // The callback receives the thumbnail first and the full-size
                                 // photo second.
-                                onComplete(t.ToArray(), i.ToArray());
+                                onComplete(thumb.ToArray(), photo.ToArray());
                             }
 
                             Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 7");
@@ -526,7 +526,7 @@ namespace MireVel.ViewModels
 
         private void UpdatePhotos()
         {
-            (byte[] t, string ts, string ps)[] a =
+            (byte[] t, string ts, string ps)[] slots =
             [
                 (_cargoThumbs[0], _cargoThumbStrs[0], _cargoPhotoStrs[0]),
                 (_cargoThumbs[1], _cargoThumbStrs[1], _cargoPhotoStrs[1]),
@@ -536,12 +536,12 @@ namespace MireVel.ViewModels
             // OrderBy is a stable sort, so filled slots move to the front in their original order.
             // Example: filled, empty, filled, empty becomes filled, filled, empty, empty. This
             // keeps the rule that only the slot after the last filled one shows an add button.
-            a = a.OrderBy(a => a.t == null).ToArray();
-            for (int i = 0; i < a.Length; i++)
+            slots = slots.OrderBy(a => a.t == null).ToArray();
+            for (int i = 0; i < slots.Length; i++)
             {
-                _cargoThumbs[i] = a[i].t;
-                _cargoThumbStrs[i] = a[i].ts;
-                _cargoPhotoStrs[i] = a[i].ps;
+                _cargoThumbs[i] = slots[i].t;
+                _cargoThumbStrs[i] = slots[i].ts;
+                _cargoPhotoStrs[i] = slots[i].ps;
             }
 
             // Every derived property is raised, because compaction can move any cargo image
