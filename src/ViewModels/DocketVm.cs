@@ -148,7 +148,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 	    _jo_LENGTH = RunVm.Run.JobOptions.SingleOrDefault(a => a.Id == Docket.JoId_LENGTH);
 	    _paperNo = Docket.PaperNo;
 	    _quantity = Docket.Quantity;
-	    _kg = (double?)Docket.Kg;
+	    _kg = Docket.Kg;
 	    _jo_CMPT = Docket.JoValue_CMPT;
 	    _jo_SET = Docket.JoValue_SET;
 	    // A missing or unparsable temperature becomes null instead of failing.
@@ -197,11 +197,9 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 		    // A docket whose product requires dockets can only be deleted while the run has more
 		    // than its minimum count. If the minimum is null, the lifted comparison is false and
 		    // deletion is blocked. A docket not yet in the store cannot be deleted either.
-		    bool canDelete = !IsReadOnly
+		    return !IsReadOnly
 			                 && (Product?.RequiresDocket != true || RunVm.DocketsVm.Count > RunVm.StatusVm.StatusRegion?.MinDocketCount)
 			                 && DocketVmStore.Vms.Contains(this);
-
-		    return canDelete;
 	    }
     }
 
@@ -309,7 +307,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
     /// <summary>
     /// DocketDecimals 2 gives a step of 0.01; null gives 1, meaning whole numbers.
     /// </summary>
-    public double QtyStep => 1 / Math.Pow(10, (double)(RunVm.Run.DocketDecimals ?? 0));
+    public double QtyStep => 1 / Math.Pow(10, RunVm.Run.DocketDecimals ?? 0);
 
     public int QtyMaxValue => AppSettings.Instance.DocketMaxQty;
     
