@@ -987,13 +987,13 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 		    {
 				// Number of decimals the step allows, from -log10(step). A step of 0.01 gives 2,
 				// 0.001 gives 3 and 1 gives 0. The int cast truncates, so a step of 0.5 gives 0.
-				int ind = (int)-Math.Log10((double)step);
+				int decimals = (int)-Math.Log10((double)step);
 				
 				// A value with more decimals than the step allows changes when rounded. With step
 				// 0.01, 12.345 rounds to 12.35, which differs, so it is rejected.
-				_List.DyAddIf(errorList, Math.Round(d, ind) != d, step == 1
+				_List.DyAddIf(errorList, Math.Round(d, decimals) != d, step == 1
 					? name + " must not have any decimals"
-					: $"{name} must not have more than {ind} decimals");
+					: $"{name} must not have more than {decimals} decimals");
 			    
 				// When min or max is null, these lifted comparisons are false, so no range error
 				// is added.
