@@ -740,10 +740,9 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 		var errorList = new List<string>();
 		var warningList = new List<string>();
 		// Region rules apply only to main statuses. For a substatus newStatus is null, and so is
-		// the region, so the region-based checks are skipped. The name oldStatusRegion is
-		// misleading, because this is the target region.
+		// the region, so the region-based checks are skipped.
 		var newStatus = TryParseSubStatusCode(newCombinedStatus.Code, out var _) ? null : newCombinedStatus;
-		var oldStatusRegion = Run.GetStatusRegion(newStatus);
+		var newStatusRegion = Run.GetStatusRegion(newStatus);
 		var docketCount = RunVm.DocketsVm.Count;
 		var hasProductDocket = Run.Products.SingleOrDefault(a => a.Id == Run.ProductId)?.RequiresDocket == true;
 
@@ -759,17 +758,17 @@ public class RunInnerStatusVm(RunVm runVm) : RunInnerVmBase(runVm)
 			).Add("A " + (cleaningType?.Name ?? "cleaning") + " is required before loading");
 		}
 
-		errorList.DyAddIf((hasProductDocket && (docketCount < oldStatusRegion?.MinDocketCount)),
-			$"Run must have at least {oldStatusRegion?.MinDocketCount} docket(s)");
-		errorList.DyAddIf((docketCount > oldStatusRegion?.MaxDocketCount),
-			$"Run must have at most {oldStatusRegion?.MaxDocketCount} docket(s)");
+		errorList.DyAddIf((hasProductDocket && (docketCount < newStatusRegion?.MinDocketCount)),
+			$"Run must have at least {newStatusRegion?.MinDocketCount} docket(s)");
+		errorList.DyAddIf((docketCount > newStatusRegion?.MaxDocketCount),
+			$"Run must have at most {newStatusRegion?.MaxDocketCount} docket(s)");
 		errorList.DyAddIf((RunVm.DocketsVm.DocketVms.Any(a => (a.RequirePaperPhoto || a.RequireCargoPhotos))
-				&& !Run.PhotosSubmitted && (oldStatusRegion?.RequirePhotosSubmitted == true)),
+				&& !Run.PhotosSubmitted && (newStatusRegion?.RequirePhotosSubmitted == true)),
 			"Photos have not been submitted");
 		// The warning appears when the target region has a higher MinStatusOrder than the current
 		// region, meaning the move crosses into a forward-only region with no way back.
-		warningList.DyAddIf((newStatus?.ForwardOnly == true) || (((oldStatusRegion?.ForwardOnly == true))
-						&& (oldStatusRegion?.MinStatusOrder > StatusRegion?.MinStatusOrder)),
+		warningList.DyAddIf((newStatus?.ForwardOnly == true) || (((newStatusRegion?.ForwardOnly == true))
+						&& (newStatusRegion?.MinStatusOrder > StatusRegion?.MinStatusOrder)),
 			"Are you sure you want to move to '" + newStatus?.Description + "' status? You won't be able to go back.");
 
 		RunVm.DocketsVm.DocketVms.ForEach(_ =>
