@@ -18,8 +18,7 @@ public class RunVmStore : UpdateableVmStoreBase<RunVm, Run>
     {
         var key = docket.GetRunKey();
         // SingleOrDefault throws if two runs share a key, so run keys must be unique in the store.
-        var result = AllVms.SingleOrDefault(a => a.Run.GetKey() == key);
-        return result;
+        return AllVms.SingleOrDefault(a => a.Run.GetKey() == key);
     }
 
 
