@@ -42,15 +42,15 @@ public class DocketVmStore : UpdateableVmStoreBase<DocketVm, Docket>
         return items
             .Select(a =>
             {
-                var run = RunVmStore.GetRunVm(a);
-                if (run == null)
+                var runVm = RunVmStore.GetRunVm(a);
+                if (runVm == null)
                 {
                     // A docket whose run is not loaded yet is logged and left out rather than
                     // created without a run, so RunVmStore must be initialised first.
                     Log.CriticalError($"DocketVmStore.CreateVms() failed to find Run='{a.GetRunKey()}' for Docket='{a.GetKey()}'");
                     return null;
                 }
-                return new DocketVm(run, a);
+                return new DocketVm(runVm, a);
             })
             .Where(a => a != null);
     }
