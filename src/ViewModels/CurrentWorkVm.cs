@@ -114,8 +114,8 @@ public class CurrentWorkVm : VmBase
 
 
 
-            var cleaningTypeDue = CleaningsVm.CalcIsCleaningDue(out var dueCleaningType);
-            if (cleaningTypeDue)
+            var isCleaningDue = CleaningsVm.CalcIsCleaningDue(out var dueCleaningType);
+            if (isCleaningDue)
             {
                 var cleaningName = dueCleaningType?.Name ?? "Cleaning";
                 // Without a last-clean description, the text is just "<name> Due".
@@ -204,15 +204,15 @@ public class CurrentWorkVm : VmBase
         var recurrenceLookup = new Dictionary<Guid, RunRecurrenceVm>();
         // Later entries overwrite earlier ones with the same root id, so each id maps to the last
         // group in list order.
-        foreach (var runVm in items.OfType<RunRecurrenceVm>())
-            recurrenceLookup[runVm.RootRunVm.Run.Id] = runVm;
+        foreach (var recurrenceVm in items.OfType<RunRecurrenceVm>())
+            recurrenceLookup[recurrenceVm.RootRunVm.Run.Id] = recurrenceVm;
 
 
         // Only the group stored last for each root run id is flagged. Groups from later dates
         // overwrite earlier ones in the lookup, so the flag lands on the final group across all
         // dates, not the final one per date.
-        foreach (var runVm in items.OfType<RunRecurrenceVm>())
-            runVm.IsLastRecurrenceOfRootRun = recurrenceLookup.TryGetValue(runVm.RootRunVm.Run.Id, out var lastInstance) && lastInstance == runVm;
+        foreach (var recurrenceVm in items.OfType<RunRecurrenceVm>())
+            recurrenceVm.IsLastRecurrenceOfRootRun = recurrenceLookup.TryGetValue(recurrenceVm.RootRunVm.Run.Id, out var lastInstance) && lastInstance == recurrenceVm;
     }
 
     /// <summary>
