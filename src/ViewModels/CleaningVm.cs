@@ -381,7 +381,7 @@ public class CleaningVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 			Type != Lob?.CleaningTypes.SingleOrDefault(a => a.Code == Cleaning.TypeCode) ||
 			Chemical != Lob?.CleaningChemicals.SingleOrDefault(a => a.Code == Cleaning.ChemicalCode) ||
 			Performed != Cleaning.Performed.LocalDateTime ||
-			TemperatureC != (Cleaning.TemperatureC != null ? (double) Cleaning.TemperatureC : (double?) null) ||
+			TemperatureC != Cleaning.TemperatureC ||
 			Titration != Cleaning.Titration ||
 			Bay != Cleaning.Bay;
 	}
