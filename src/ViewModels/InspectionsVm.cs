@@ -69,7 +69,7 @@ public class InspectionsVm : VmBase {
 	}
 
 	public static Boolean CalcIsInspectionDue(RunVm runVm) {
-		return InspectionsVm.CalcIsInspectionDue((RunVm[])[runVm]);
+		return InspectionsVm.CalcIsInspectionDue([runVm]);
 	}
 	/// <summary>
 	/// Only runs picking up before now plus the lookahead count; for 24 hours at 09:00 that ends at
