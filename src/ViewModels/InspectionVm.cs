@@ -406,18 +406,18 @@ namespace MireVel.ViewModels
 
         bool Validate(out string[] errors)
         {
-            List<string> e = new List<string>();
+            List<string> errs = new List<string>();
 
-            e.DyAddIf(Performed > DateTime.Now, "Please select a Performed date that is not in the future");
-            e.DyAddIf(Lob == null, "Please select a Work Type");
-            e.DyAddIf(Trailer1Lob == null, "Please select Trailer 1");
+            errs.DyAddIf(Performed > DateTime.Now, "Please select a Performed date that is not in the future");
+            errs.DyAddIf(Lob == null, "Please select a Work Type");
+            errs.DyAddIf(Trailer1Lob == null, "Please select Trailer 1");
             // When both trailers are null this check is skipped, because the Trailer 1 error has
             // already been reported.
-            e.DyAddIf(Trailer1Lob != null && Trailer2Lob == Trailer1Lob, "Trailer 2 must be different from Trailer 1");
-            e.DyAddIf(Type == null, "Please select a Type");
-            e.DyAddIf(Location == null, "Please select a Location");
+            errs.DyAddIf(Trailer1Lob != null && Trailer2Lob == Trailer1Lob, "Trailer 2 must be different from Trailer 1");
+            errs.DyAddIf(Type == null, "Please select a Type");
+            errs.DyAddIf(Location == null, "Please select a Location");
 
-            errors = e.ToArray();
+            errors = errs.ToArray();
 
             return errors.Length == 0;
         }
