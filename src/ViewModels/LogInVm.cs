@@ -411,12 +411,12 @@ public class LogInVm : VmBase
 
         try
         {
-            var beg = new ResetPasswordBegin()
+            var request = new ResetPasswordBegin()
             {
                 TenantCode = tenantCode,
                 UsernameAndClusterAlias = unca
             };
-            var result = await GlobalVm.Instance.BeginResetPasswordAsync(beg);
+            var result = await GlobalVm.Instance.BeginResetPasswordAsync(request);
             if (result != BeginResetPasswordResultCodes.OK)
             {
                 Log.Info($"Failed to begin password reset. Result={result}");
