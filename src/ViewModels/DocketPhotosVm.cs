@@ -83,9 +83,9 @@ namespace MireVel.ViewModels
         private string _paperPhotoStr;
         public ImageSource PaperThumbSource => _paperThumb == null ? null : ImageSource.FromStream(() => new MemoryStream(_paperThumb));
 
-        private readonly byte[][] _cargoThumbs = new byte[4][];
-        private readonly string[] _cargoThumbStrs = new string[4];
-        private readonly string[] _cargoPhotoStrs = new string[4];
+        private readonly byte[][] _cargoThumbs = new byte[Docket.CargoPhotoCount][];
+        private readonly string[] _cargoThumbStrs = new string[Docket.CargoPhotoCount];
+        private readonly string[] _cargoPhotoStrs = new string[Docket.CargoPhotoCount];
         public ImageSource CargoThumb0Source => _cargoThumbs[0] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[0]));
         public ImageSource CargoThumb1Source => _cargoThumbs[1] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[1]));
         public ImageSource CargoThumb2Source => _cargoThumbs[2] == null ? null : ImageSource.FromStream(() => new MemoryStream(_cargoThumbs[2]));
@@ -121,9 +121,9 @@ namespace MireVel.ViewModels
             
             // Work on copies so that edits can be abandoned on Cancel. The DocketVm arrays are
             // expected to hold at least four entries.
-            Array.Copy(_docketVm.CargoThumbs, _cargoThumbs, 4);
-            Array.Copy(_docketVm.CargoThumbStrs, _cargoThumbStrs, 4);
-            Array.Copy(_docketVm.CargoPhotoStrs, _cargoPhotoStrs, 4);
+            Array.Copy(_docketVm.CargoThumbs, _cargoThumbs, Docket.CargoPhotoCount);
+            Array.Copy(_docketVm.CargoThumbStrs, _cargoThumbStrs, Docket.CargoPhotoCount);
+            Array.Copy(_docketVm.CargoPhotoStrs, _cargoPhotoStrs, Docket.CargoPhotoCount);
         }
 
         private bool HasChanges()
@@ -222,12 +222,12 @@ namespace MireVel.ViewModels
                 return;
             }
 
-            const int maxDigits = 4;
+            const int slotCount = Docket.CargoPhotoCount;
             // A change string of at most one character that parses as an integer is a reference to
-            // an existing slot. With maxDigits = 4, Math.Log10(4) is about 0.602, which rounds up
+            // an existing slot. With slotCount = 4, Math.Log10(4) is about 0.602, which rounds up
             // to 1. So "2" is a reference, while a "thumb,photo" pair is always longer and falls
             // through to the split below.
-            if (change.Length <= Math.Ceiling(Math.Log10(maxDigits)) && int.TryParse(change, out int refIndex)) // reference existing entry
+            if (change.Length <= Math.Ceiling(Math.Log10(slotCount)) && int.TryParse(change, out int refIndex)) // reference existing entry
             {
                 thumbStr = docket.CargoThumbs[refIndex];
                 return;
@@ -473,9 +473,9 @@ namespace MireVel.ViewModels
                 var result = await GlobalVm.Instance.WithoutFlushOnSleepAsync(() =>
                 {
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 2.1");
-                    var result2 = MediaPicker.CapturePhotoAsync();
+                    var capture = MediaPicker.CapturePhotoAsync();
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 2.2");
-                    return result2;
+                    return capture;
                 }, true);
 
                 // The result is null when the user backs out of the camera. In that case nothing
@@ -483,26 +483,26 @@ namespace MireVel.ViewModels
                 if (result != null)
                 {
                     Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 3");
-                    using (var s = await result.OpenReadAsync())
+                    using (var stream = await result.OpenReadAsync())
                     {
                         Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 4");
-                        using (var i =
-                               imageProcessor.ResizeJpeg(s,
+                        using (var photo =
+                               imageProcessor.ResizeJpeg(stream,
                                    AppSettings.Instance.PhotoMaxDimensionPx,
                                    AppSettings.Instance.PhotoQualityPct))
                         {
                             Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 5");
                             // The thumbnail is resized from the already reduced image, not from
                             // the camera stream, which has been consumed by the first resize.
-                            using (var t =
-                                   imageProcessor.ResizeJpeg(i,
+                            using (var thumb =
+                                   imageProcessor.ResizeJpeg(photo,
                                        AppSettings.Instance.ThumbnailMaxDimensionPx,
                                        AppSettings.Instance.PhotoQualityPct))
                             {
                                 Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 6");
                                 // The callback receives the thumbnail first and the full-size
                                 // photo second.
-                                onComplete(t.ToArray(), i.ToArray());
+                                onComplete(thumb.ToArray(), photo.ToArray());
                             }
 
                             Log.SetCheckpoint(GetType().Name + ".TakePhotoAsync() 7");
@@ -526,7 +526,7 @@ namespace MireVel.ViewModels
 
         private void UpdatePhotos()
         {
-            (byte[] t, string ts, string ps)[] a =
+            (byte[] t, string ts, string ps)[] slots =
             [
                 (_cargoThumbs[0], _cargoThumbStrs[0], _cargoPhotoStrs[0]),
                 (_cargoThumbs[1], _cargoThumbStrs[1], _cargoPhotoStrs[1]),
@@ -536,12 +536,12 @@ namespace MireVel.ViewModels
             // OrderBy is a stable sort, so filled slots move to the front in their original order.
             // Example: filled, empty, filled, empty becomes filled, filled, empty, empty. This
             // keeps the rule that only the slot after the last filled one shows an add button.
-            a = a.OrderBy(a => a.t == null).ToArray();
-            for (int i = 0; i < a.Length; i++)
+            slots = slots.OrderBy(a => a.t == null).ToArray();
+            for (int i = 0; i < slots.Length; i++)
             {
-                _cargoThumbs[i] = a[i].t;
-                _cargoThumbStrs[i] = a[i].ts;
-                _cargoPhotoStrs[i] = a[i].ps;
+                _cargoThumbs[i] = slots[i].t;
+                _cargoThumbStrs[i] = slots[i].ts;
+                _cargoPhotoStrs[i] = slots[i].ps;
             }
 
             // Every derived property is raised, because compaction can move any cargo image

@@ -148,7 +148,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 	    _jo_LENGTH = RunVm.Run.JobOptions.SingleOrDefault(a => a.Id == Docket.JoId_LENGTH);
 	    _paperNo = Docket.PaperNo;
 	    _quantity = Docket.Quantity;
-	    _kg = (double?)Docket.Kg;
+	    _kg = Docket.Kg;
 	    _jo_CMPT = Docket.JoValue_CMPT;
 	    _jo_SET = Docket.JoValue_SET;
 	    // A missing or unparsable temperature becomes null instead of failing.
@@ -173,11 +173,11 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 
     public string PaperPhotoStr { get; set; }
     
-    public byte[][] CargoThumbs { get; } = new byte[4][];
+    public byte[][] CargoThumbs { get; } = new byte[Docket.CargoPhotoCount][];
     
-    public string[] CargoThumbStrs { get; } = new string[4];
+    public string[] CargoThumbStrs { get; } = new string[Docket.CargoPhotoCount];
 
-    public string[] CargoPhotoStrs { get; } = new string[4];
+    public string[] CargoPhotoStrs { get; } = new string[Docket.CargoPhotoCount];
 
     /// <summary>
     /// Paper photos are required only for dockets entered on the device.
@@ -197,11 +197,9 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 		    // A docket whose product requires dockets can only be deleted while the run has more
 		    // than its minimum count. If the minimum is null, the lifted comparison is false and
 		    // deletion is blocked. A docket not yet in the store cannot be deleted either.
-		    bool canDelete = !IsReadOnly
+		    return !IsReadOnly
 			                 && (Product?.RequiresDocket != true || RunVm.DocketsVm.Count > RunVm.StatusVm.StatusRegion?.MinDocketCount)
 			                 && DocketVmStore.Vms.Contains(this);
-
-		    return canDelete;
 	    }
     }
 
@@ -309,7 +307,7 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
     /// <summary>
     /// DocketDecimals 2 gives a step of 0.01; null gives 1, meaning whole numbers.
     /// </summary>
-    public double QtyStep => 1 / Math.Pow(10, (double)(RunVm.Run.DocketDecimals ?? 0));
+    public double QtyStep => 1 / Math.Pow(10, RunVm.Run.DocketDecimals ?? 0);
 
     public int QtyMaxValue => AppSettings.Instance.DocketMaxQty;
     
@@ -733,14 +731,14 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 	    PaperThumbStr = thumbStr;
 	    PaperPhotoStr = photoStr;
 	    
-	    for (int i = 0; i < 4; i++)
+	    for (int i = 0; i < Docket.CargoPhotoCount; i++)
 	    {
 		    DocketPhotosVm.ApplyCargoPhotoChangeStr(Docket, i, out CargoThumbStrs[i], out CargoPhotoStrs[i]);
 	    }
 	    
 	    PaperThumb = this.PaperThumbStr is not null ? Convert.FromBase64String(this.PaperThumbStr) : null;
 	    
-	    for (int i = 0; i < 4; i++)
+	    for (int i = 0; i < Docket.CargoPhotoCount; i++)
 	    {
 		    CargoThumbs[i] = this.CargoThumbStrs[i] is not null ? Convert.FromBase64String(this.CargoThumbStrs[i]) : null;
 	    }
@@ -989,13 +987,13 @@ public class DocketVm : VmBase, IUpdateableVm, IViewOrEditVm, IStackItemViewVm
 		    {
 				// Number of decimals the step allows, from -log10(step). A step of 0.01 gives 2,
 				// 0.001 gives 3 and 1 gives 0. The int cast truncates, so a step of 0.5 gives 0.
-				int ind = (int)-Math.Log10((double)step);
+				int decimals = (int)-Math.Log10((double)step);
 				
 				// A value with more decimals than the step allows changes when rounded. With step
 				// 0.01, 12.345 rounds to 12.35, which differs, so it is rejected.
-				_List.DyAddIf(errorList, Math.Round(d, ind) != d, step == 1
+				_List.DyAddIf(errorList, Math.Round(d, decimals) != d, step == 1
 					? name + " must not have any decimals"
-					: $"{name} must not have more than {ind} decimals");
+					: $"{name} must not have more than {decimals} decimals");
 			    
 				// When min or max is null, these lifted comparisons are false, so no range error
 				// is added.
