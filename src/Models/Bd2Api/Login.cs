@@ -51,26 +51,23 @@ namespace MireVel.Models.Bd2Api
         /// </summary>
         public static string GetClient()
         {
-            string v = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
-            string p = DeviceInfo.Platform.ToString();
-            string ov = DeviceInfo.VersionString;
-            string m = DeviceInfo.Manufacturer;
-            string mo = DeviceInfo.Model;
-            string n = DeviceInfo.Name;
-            string client = $"MireVel|{v}|{p}|{ov}|{m}|{mo}|{n}";
-            return client;
+            string appVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
+            string platform = DeviceInfo.Platform.ToString();
+            string osVersion = DeviceInfo.VersionString;
+            string manufacturer = DeviceInfo.Manufacturer;
+            string model = DeviceInfo.Model;
+            string deviceName = DeviceInfo.Name;
+            return $"MireVel|{appVersion}|{platform}|{osVersion}|{manufacturer}|{model}|{deviceName}";
         }
 
         public static string GetUsername(string usernameAndClusterAlias)
         {
-            Tuple<string, string> t = Split(usernameAndClusterAlias);
-            return t.Item1;
+            return Split(usernameAndClusterAlias).Item1;
         }
 
         public static string GetClusterAliasUpper(string usernameAndClusterAlias)
         {
-            Tuple<string, string> t = Split(usernameAndClusterAlias);
-            return t.Item2;
+            return Split(usernameAndClusterAlias).Item2;
         }
 
         /// <summary>
@@ -119,8 +116,7 @@ namespace MireVel.Models.Bd2Api
                 // Only the username-and-alias is upper-cased, not the secret, so the secret stays
                 // case-sensitive.
                 string upperUsernameAndClusterAliasPlusPassword = usernameAndClusterAlias.ToUpper() + secret;
-                string hashedPassword = Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(upperUsernameAndClusterAliasPlusPassword)));
-                return hashedPassword;
+                return Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(upperUsernameAndClusterAliasPlusPassword)));
             }
         }
     }
