@@ -38,13 +38,11 @@ namespace MireVel.Services
             Log.Debug($"{nameof(JsonApiServiceBase)} creating client with BaseAddress={baseAddress}, Timeout={timeout}");
 
             // Passing true lets the client dispose the handler along with itself.
-            var httpClient = new HttpClient(CreateHttpClientHandler(), true)
+            return new HttpClient(CreateHttpClientHandler(), true)
             {
                 BaseAddress = baseAddress,
                 Timeout = timeout
             };
-
-            return httpClient;
         }
 
         protected Task<TResult> GetAsync<TResult>(string uri, CancellationToken? ct = null)

@@ -30,8 +30,7 @@ namespace MireVel.Models.Bd2Api
 
         public string GetDebugId() // For debugging only
         {
-            string s = $"{GetKey()}:{_instanceId}";
-            return s;
+            return $"{GetKey()}:{_instanceId}";
         }
 
         public Guid? MireVelId { get; set; }
