@@ -54,7 +54,7 @@ public static class ServiceExtensions
 
                 // The placeholder goes up with only the status code set and no sub-status, comment
                 // or history. The complete run is sent in the last loop.
-                preliminaryRun.StatusCode = "NSTD";
+                preliminaryRun.StatusCode = RunStatus.KnownCodes.NotStarted;
                 preliminaryRun.SubStatusCode = null;
                 preliminaryRun.StatusComment = null;
                 preliminaryRun.StatusChanges = null;
