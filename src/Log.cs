@@ -367,9 +367,9 @@ namespace MireVel
 		/// </summary>
 		private static void Message(Levels level, Exception ex, string s)
 		{
-			string dotnetLevel = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.ff}";
+			string timestamp = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.ff}";
 
-			string formattedMessage = $"** {dotnetLevel} [{Environment.CurrentManagedThreadId,-5}] {level.ToString().ToUpper(),-5}: {s}";
+			string formattedMessage = $"** {timestamp} [{Environment.CurrentManagedThreadId,-5}] {level.ToString().ToUpper(),-5}: {s}";
 
 			try
 			{

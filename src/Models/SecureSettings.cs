@@ -87,15 +87,15 @@ public class SecureSettings
     /// Builds the key used in TruckIdsByDecoratedKey, e.g. "t1" and "bob@c" become "T1:BOB@C", so
     /// the match ignores case.
     /// </summary>
-    public static bool TryCreateDecoratedKey(string tenantCode, string usernameAndClusterAlias, out string dc)
+    public static bool TryCreateDecoratedKey(string tenantCode, string usernameAndClusterAlias, out string decoratedKey)
     {
         if (string.IsNullOrWhiteSpace(tenantCode) || string.IsNullOrWhiteSpace(usernameAndClusterAlias))
         {
-            dc = null;
+            decoratedKey = null;
             return false;
         }
 
-        dc = $"{tenantCode}:{usernameAndClusterAlias}".ToUpper();
+        decoratedKey = $"{tenantCode}:{usernameAndClusterAlias}".ToUpper();
         return true;
     }
 }

@@ -624,8 +624,8 @@ namespace MireVel.Services.Bd2Api
         /// </summary>
         private bool ShouldGoOffline(Exception ex) => ex switch 
             { 
-                JsonApiServiceException ex2 => ex2.StatusCode != HttpStatusCode.BadRequest && 
-                                               ex2.StatusCode != HttpStatusCode.Unauthorized,
+                JsonApiServiceException apiException => apiException.StatusCode != HttpStatusCode.BadRequest && 
+                                                        apiException.StatusCode != HttpStatusCode.Unauthorized,
                 _ => ex is HttpRequestException || ex is SocketException || 
                      ex is TaskCanceledException || ex is OperationCanceledException
             };

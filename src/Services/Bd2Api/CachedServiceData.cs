@@ -258,12 +258,12 @@ public class CachedServiceData
                     }
                     SecureSettingsVm.Instance.TenantCode = Tenant.KnowCodes.Lordatro;
                 }
-                var ssVmTcuo = SecureSettingsVm.Instance.TenantCode?.ToUpper();
-                if (ssVmTcuo != Tenant.KnowCodes.Lordatro.ToUpper())
+                var tenantCodeUpper = SecureSettingsVm.Instance.TenantCode?.ToUpper();
+                if (tenantCodeUpper != Tenant.KnowCodes.Lordatro.ToUpper())
                 {
                     throw new("CachedServiceData.TenantCode is missing and SecureStorageVm.TenantCode is non-Dynes");
                 }
-                TenantCodeUpper = ssVmTcuo;
+                TenantCodeUpper = tenantCodeUpper;
             }
             // Subsequently TenantCode will now always be available, and also it won't be modified.
             if (!SecureSettingsVm.Instance.CanSetTenantCode)

@@ -396,8 +396,8 @@ namespace MireVel.Services.Bd2Api
                     var response = await client.PostAsync(uri, content);
                     if (response.IsSuccessStatusCode)
                     {
-                        var readTextTask = await response.Content.ReadAsStringAsync();
-                        return new ValidateUserCredentialResult(ValidateUserCredentialResult.Codes.OK, JsonConvert.DeserializeObject<PasswordRequirement>(readTextTask));
+                        var responseContent = await response.Content.ReadAsStringAsync();
+                        return new ValidateUserCredentialResult(ValidateUserCredentialResult.Codes.OK, JsonConvert.DeserializeObject<PasswordRequirement>(responseContent));
                     }
                     else if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
