@@ -2,7 +2,7 @@ namespace MireVel.Models.Bd2Api
 {
     public class Tenant
     {
-        public static class KnowCodes
+        public static class KnownCodes
         {
             /// <summary>
             /// Evaluates to "LORDATRO".

@@ -256,10 +256,10 @@ public class CachedServiceData
                     {
                         throw new("CachedServiceData cannot set SecureStorageVm.TenantCode");
                     }
-                    SecureSettingsVm.Instance.TenantCode = Tenant.KnowCodes.Lordatro;
+                    SecureSettingsVm.Instance.TenantCode = Tenant.KnownCodes.Lordatro;
                 }
                 var tenantCodeUpper = SecureSettingsVm.Instance.TenantCode?.ToUpper();
-                if (tenantCodeUpper != Tenant.KnowCodes.Lordatro.ToUpper())
+                if (tenantCodeUpper != Tenant.KnownCodes.Lordatro.ToUpper())
                 {
                     throw new("CachedServiceData.TenantCode is missing and SecureStorageVm.TenantCode is non-Dynes");
                 }
