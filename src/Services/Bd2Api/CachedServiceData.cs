@@ -256,14 +256,14 @@ public class CachedServiceData
                     {
                         throw new("CachedServiceData cannot set SecureStorageVm.TenantCode");
                     }
-                    SecureSettingsVm.Instance.TenantCode = Tenant.KnowCodes.Lordatro;
+                    SecureSettingsVm.Instance.TenantCode = Tenant.KnownCodes.Lordatro;
                 }
-                var ssVmTcuo = SecureSettingsVm.Instance.TenantCode?.ToUpper();
-                if (ssVmTcuo != Tenant.KnowCodes.Lordatro.ToUpper())
+                var tenantCodeUpper = SecureSettingsVm.Instance.TenantCode?.ToUpper();
+                if (tenantCodeUpper != Tenant.KnownCodes.Lordatro.ToUpper())
                 {
                     throw new("CachedServiceData.TenantCode is missing and SecureStorageVm.TenantCode is non-Dynes");
                 }
-                TenantCodeUpper = ssVmTcuo;
+                TenantCodeUpper = tenantCodeUpper;
             }
             // Subsequently TenantCode will now always be available, and also it won't be modified.
             if (!SecureSettingsVm.Instance.CanSetTenantCode)
